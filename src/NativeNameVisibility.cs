@@ -1,0 +1,42 @@
+using System;
+using UnityEngine;
+
+namespace MapTracker
+{
+    /// <summary>
+    ///     Hides Valheim pin names without Harmony patching or changing the pin or its icon.
+    ///     It adds a CanvasGroup to the native name object and writes its alpha only when the
+    ///     requested visibility changes.
+    /// </summary>
+    internal sealed class NativeNameVisibility : IDisposable
+    {
+        GameObject root;
+        CanvasGroup mask;
+
+        internal void Apply(GameObject target, bool visible)
+        {
+            // Switching targets disposes the old one first, which deactivates that name object and
+            // removes its CanvasGroup.
+            if (root != target)
+            {
+                Dispose();
+                root = target;
+                // Non-interactive and non-blocking, so a hidden name still lets pointer events
+                // through.
+                if (root != null) { mask = root.AddComponent<CanvasGroup>(); mask.interactable = false; mask.blocksRaycasts = false; }
+            }
+            if (mask != null && mask.alpha != (visible ? 1 : 0)) mask.alpha = visible ? 1 : 0;
+            // Only showing reactivates the object, undoing a deactivation from Dispose or
+            // elsewhere.
+            if (root != null && visible && !root.activeSelf) root.SetActive(true);
+        }
+
+        public void Dispose()
+        {
+            // After Dispose the name object stays inactive, not visible.
+            if (root != null) root.SetActive(false);
+            if (mask != null) { mask.alpha = 1f; UnityEngine.Object.Destroy(mask); }
+            root = null; mask = null;
+        }
+    }
+}
