@@ -36,7 +36,7 @@ public sealed class CatalogEntry
         {
             // Dungeon names come from DungeonNames when it knows the prefab. Both of its forms are
             // passed to Plugin.Text.
-            var landmark = dungeon ? DungeonNames.Get(prefab) : null;
+            var landmark = dungeon ? DungeonNames.Get(prefab, false) : null;
             if (landmark != null) return Plugin.Text(DungeonNames.Get(prefab, true), landmark);
             var localized = Plugin.Localize(name);
             // A localizer result of "[token]" counts as untranslated, with the leading '$' removed

@@ -28,7 +28,7 @@ namespace MapTracker
             {
                 // Binding as string reads the stored text without type conversion. It is removed
                 // so the typed bind below can take the key.
-                var marker=config.Bind<string>(section,key,"",null);
+                var marker=config.Bind<string>(section,key,"");
                 string migratedValue=marker.Value;
                 config.Remove(marker.Definition);
                 var entry=config.Bind(section,key,defaultValue,description);
@@ -54,8 +54,8 @@ namespace MapTracker
                 var oldDefinition=new ConfigDefinition(oldSection,key);
                 ConfigEntry<T> oldTyped;
                 // Reuses an old entry already bound with type T; otherwise reads the old raw text.
-                ConfigEntryBase old=config.TryGetEntry(oldDefinition,out oldTyped)?(ConfigEntryBase)oldTyped:config.Bind<string>(oldSection,key,"",null);
-                var marker=config.Bind<string>(section,key,"",null);
+                ConfigEntryBase old=config.TryGetEntry(oldDefinition,out oldTyped)?(ConfigEntryBase)oldTyped:config.Bind<string>(oldSection,key,"");
+                var marker=config.Bind<string>(section,key,"");
                 string serialized=string.IsNullOrEmpty(marker.Value)?old.GetSerializedValue():marker.Value;
                 config.Remove(old.Definition); config.Remove(marker.Definition);
                 var entry=config.Bind(section,key,defaultValue,description);

@@ -283,7 +283,7 @@ internal sealed class CreatureSearch {
 
 	internal static bool Selected(MarkerRecord record, ISet<string> types, Vector3 origin) => record?.entry?.creature == true
 		&& types.Contains(record.type) && PlayerNavigation.Finite(record.position) && PlayerNavigation.Finite(origin)
-		&& !NavigationArrival.Reached(origin, record.position, false);
+		&& !NavigationArrival.Reached(origin, record.position, false, false, false);
 
 	internal static MarkerRecord Choose(IEnumerable<MarkerRecord> records, ISet<string> types, MarkerRecord current,
 		Vector3 origin, Func<MarkerRecord, bool> available, ISet<MarkerRecord> excluded = null) {
@@ -327,7 +327,7 @@ internal sealed class CreatureSearch {
 		MarkerRecord prior = Target;
 		// An arrived target is marked reached so Choose moves on to the next one.
 		if (Target != null && types.Contains(Target.type) && available(Target)
-			&& NavigationArrival.Reached(origin, Target.position, false)) reached.Add(Target);
+			&& NavigationArrival.Reached(origin, Target.position, false, false, false)) reached.Add(Target);
 		Target = Choose(records, types, Target, origin, available, reached);
 		// A new target needs a fresh notice.
 		if (!ReferenceEquals(prior, Target)) {
