@@ -1,0 +1,45 @@
+// Stand-in for UnityEngine's immediate-mode GUILayout (no drawing): it records what is drawn and plays host-set input.
+// Host API: GUILayout.Drawn collects, in order, every Label text and every Button as "[text]" (host clears it);
+//   GUILayout.ClickLabel = "text" makes the next Button("text") return true once (then it resets to null);
+//   GUILayout.SliderValue (float?) is returned (clamped to the range) by HorizontalSlider while set.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class GUILayoutOption
+    {
+        internal readonly string m_kind; internal readonly object m_value;
+        internal GUILayoutOption(string kind, object value) { m_kind = kind; m_value = value; }
+    }
+
+    public static class GUILayout
+    {
+        public static readonly List<string> Drawn = new List<string>();
+        public static string ClickLabel;
+        public static float? SliderValue;
+
+        public static void Label(string text, params GUILayoutOption[] options) => Drawn.Add(text);
+        public static bool Button(string text, params GUILayoutOption[] options)
+        {
+            Drawn.Add("[" + text + "]");
+            if (ClickLabel == null || ClickLabel != text) return false;
+            ClickLabel = null;
+            return true;
+        }
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
+        {
+            if (!SliderValue.HasValue) return value;
+            return Mathf.Clamp(SliderValue.Value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
+        }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
+        public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
+        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
+    }
+}
