@@ -184,6 +184,7 @@ namespace TMPro
         public int characterLimit { get; set; }
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
+        public RectTransform textViewport { get; set; }
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
         private void SetText(string value, bool notify)
@@ -204,6 +205,13 @@ namespace TMPro
         public void DeactivateInputField(bool clearSelection = false)
         {
             if (isFocused) EventSystem.current.SetSelectedGameObject(null);
+        }
+        // A left press focuses the field whatever its navigation mode.
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable() && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            base.OnPointerDown(eventData);
         }
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); onSelect.Invoke(m_Text); }
         public override void OnDeselect(BaseEventData eventData)
