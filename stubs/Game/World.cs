@@ -11,11 +11,11 @@ using UnityEngine.UI;
 /// <summary>
 /// Builds a small game world in the stand-in. Create ZNet first (its UID names new ZDOs), then:
 /// <list type="bullet">
-/// <item><c>Canvas Create()</c>: the singletons ZNetScene, ZDOMan, ObjectDB, ZoneSystem,
-///   Game, InventoryGui, Menu, TextInput, Hud (m_rootObject), MessageHud and Minimap (small map top right, large map
-///   full screen, pin roots, player markers, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay
-///   canvas sized by Screen.width/height (set them first); once per process also Console and an EventSystem. Registers the "Player" and
-///   "LocationProxy" prefabs. Localization.instance always exists.</item>
+/// <item><c>Canvas Create()</c>: the singletons ZNetScene, ZDOMan, ObjectDB, ZoneSystem, Game, InventoryGui, Menu,
+///   TextInput, Hud (m_rootObject), MessageHud and Minimap (small map top right, large map full screen, pin roots,
+///   player markers, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay canvas sized by
+///   Screen.width/height (set them first); once per process also Console and an EventSystem. Registers the "Player"
+///   and "LocationProxy" prefabs. Localization.instance always exists (AddWord after SetLanguage, which reloads).</item>
 /// <item><c>Sprite Icon(string name, int size = 32)</c>: a plain sprite.</item>
 /// <item><c>GameObject Prefab(string name, params Type[] components)</c>: an inactive template with a ZNetView and the
 ///   components, in ZNetScene.m_prefabs (and ObjectDB.m_items with an ItemDrop, Game.PortalPrefabHash with a
@@ -24,7 +24,8 @@ using UnityEngine.UI;
 /// <item><c>GameObject Location(string name, float radius = 20, string enterText = null, string discoverLabel = "")</c>:
 ///   a location template in ZoneSystem.m_locations. With enterText it is a dungeon: child "Entrance" (Teleport with
 ///   m_enterText) at the radius' half leads to "Interior/Exit" (Teleport) 5000 m above, beside a DungeonGenerator.</item>
-/// <item><c>ZNetView Spawn(string prefab, Vector3 position)</c> (or a template GameObject): instantiates the template, gives it a ZDO (ZDOID(ZNet.GetUID(), n), prefab name hash) and registers it in
+/// <item><c>ZNetView Spawn(string prefab, Vector3 position)</c> (or a template GameObject): instantiates the template,
+///   gives it a ZDO (ZDOID(ZNet.GetUID(), n), n counting from 1 per Create; prefab name hash) and registers it in
 ///   ZNetScene (private m_instances) and ZDOMan.</item>
 /// <item><c>ZNetView SpawnLocation(string location, Vector3 position)</c>: a "LocationProxy" object whose ZDO has
 ///   ZDOVars.s_location = the name's hash and whose child is the location instance (Location, its Teleports).</item>
