@@ -21,7 +21,7 @@ static class Program
         "press PATH | type PATH TEXT | host PORT | join PORT | quit   (quote words with spaces: \"Large map\")";
     const long WorldUID = 20240611L, WorldCreator = 1L; // the world's objects were created by its server
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    static GameObject manager;
+    static GameObject manager, znet;
     static readonly KeyCode[] Walk = { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D };
 
     static int Main(string[] args)
@@ -29,6 +29,24 @@ static class Program
         var rest = args.ToList();
         string folder = Path.Combine(AppContext.BaseDirectory, "world");
         if (rest.Count > 0 && rest[0] != "host" && rest[0] != "join") { folder = rest[0]; rest.RemoveAt(0); }
+        if (!Start(folder, rest)) return 1;
+
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Out("> " + line);
+            try { if (!Run(line)) return 0; }
+            catch (Exception e) { Out("error: " + e.Message); }
+        }
+        Quit();
+        return 0;
+    }
+
+    // BepInEx starts with the game, then the game loads a world.
+    internal static bool Start(string folder, List<string> network)
+    {
         folder = Path.GetFullPath(folder);
         // BepInEx: its config folder lives under this program's own folder, so every file survives a restart.
         Paths.ConfigPath = Path.Combine(folder, "BepInEx", "config");
@@ -43,24 +61,13 @@ static class Program
         Frames(3);
 
         // The game loads a world: network, scene, map and HUD, objects, the local player.
-        new GameObject("ZNet", typeof(ZNet));
+        znet = new GameObject("ZNet", typeof(ZNet));
         ZNet.SetWorldUID(WorldUID);
         BuildWorld(name, id);
-        if (rest.Count >= 2 && !Network(rest[0], rest[1])) return 1;
+        if (network.Count >= 2 && !Network(network[0], network[1])) return false;
         Frames(5);
         Out("ready; " + Help);
-
-        string line;
-        while ((line = System.Console.ReadLine()) != null)
-        {
-            line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) continue;
-            Out("> " + line);
-            try { if (!Run(line)) return 0; }
-            catch (Exception e) { Out("error: " + e.Message); }
-        }
-        Quit();
-        return 0;
+        return true;
     }
 
     static void BuildWorld(string playerName, long playerID)
@@ -137,7 +144,7 @@ static class Program
         return joined;
     }
 
-    static bool Run(string line)
+    internal static bool Run(string line)
     {
         var t = Split(line);
         string cmd = t[0].ToLowerInvariant(), rest = t.Count > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : "", path = string.Join(" ", t.Skip(1));
@@ -194,6 +201,7 @@ static class Program
     {
         if (manager == null) return;
         World.Leave();
+        UnityEngine.Object.Destroy(znet);
         Frames(2);
         UnityEngine.Object.Destroy(manager);
         Frames(1);

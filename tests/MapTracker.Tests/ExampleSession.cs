@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+// The start program in a fresh folder: each line is a command as typed on its standard input.
+// Tests that use it share the engine's static state, so they run one at a time in the "host" collection.
+[CollectionDefinition("host", DisableParallelization = true)]
+public sealed class HostCollection { }
+
+public sealed class ExampleSession : IDisposable
+{
+    public readonly string Folder;
+    readonly StringWriter output = new StringWriter();
+    readonly TextWriter previous = System.Console.Out;
+    bool running;
+
+    public ExampleSession(string folder = null, params string[] network)
+    {
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "maptracker-" + Guid.NewGuid().ToString("N"));
+        System.Console.SetOut(output);
+        running = Program.Start(Folder, new List<string>(network));
+        Assert.True(running);
+    }
+
+    /// <summary>Runs the lines and returns what they printed.</summary>
+    public string Run(params string[] lines)
+    {
+        int start = output.GetStringBuilder().Length;
+        foreach (string line in lines) { output.WriteLine("> " + line); running = Program.Run(line); }
+        return output.ToString().Substring(start);
+    }
+
+    public string ConfigFile(string name) => Path.Combine(Folder, "BepInEx", "config", name);
+
+    public void Dispose()
+    {
+        if (running) Program.Run("quit");
+        running = false;
+        System.Console.SetOut(previous);
+    }
+}
