@@ -16,7 +16,7 @@ using UnityEngine.UI;
 
 static class Program
 {
-    const string Help = "commands: frames N | move X Z | key|hold|release NAME | pointer X Y | map small|large|none | console TEXT | " +
+    const string Help = "commands: frames N | move X Z | key|hold|release NAME | pointer X Y | scroll N | map small|large|none | console TEXT | " +
         "spawn PREFAB X Z | destroy ID | pick ID | config SECTION KEY VALUE | draw KEY [click LABEL | slide VALUE] | pins | ui [PATH] | " +
         "press PATH | type PATH TEXT | host PORT | join PORT | quit   (quote words with spaces: \"Large map\")";
     const long WorldUID = 20240611L, WorldCreator = 1L; // the world's objects were created by its server
@@ -76,7 +76,7 @@ static class Program
             ["enemy_greydwarf"] = "Greydwarf", ["enemy_deer"] = "Deer", ["enemy_wolf"] = "Wolf", ["item_trophy_greydwarf"] = "Greydwarf trophy",
             ["item_trophy_deer"] = "Deer trophy", ["item_trophy_wolf"] = "Wolf trophy", ["item_raspberries"] = "Raspberries",
             ["item_copperore"] = "Copper ore", ["item_coins"] = "Coins", ["piece_deposit_copper"] = "Copper deposit", ["piece_portal"] = "Portal",
-            ["piece_chest_treasure"] = "Treasure chest", ["location_forestcrypt"] = "Burial Chambers", ["location_charredfortress"] = "Charred Fortress" };
+            ["piece_chest_treasure"] = "Treasure chest", ["location_forestcrypt"] = "Burial Chambers", ["location_charredfortress"] = "Charred Fortress", ["enemy_dvergr"] = "Dvergr" };
         foreach (var w in words) Localization.instance.AddWord(w.Key, w.Value);
         // Objects stored in the world carry the id of the server that created them, the same in every copy.
         ZNet.SetUID(WorldCreator);
@@ -87,6 +87,7 @@ static class Program
         Creature("Greydwarf", "$enemy_greydwarf", typeof(MonsterAI), Character.Faction.ForestMonsters, "TrophyGreydwarf");
         Creature("Deer", "$enemy_deer", typeof(AnimalAI), Character.Faction.AnimalsVeg, "TrophyDeer");
         Creature("Wolf", "$enemy_wolf", typeof(MonsterAI), Character.Faction.MountainMonsters, "TrophyWolf");
+        Creature("Dverger", "$enemy_dvergr", typeof(MonsterAI), Character.Faction.Dverger, "Coins"); // peaceful: a friendly creature
         var bush = World.Prefab("RaspberryBush", typeof(Pickable)).GetComponent<Pickable>();
         bush.m_itemPrefab = ObjectDB.instance.GetItemPrefab("Raspberry"); bush.m_respawnTimeMinutes = 300f;
         var rock = World.Prefab("MineRock_Copper", typeof(MineRock5)).GetComponent<MineRock5>();
@@ -113,6 +114,7 @@ static class Program
         World.SpawnLocation("Crypt2", new Vector3(60f, 0f, 40f));
         World.SpawnLocation("CharredFortress", new Vector3(-80f, 0f, 60f));
         World.Spawn("TreasureChest_charredfortress", new Vector3(-76f, 0f, 64f));
+        World.Spawn("Dverger", new Vector3(-15f, 0f, -25f));
         ZNet.SetUID(playerID);
         var player = World.SpawnPlayer(playerName, playerID, Vector3.zero);
         var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
@@ -162,6 +164,9 @@ static class Program
             case "pointer":
                 ZInput.pointerPosition = Input.mousePosition = new Vector3(F(t[1]), F(t[2]), 0f);
                 Frames(1); Out("pointer at " + F(t[1]) + ", " + F(t[2])); return true;
+            case "scroll": // N wheel notches, one a frame (positive zooms in)
+                for (int i = 0, n = int.Parse(t[1], Inv); i < Math.Abs(n); i++) { Input.mouseScrollDelta = new Vector2(0f, Math.Sign(n)); Frames(1); }
+                Out("zoom " + Minimap.instance.LargeZoom.ToString("0.###", Inv)); return true;
             case "map":
                 Minimap.instance.SetMapMode((Minimap.MapMode)Enum.Parse(typeof(Minimap.MapMode), t[1], true));
                 Frames(1); Out("map " + Minimap.instance.m_mode); return true;
@@ -299,7 +304,7 @@ static class Program
             if (pin.m_ownerID != 0L) sb.Append(" owner=" + pin.m_ownerID);
             sb.Append(active ? $" ui@({ui.position.x.ToString("F0", Inv)},{ui.position.y.ToString("F0", Inv)})" : ui != null ? " ui hidden" : " no ui");
             var label = pin.m_NamePinData;
-            if (label?.PinNameText != null) sb.Append($" label{(label.PinNameGameObject != null && label.PinNameGameObject.activeInHierarchy ? "" : "(hidden)")}=\"{Flat(label.PinNameText.text)}\"");
+            if (label?.PinNameText != null) sb.Append($" label{(label.PinNameGameObject != null && label.PinNameGameObject.activeInHierarchy && label.PinNameGameObject.GetComponent<CanvasGroup>()?.alpha != 0f ? "" : "(hidden)")}=\"{Flat(label.PinNameText.text)}\" {label.PinNameText.fontSize.ToString("0", Inv)}pt@({label.PinNameText.rectTransform.position.x.ToString("F0", Inv)},{label.PinNameText.rectTransform.position.y.ToString("F0", Inv)})");
             System.Console.WriteLine(sb);
         }
     }
@@ -312,6 +317,7 @@ static class Program
         var go = t.gameObject;
         sb.Append(' ', depth * 2).Append(go.name);
         if (!go.activeSelf) sb.Append(" (off)");
+        if (go.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha == 0f) sb.Append(" (transparent)");
         var text = go.GetComponent<TMP_Text>();
         if (text != null) sb.Append(" \"").Append(Flat(text.text)).Append('"');
         var input = go.GetComponent<TMP_InputField>();

@@ -13,18 +13,19 @@ namespace MapTracker
         /// <summary>Cancels the target or hides the portal under the pointer.</summary>
         [HarmonyPatch("OnMapRightClick"), HarmonyPrefix]
         private static bool RightClick() => Click(KeyCode.Mouse1, false, true);
-        /// <summary>Shares what is under the pointer when its binding matches; otherwise the game acts.</summary>
+        /// <summary>Shares or selects what is under the pointer when a binding matches; otherwise the game acts.</summary>
         [HarmonyPatch("OnMapMiddleClick"), HarmonyPrefix]
-        private static bool MiddleClick() => Plugin.Instance?.Tracking?.ShareNavigationMouse(KeyCode.Mouse2) != true ||
-            Click(KeyCode.Mouse2, false);
+        private static bool MiddleClick() => Plugin.Instance?.Tracking is not Tracking tracking ||
+            !tracking.ShareNavigationMouse(KeyCode.Mouse2) && !tracking.NavigationMouse(KeyCode.Mouse2) || Click(KeyCode.Mouse2, false);
 
         // A true result lets the click continue to the game's map.
         private static bool Click(KeyCode button, bool toggle, bool cancel = false)
         {
             Tracking tracking = Plugin.Instance?.Tracking;
             if (tracking == null) return true;
-            bool share = tracking.ShareNavigationMouse(button);
-            return tracking.MapClick(toggle, !share && tracking.NavigationMouse(button), cancel, share, cancel);
+            bool share = tracking.ShareNavigationMouse(button), select = !share && tracking.NavigationMouse(button);
+            // A select binding on any button is a select click.
+            return tracking.MapClick(toggle || select, select, cancel, share, cancel);
         }
     }
 }

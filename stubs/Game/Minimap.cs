@@ -116,6 +116,8 @@ public class Minimap : MonoBehaviour
             if (Input.GetKeyDown(KeyCode.Mouse0)) OnMapLeftClick();
             if (Input.GetKeyDown(KeyCode.Mouse1)) OnMapRightClick();
             if (Input.GetKeyDown(KeyCode.Mouse2)) OnMapMiddleClick();
+            // The wheel zooms the large map in (up) or out (down), in steps relative to the current zoom.
+            if (Input.mouseScrollDelta.y != 0f) m_largeZoom = Mathf.Clamp(m_largeZoom - Input.mouseScrollDelta.y * 0.2f * m_largeZoom, m_minZoom, m_maxZoom);
         }
         UpdatePins();
     }
@@ -215,6 +217,7 @@ public class Minimap : MonoBehaviour
         textRect.sizeDelta = new Vector2(200f, 30f);
         textRect.anchoredPosition = new Vector2(0f, -size * 0.5f - 15f);
         var text = textRect.GetComponent<TextMeshProUGUI>();
+        text.font = m_biomeNameLarge != null ? m_biomeNameLarge.font : null; // the pin name prefab's font is the map's Averia
         text.text = Localization.instance.Localize(pin.m_name);
         text.fontSize = 16f;
         text.alignment = TextAlignmentOptions.Top;

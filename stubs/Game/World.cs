@@ -13,7 +13,7 @@ using UnityEngine.UI;
 /// <list type="bullet">
 /// <item><c>Canvas Create()</c>: the singletons ZNetScene, ZDOMan, ObjectDB, ZoneSystem, Game, InventoryGui, Menu,
 ///   TextInput, Hud (m_rootObject), MessageHud and Minimap (small map top right, large map full screen, pin roots,
-///   player markers, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay canvas sized by
+///   player markers, biome labels with the "AveriaSerifLibre-Bold SDF" TMP font, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay canvas sized by
 ///   Screen.width/height (set them first); once per process also Console and an EventSystem. Registers the "Player"
 ///   and "LocationProxy" prefabs. Localization.instance always exists (AddWord after SetLanguage, which reloads).</item>
 /// <item><c>Sprite Icon(string name, int size = 32)</c>: a plain sprite.</item>
@@ -74,6 +74,11 @@ public static class World
         map.m_largeMarker = UI("player_marker", map.m_mapImageLarge.rectTransform, Vector2.zero, new Vector2(32f, 32f), default, typeof(Image));
         map.m_largeMarker.pivot = center;
         map.m_biomeNameLarge = UI("biome", large, new Vector2(0.5f, 1f), new Vector2(400f, 40f), new Vector2(0f, -40f), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        // The game's map labels use its Averia font asset (with its SDF material).
+        var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        font.name = "AveriaSerifLibre-Bold SDF";
+        font.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = font.name + " Material" };
+        map.m_biomeNameSmall.font = map.m_biomeNameLarge.font = font;
         var panel = UI("IconPanel", large, new Vector2(1f, 0f), new Vector2(100f, 120f), new Vector2(-70f, 80f), typeof(Image));
         var death = UI("Death", panel, center, new Vector2(40f, 40f), new Vector2(0f, -25f), typeof(Image), typeof(Button));
         map.m_selectedIconDeath = UI("Selected", death, center, new Vector2(40f, 40f), default, typeof(Image)).gameObject;
