@@ -22,7 +22,7 @@ public class MapHookTests
     static string Point(Minimap.PinData pin) => FormattableString.Invariant($"pointer {pin.m_uiElement.position.x} {pin.m_uiElement.position.y}");
     static string[] AltClick(string button) => new[] { "hold LeftAlt", "key " + button, "release LeftAlt" };
     static MarkerRecord Record(string type) => Plugin.Instance.Tracking.Records.First(r => r.type == type);
-    // Waits as a player would until the world's catalog is ready and the portal nearby is pinned (a cold start scans slower).
+    // Waits as a player would until the world's catalog is ready and the portal and both dungeons are pinned (a cold start scans slower).
     static ExampleSession Settled(ExampleSession s) => Until(s, () => Plugin.Instance.Catalog.Ready && new[] { "Portal: Home", "Burial Chambers", "Charred Fortress" }.All(n => Shown(Pin(n))));
     static ExampleSession Until(ExampleSession s, Func<bool> done)
     {
@@ -52,7 +52,8 @@ public class MapHookTests
     {
         using var s = Settled(new ExampleSession());
         // Tamed is set once the first catalog has applied the minimal preset.
-        s.Run("config Creatures Tamed true", "frames 5");
+        s.Run("config Creatures Tamed true");
+        Until(s, () => Shown(Pin("Wolf")));
         var greydwarfs = Minimap.instance.AllPins.Where(p => p.m_name == "Greydwarf").ToList();
         // The minimap shows trophy heads; only the level 2 Greydwarf has a star.
         Assert.All(greydwarfs, p => Assert.Equal("TrophyGreydwarf", Part(p, "Head").GetComponent<Image>().sprite.name));

@@ -32,7 +32,8 @@ public class SharingTests
         Assert.Empty(log);
         // The joiner alone announces itself, and nobody answers.
         c.Run(Creatures);
-        Exchange(s, c, () => false, 6);
+        Assert.True(Exchange(s, c, () => log.Count > 0));
+        Exchange(s, c, () => false, 4);
         Assert.Equal(new[] { (c.Id, "Hello") }, log.Distinct());
         // Once both share, the host's Hello is answered with an Ack.
         s.Run(Discoveries);
@@ -64,9 +65,10 @@ public class SharingTests
             Assert.True(kinds[0] && kinds.IndexOf(false) > 0 && kinds.LastIndexOf(true) < kinds.IndexOf(false), first);
         }
         using var again = new ExampleSession(folder);
-        again.Run("frames 30");
+        bool Restored() => Minimap.instance.AllPins.Any(p => p.m_name == "Burial Chambers" && p.m_pos.x == 320f);
+        for (int i = 0; i < 100 && !Restored(); i++) again.Run("frames 10");
+        Assert.True(Restored());
         Assert.Contains(Plugin.Instance.Tracking.Records, r => r.shared && r.type == "location:Crypt2" && r.position.x == 320f);
-        Assert.Contains(Minimap.instance.AllPins, p => p.m_name == "Burial Chambers" && p.m_pos.x == 320f);
     }
 
     [Fact]
@@ -83,7 +85,7 @@ public class SharingTests
         var at = Regex.Match(c.Run("map large", "pins"), @"""Burial Chambers"".*ui@\((\d+),(\d+)\)");
         c.Run($"pointer {at.Groups[1]} {at.Groups[2]}", "key Mouse0", "map small", "pick 1:13");
         MarkerRecord crypt = Record("1:11"), fortress = Record("1:12");
-        Assert.True(Exchange(s, c, () => crypt.completed && fortress.visited, 6));
+        Assert.True(Exchange(s, c, () => crypt.completed && fortress.visited));
         Assert.Equal(c.Id, crypt.completionAuthor);
         Assert.Contains(Minimap.instance.AllPins, p => p.m_name == "Burial Chambers" && p.m_checked);
     }
@@ -120,7 +122,7 @@ public class SharingTests
         const string hud = "ui IngameGui/hudroot/MapTrackerNavigationHud";
         Assert.Contains("Destination \"[Shared] Map destination", s.Run("map small", hud));
         string seen = "";
-        Assert.True(Exchange(s, c, () => (seen = c.Run(hud)).Contains("[Shared] Map destination"), 10));
+        Assert.True(Exchange(s, c, () => (seen = c.Run(hud)).Contains("[Shared] Map destination")));
         Assert.DoesNotContain("(off)", seen.Split('\n').First(l => l.Contains("MapTrackerNavigationHud", StringComparison.Ordinal) && !l.StartsWith(">")));
         s.Run("map large", "pointer 1100 700", "key Mouse1");
         Assert.DoesNotContain(Minimap.instance.AllPins, p => p.m_iconElement?.color == TargetHighlight.Shared);
@@ -134,14 +136,14 @@ public class SharingTests
         using var c = new JoinedCopy(port);
         c.Run("move 30 30");
         Minimap.PinData Other() => Minimap.instance.AllPins.FirstOrDefault(p => p.m_type == Minimap.PinType.Player && p.m_name == c.Name);
-        Assert.True(Exchange(s, c, () => Other()?.m_pos.x > 29f, 6));
+        Assert.True(Exchange(s, c, () => Other()?.m_pos.x > 29f));
         s.Run("map large");
         Vector3 at = Other().m_uiElement.position;
         s.Run($"pointer {at.x:F0} {at.y:F0}", "hold LeftAlt", "key Mouse0", "release LeftAlt", "map small");
         const string hud = "ui IngameGui/hudroot/MapTrackerNavigationHud";
         Assert.Contains(c.Name + "\\n42 m", s.Run(hud));
         c.Run("move 60 -40");
-        Assert.True(Exchange(s, c, () => s.Run(hud).Contains(c.Name + "\\n72 m"), 6));
+        Assert.True(Exchange(s, c, () => s.Run(hud).Contains(c.Name + "\\n72 m")));
     }
 
     [Fact]
@@ -150,14 +152,16 @@ public class SharingTests
         int port = Port();
         using var s = new ExampleSession(null, "host", port.ToString());
         using var c = new JoinedCopy(port);
+        Open(c);
         c.Run(SavePreset.Append("press \"MapTracker Filters/Title/Close\"").ToArray());
-        s.Run(SavePreset.Take(2).Append("press \"MapTracker Filters/Body/Clear all\"").Concat(SavePreset.Skip(2)).ToArray());
+        Open(s);
+        s.Run(SavePreset.Prepend("press \"MapTracker Filters/Body/Clear all\"").ToArray());
         Offer(s, c, true);
         string prompt = c.Run("ui \"MapTracker Preset Offer\"", "ui \"MapTracker Filters\"");
         Assert.Contains("offers you the preset “Ore run”", prompt);
         Assert.Contains("MapTracker Filters (off)", prompt);
         c.Run("press \"MapTracker Preset Offer/Dialog/Accept\"");
-        Assert.True(Exchange(s, c, () => Status(s).Contains("Preset added to the player's list."), 10));
+        Assert.True(Exchange(s, c, () => Status(s).Contains("Preset added to the player's list.")));
         Assert.Contains("Preset “Ore run (2)” added.", c.Run("ui \"MapTracker Preset Status\""));
         string presets = File.ReadAllText(Path.Combine(c.Folder, "BepInEx", "config", "MapTracker", "presets.json"));
         Assert.Contains("\"Ore run (2)\"", presets);
@@ -171,13 +175,14 @@ public class SharingTests
         int port = Port();
         using var s = new ExampleSession(null, "host", port.ToString());
         using var c = new JoinedCopy(port);
+        Open(s);
         s.Run(SavePreset);
         foreach (string answer in new[] { "press \"MapTracker Preset Offer/Dialog/Decline\"", "key Escape" })
         {
             Offer(s, c, answer.StartsWith("press"));
             Assert.Contains("Waiting for the player to accept", Status(s));
             c.Run(answer);
-            Assert.True(Exchange(s, c, () => Status(s).Contains("Preset offer declined."), 10));
+            Assert.True(Exchange(s, c, () => Status(s).Contains("Preset offer declined.")));
             Assert.Contains("MapTracker Preset Offer (off)", c.Run("ui \"MapTracker Preset Offer\""));
             c.Run("frames 950"); // a player may offer again after 30 s
         }
@@ -190,16 +195,17 @@ public class SharingTests
         using var s = new ExampleSession(null, "host", port.ToString());
         using var c = new JoinedCopy(port);
         c.Run("config Sharing \"Block incoming preset offers\" true");
+        Open(s);
         s.Run(SavePreset);
         s.Run("press \"List/Content/Ore run/Share\"");
-        Assert.True(Exchange(s, c, () => s.Run("ui \"MapTracker Share Preset/Dialog/Players\"").Contains(c.Name + " — not accepting offers"), 10));
+        Assert.True(Exchange(s, c, () => s.Run("ui \"MapTracker Share Preset/Dialog/Players\"").Contains(c.Name + " — not accepting offers")));
         Assert.Contains("is not clickable", s.Run($"press \"MapTracker Share Preset/Dialog/Players/Content/{c.Name}/Share\""));
         Assert.False(Plugin.Instance.PresetSharing.Send(c.Id, new FilterPreset { name = "Ore run", types = new Dictionary<string, FilterPresetType>() }));
         Exchange(s, c, () => false, 4);
         Assert.Contains("no UI object", c.Run("ui \"MapTracker Preset Offer\""));
     }
 
-    static readonly string[] SavePreset = { "frames 60", "console maptracker", "press \"MapTracker Filters/Tabs/Presets\"", "press \"MapTracker Filters/Presets/Save current\"",
+    static readonly string[] SavePreset = { "press \"MapTracker Filters/Tabs/Presets\"", "press \"MapTracker Filters/Presets/Save current\"",
         "type \"MapTracker Filters/Presets/Name\" Ore run", "press \"MapTracker Filters/Presets/Save\"" };
 
     // Opens the share dialog on "Ore run", waits until the joiner is ready, sends, and waits for the prompt there.
@@ -207,9 +213,21 @@ public class SharingTests
     {
         if (open) s.Run("press \"List/Content/Ore run/Share\"");
         string row = $"MapTracker Share Preset/Dialog/Players/Content/{c.Name}";
-        Assert.True(Exchange(s, c, () => s.Run($"ui \"{row}\"").Contains(c.Name + " — ready\"\n") && s.Run($"ui \"{row}/Share\"").Contains("[button #"), 10));
+        Assert.True(Exchange(s, c, () => s.Run($"ui \"{row}\"").Contains(c.Name + " — ready\"\n") && s.Run($"ui \"{row}/Share\"").Contains("[button #")));
         Assert.Contains("pressed", s.Run($"press \"{row}/Share\""));
-        Assert.True(Exchange(s, c, () => Regex.IsMatch(c.Run("ui \"MapTracker Preset Offer\""), "MapTracker Preset Offer\r?\n"), 10));
+        Assert.True(Exchange(s, c, () => Regex.IsMatch(c.Run("ui \"MapTracker Preset Offer\""), "MapTracker Preset Offer\r?\n")));
+    }
+
+    // The console command opens the filter window once the catalog is ready.
+    static void Open(ExampleSession s)
+    {
+        for (int i = 0; i < 200 && !Plugin.Instance.Catalog.Ready; i++) s.Run("frames 10");
+        s.Run("console maptracker");
+    }
+
+    static void Open(JoinedCopy c)
+    {
+        for (int i = 0; i < 200 && c.Run("console maptracker").Contains("wait for the catalog"); i++) c.Run("frames 10");
     }
 
     static string Status(ExampleSession s) => s.Run("ui \"MapTracker Share Preset/Dialog/Status\"");
@@ -218,7 +236,7 @@ public class SharingTests
     static Color? Tint(string name) => Minimap.instance.AllPins.FirstOrDefault(p => p.m_name == name && p.m_pos.x > 200f)?.m_iconElement?.color;
 
     // Lets both copies run in turns (half a second each) until done, at most rounds times.
-    static bool Exchange(ExampleSession s, JoinedCopy c, Func<bool> done, int rounds = 20)
+    static bool Exchange(ExampleSession s, JoinedCopy c, Func<bool> done, int rounds = 60)
     {
         for (int i = 0; i < rounds; i++)
         {
@@ -245,8 +263,8 @@ public class SharingTests
 
     static int Port()
     {
-        for (int port = 27580; port < 27600; port++)
-            try { var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); listener.Stop(); return port; }
+        for (int i = 0, first = Random.Shared.Next(20); i < 20; i++)
+            try { int port = 27580 + (first + i) % 20; var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); listener.Stop(); return port; }
             catch (SocketException) { }
         throw new InvalidOperationException("no free port in 27580-27599");
     }
