@@ -31,6 +31,13 @@ public sealed class ExampleSession : IDisposable
         return output.ToString().Substring(start);
     }
 
+    /// <summary>Runs frames until done holds: the mod's scans have a real-time budget a frame, so a loaded machine needs more.</summary>
+    public ExampleSession Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) Run("frames 5");
+        return this;
+    }
+
     public string ConfigFile(string name) => Path.Combine(Folder, "BepInEx", "config", name);
 
     public void Dispose()

@@ -46,12 +46,13 @@ public class FilterWindowTests
 
         // Show, Keep and Notify on the two chests of one row; the pins follow.
         Assert.Null(Pin("Treasure chest"));
-        s.Run("press \"Treasure chest/Show\"", "press \"Treasure chest/Keep\"", "press \"Treasure chest/Notify\"", "frames 5");
+        s.Run("press \"Treasure chest/Show\"", "press \"Treasure chest/Keep\"", "press \"Treasure chest/Notify\"");
+        s.Until(() => Minimap.instance.AllPins.Count(p => p.m_name == "Treasure chest" && Shown(p)) == 2);
         foreach (var key in new[] { "prefab:TreasureChest_meadows", "prefab:TreasureChest_charredfortress" })
             Assert.True(Value("Types", key) && Value("Keep discovered markers", key));
         Assert.Contains("Object type keys = prefab:TreasureChest_charredfortress,prefab:TreasureChest_meadows", File.ReadAllText(s.ConfigFile("Belbevel.MapTracker.cfg")));
         Assert.Equal(2, Minimap.instance.AllPins.Count(p => p.m_name == "Treasure chest" && Shown(p)));
-        s.Run("press \"Copper deposit/Show\"", "frames 5");
+        s.Run("press \"Copper deposit/Show\""); s.Until(() => Pin("Copper deposit") == null);
         Assert.False(Value("Types", "prefab:MineRock_Copper"));
         Assert.Null(Pin("Copper deposit"));
 

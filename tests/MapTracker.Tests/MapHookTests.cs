@@ -23,12 +23,7 @@ public class MapHookTests
     static string[] AltClick(string button) => new[] { "hold LeftAlt", "key " + button, "release LeftAlt" };
     static MarkerRecord Record(string type) => Plugin.Instance.Tracking.Records.First(r => r.type == type);
     // Waits as a player would until the world's catalog is ready and the portal and both dungeons are pinned (a cold start scans slower).
-    static ExampleSession Settled(ExampleSession s) => Until(s, () => Plugin.Instance.Catalog.Ready && new[] { "Portal: Home", "Burial Chambers", "Charred Fortress" }.All(n => Shown(Pin(n))));
-    static ExampleSession Until(ExampleSession s, Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++) s.Run("frames 5");
-        return s;
-    }
+    static ExampleSession Settled(ExampleSession s) => s.Until(() => Plugin.Instance.Catalog.Ready && new[] { "Portal: Home", "Burial Chambers", "Charred Fortress" }.All(n => Shown(Pin(n))));
     static DiscoveryTools Navigation => Plugin.Instance.Tracking.Discoveries;
     // The world file is written on a worker thread: waits (also in real time) until it holds the value, then reports it.
     static bool? Saved(ExampleSession s, string type, string key, bool value)
@@ -53,7 +48,7 @@ public class MapHookTests
         using var s = Settled(new ExampleSession());
         // Tamed is set once the first catalog has applied the minimal preset.
         s.Run("config Creatures Tamed true");
-        Until(s, () => Shown(Pin("Wolf")));
+        s.Until(() => Shown(Pin("Wolf")));
         var greydwarfs = Minimap.instance.AllPins.Where(p => p.m_name == "Greydwarf").ToList();
         // The minimap shows trophy heads; only the level 2 Greydwarf has a star.
         Assert.All(greydwarfs, p => Assert.Equal("TrophyGreydwarf", Part(p, "Head").GetComponent<Image>().sprite.name));
@@ -86,7 +81,7 @@ public class MapHookTests
     {
         using var s = Settled(new ExampleSession());
         s.Run("spawn MineRock_Copper -31 -20", "spawn MineRock_Copper -30 -22", "spawn MineRock_Copper -32 -21");
-        Until(s, () => Minimap.instance.AllPins.Count(p => p.m_name == "Copper deposit") == 4).Run("map large", "frames 2");
+        s.Until(() => Minimap.instance.AllPins.Count(p => p.m_name == "Copper deposit") == 4).Run("map large", "frames 2");
         var rocks = Minimap.instance.AllPins.Where(p => p.m_name == "Copper deposit").ToList();
         var shown = Assert.Single(rocks, Shown);
         Assert.Equal("4", Part(shown, "MapTrackerGroupCount").GetComponent<TMP_Text>().text);
