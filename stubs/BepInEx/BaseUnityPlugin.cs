@@ -7,17 +7,11 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
         public string GUID { get; }
         public string Name { get; }
-        public System.Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID; this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     public static class Paths
@@ -33,10 +27,9 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
-                ?? throw new InvalidOperationException("Can't create an instance of " + GetType().FullName + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
     }
 }

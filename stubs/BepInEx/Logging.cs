@@ -1,22 +1,14 @@
 // Stand-in for BepInEx.Logging (BepInEx not available here): log lines go to the .NET console.
-using System;
-
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
-
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string name;
+        public ManualLogSource(string sourceName) { name = sourceName; }
 
-        public void Log(LogLevel level, object data) => System.Console.Out.WriteLine($"[{level,-7}: {SourceName}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+        private void Log(string level, object data) => System.Console.Out.WriteLine($"[{level,-7}: {name}] {data}");
+        public void LogError(object data) => Log("Error", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogInfo(object data) => Log("Info", data);
     }
 }

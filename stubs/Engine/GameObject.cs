@@ -14,12 +14,10 @@ namespace UnityEngine
         [ThreadStatic] internal static GameObject s_constructing;
 
         internal GameObject(bool bare) { }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponent(typeof(Transform)); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -70,9 +68,7 @@ namespace UnityEngine
                 return transform;
             }
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
-            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null) return null;
+                if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = Attach(componentType);
             if (c is MonoBehaviour mb) EngineLoop.Register(mb);
             c.EnsureAwake();
@@ -103,7 +99,7 @@ namespace UnityEngine
             if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = rt;
             foreach (var ch in old.m_children) { ch.m_parent = rt; rt.m_children.Add(ch); }
             old.m_children.Clear();
-            rt.m_localRotation = old.m_localRotation; rt.m_localScale = old.m_localScale;
+            rt.m_localRotation = old.m_localRotation;
             m_components[0] = rt;
             rt.localPosition = old.m_localPosition;
             old.MarkDestroyed();
@@ -112,9 +108,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in m_components) if (c is T t && !c.m_destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         internal IEnumerable<GameObject> Descendants(bool includeInactive)
         {
@@ -123,33 +117,23 @@ namespace UnityEngine
             foreach (var ch in transform.m_children.ToArray())
                 foreach (var g in ch.gameObject.Descendants(includeInactive)) yield return g;
         }
-        internal IEnumerable<GameObject> Ancestors(bool includeInactive)
+        internal IEnumerable<GameObject> Ancestors()
         {
             for (var t = transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
+                if (t.gameObject.activeInHierarchy) yield return t.gameObject;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Descendants(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) { foreach (var g in Ancestors(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
-
-        public static GameObject Find(string name) => LiveOrdered.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+        public T GetComponentInParent<T>() { foreach (var g in Ancestors()) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
 
         internal override void DestroyNow()
         {
             if (m_destroyed) return;
             var t = transform;
             foreach (var ch in t.m_children.ToArray()) ch.gameObject.DestroyNow();
-            bool active = activeInHierarchy;
-            foreach (var c in m_components.ToArray()) if (!c.m_destroyed) c.Teardown(active);
+            foreach (var c in m_components.ToArray()) if (!c.m_destroyed) c.Teardown();
             if (t.m_parent != null) { t.m_parent.m_children.Remove(t); t.m_parent = null; }
             foreach (var c in m_components) c.MarkDestroyed();
             MarkDestroyed();
@@ -165,8 +149,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.tag == t;
         internal override string GetName() => m_gameObject != null ? m_gameObject.name : base.GetName();
         internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.name = value; else base.SetName(value); }
 
@@ -178,7 +160,7 @@ namespace UnityEngine
             m_awoken = true;
             if (this is MonoBehaviour) Messages.Send(this, "Awake");
         }
-        internal virtual void Teardown(bool wasActive)
+        internal void Teardown()
         {
             if (this is Behaviour b) b.Refresh(forceOff: true);
             if (this is MonoBehaviour mb) mb.StopAllCoroutines();
@@ -187,28 +169,16 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_destroyed) return;
-            if (this is Transform) { Debug.LogError("Can't destroy Transform component of '" + name + "'."); return; }
-            Teardown(m_gameObject.activeInHierarchy);
+            Teardown();
             m_gameObject.m_components.Remove(this);
             MarkDestroyed();
         }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_gameObject.GetComponentsInChildren(includeInactive, result);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInParent(includeInactive, results);
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -224,22 +194,18 @@ namespace UnityEngine
             bool should = !forceOff && isActiveAndEnabled && m_awoken;
             if (should == m_live) return;
             m_live = should;
-            if (should) OnEngineEnable(); else OnEngineDisable();
             if (this is MonoBehaviour) Messages.Send(this, should ? "OnEnable" : "OnDisable");
         }
-        internal virtual void OnEngineEnable() { }
-        internal virtual void OnEngineDisable() { }
         internal override void ResetEngineState(GameObject go) { base.ResetEngineState(go); m_live = false; }
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_started;
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         internal override void ResetEngineState(GameObject go)
         {
-            base.ResetEngineState(go); m_started = false;
+            base.ResetEngineState(go);
             m_coroutines = new List<Coroutine>();
         }
 
@@ -254,40 +220,18 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Finish(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in m_coroutines.ToArray()) if (c.m_root == routine) c.Finish(); }
-        public void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) c.Finish(); }
+        internal void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) c.Finish(); }
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_until; public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; m_until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
-    }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_p; public WaitUntil(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => !m_p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_p; public WaitWhile(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => m_p(); }
-
-    // A running coroutine: a stack of enumerators, stepped once per frame by EngineLoop.
-    public sealed class Coroutine : YieldInstruction
+    // A running coroutine, stepped once per frame by EngineLoop; whatever it yields means "next frame".
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_root;
-        readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
-        Func<bool> m_wait; // true while still waiting
+        readonly IEnumerator m_routine;
         internal bool m_done;
         internal int m_lastFrame = -1;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { m_owner = owner; m_root = root; m_stack.Push(root); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_routine = routine; }
 
         internal void Finish() { if (m_done) return; m_done = true; m_owner.m_coroutines.Remove(this); }
 
@@ -295,23 +239,10 @@ namespace UnityEngine
         {
             if (m_done) return;
             m_lastFrame = Time.frameCount;
-            if (m_wait != null) { if (m_wait()) return; m_wait = null; }
-            while (!m_done)
-            {
-                var top = m_stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); Finish(); return; }
-                if (m_done) return;
-                if (!more) { m_stack.Pop(); if (m_stack.Count == 0) { Finish(); return; } continue; }
-                switch (top.Current)
-                {
-                    case IEnumerator inner: m_stack.Push(inner); continue;
-                    case Coroutine other: if (!other.m_done) { m_wait = () => !other.m_done; return; } continue;
-                    case WaitForSeconds w: { var until = Time.time + w.m_Seconds; m_wait = () => Time.time < until; return; }
-                    default: return; // null or anything else: next frame
-                }
-            }
+            bool more;
+            try { more = m_routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); Finish(); return; }
+            if (!more) Finish();
         }
     }
 
@@ -327,16 +258,11 @@ namespace UnityEngine
                     .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == 0 && !x.IsAbstract && !x.ContainsGenericParameters);
             return s_cache[(type, name)] = m;
         }
-        internal static bool Has(Component c, string name) => Find(c.GetType(), name) != null;
         internal static void Send(Component c, string name)
         {
             var m = Find(c.GetType(), name);
             if (m == null) return;
-            try
-            {
-                var r = m.Invoke(m.IsStatic ? null : c, null);
-                if (r is IEnumerator e && name == "Start" && c is MonoBehaviour mb) mb.StartCoroutine(e);
-            }
+            try { m.Invoke(c, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
     }

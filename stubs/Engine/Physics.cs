@@ -1,96 +1,64 @@
 // Stand-in for UnityEngine's Collider, Renderer, Physics, LayerMask and GeometryUtility (engine not available here).
-// Host API: colliders/renderers are axis-aligned boxes: set `center`/`size` (local, scaled by lossyScale, rotation ignored).
-// LayerMask.DefineLayer(index, name) names a layer (Unity's built-in layers 0-5 are predefined).
+// Colliders/renderers are unit axis-aligned boxes at their transform's position; only Unity's built-in layers 0-5 have names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Collider : Component
     {
         internal static readonly List<Collider> s_all = new List<Collider>();
         internal override void OnEngineAttach() => s_all.Add(this);
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public Bounds bounds { get { var s = transform.lossyScale; return new Bounds(transform.TransformPoint(center), Vector3.Scale(size, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)))); } }
+        public bool enabled { get; } = true;
+        public bool isTrigger { get; }
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public Bounds bounds { get { var s = transform.lossyScale; return new Bounds(transform.TransformPoint(center), Vector3.Scale(size, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)))); } }
-        public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public bool enabled { get; } = true;
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
     }
-    public class MeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
 
     public struct RaycastHit
     {
         public Collider collider { get; set; }
         public float distance { get; set; }
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-        public static bool queriesHitTriggers { get; set; } = true;
-
-        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        // No collider here is a trigger, so the trigger setting changes nothing.
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var ray = new Ray(origin, direction);
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             var hits = new List<RaycastHit>();
             Collider.s_all.RemoveAll(c => !c);
             foreach (var c in Collider.s_all)
             {
-                if (!c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && !triggers)) continue;
+                if (!c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 var b = c.bounds;
                 if (b.Contains(origin) || !b.IntersectRay(ray, out var d) || d > maxDistance) continue;
-                hits.Add(new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d) });
+                hits.Add(new RaycastHit { collider = c, distance = d });
             }
-            return hits.OrderBy(h => h.distance).ToList();
-        }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            hits = hits.OrderBy(h => h.distance).ToList();
             int n = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.FirstOrDefault();
-            return hits.Count > 0;
         }
     }
 
     public struct LayerMask
     {
-        static readonly string[] s_names = new string[32];
-        static LayerMask() { s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI"; }
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static void DefineLayer(int layer, string name) => s_names[layer] = name;
-        public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
+        static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
-            foreach (var n in layerNames) { var l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
+            foreach (var n in layerNames) { var l = Array.IndexOf(s_names, n); if (l >= 0) m |= 1 << l; }
             return m;
         }
     }
@@ -108,7 +76,6 @@ namespace UnityEngine
             planes[0] = Make(nbl, ntl, ftl); planes[1] = Make(nbr, ntr, ftr); planes[2] = Make(nbl, nbr, fbr);
             planes[3] = Make(ntl, ntr, ftr); planes[4] = Make(nbl, ntl, ntr); planes[5] = Make(fbl, ftl, ftr);
         }
-        public static Plane[] CalculateFrustumPlanes(Camera camera) { var p = new Plane[6]; CalculateFrustumPlanes(camera, p); return p; }
         public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
         {
             foreach (var p in planes)

@@ -5,30 +5,25 @@ using UnityEngine;
 
 public class Character : ZComponent, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, MountainMonsters, Dverger }
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 10f;
     public int m_level = 1;
     public bool m_tamed;
     // The values live in the ZDO once spawned (as in the game); the fields are the prefab defaults.
-    public ZDOID GetZDOID() => Data?.m_uid ?? ZDOID.None;
     public virtual bool IsPlayer() => false;
-    public Faction GetFaction() => m_faction;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public int GetLevel() => Data?.GetInt(ZDOVars.s_level, m_level) ?? m_level;
     public void SetLevel(int level) { m_level = level; Data?.Set(ZDOVars.s_level, level); }
     public bool IsTamed() => Data?.GetBool(ZDOVars.s_tamed, m_tamed) ?? m_tamed;
     public void SetTamed(bool tamed) { m_tamed = tamed; Data?.Set(ZDOVars.s_tamed, tamed); }
-    public float GetHealth() => Data?.GetFloat(ZDOVars.s_health, m_health) ?? m_health;
-    public void SetHealth(float health) { if (Data != null) Data.Set(ZDOVars.s_health, health); else m_health = health; }
-    public bool IsDead() => GetHealth() <= 0f;
+    public bool IsDead() => m_health <= 0f;
     public bool InInterior() => InInterior(transform.position);
     // Dungeon interiors sit high above the world (about y = 5000), as in the game.
     public static bool InInterior(Vector3 position) => position.y > 3000f;
-    public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) => false;
+    public virtual bool TeleportTo(Vector3 pos) => false;
     public virtual string GetHoverName() => m_name;
-    public virtual string GetHoverText() => m_name;
 }
 
 public class Humanoid : Character { }
@@ -43,7 +38,7 @@ public class Player : Humanoid
     private bool m_teleporting;
     private float m_teleportTimer;
     private Vector3 m_teleportTarget;
-    public Player() { m_faction = Faction.Players; m_health = 25f; }
+    public Player() { m_faction = Faction.Players; }
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
@@ -51,12 +46,12 @@ public class Player : Humanoid
     public bool InCutscene() => m_inCutscene;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public override string GetHoverName() => m_playerName;
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg)
     {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg);
     }
     // Teleporting takes a moment: the player is placed after 0.5 s and stops teleporting after 1.5 s.
-    public override bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    public override bool TeleportTo(Vector3 pos)
     {
         if (m_teleporting) return false;
         m_teleporting = true; m_teleportTimer = 0f; m_teleportTarget = pos;
@@ -98,8 +93,8 @@ public class BaseAI : MonoBehaviour
     {
         if (a == null || b == null || a == b) return false;
         bool tamedA = a.IsTamed(), tamedB = b.IsTamed();
-        var fa = tamedA ? Character.Faction.Players : a.GetFaction();
-        var fb = tamedB ? Character.Faction.Players : b.GetFaction();
+        var fa = tamedA ? Character.Faction.Players : a.m_faction;
+        var fb = tamedB ? Character.Faction.Players : b.m_faction;
         if (fa == fb) return false;
         return fa != Character.Faction.Dverger && fb != Character.Faction.Dverger;
     }
@@ -138,12 +133,8 @@ public class CharacterDrop : MonoBehaviour
 {
     public List<Drop> m_drops = new List<Drop>();
 
-    [System.Serializable]
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
     }
 }

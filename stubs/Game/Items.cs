@@ -1,12 +1,10 @@
 // Stand-in for the game's world objects: items, drop tables, pickables, containers, rocks, pieces, portals and teleports.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 public interface Hoverable
 {
-    string GetHoverText();
     string GetHoverName();
 }
 
@@ -21,41 +19,27 @@ public class ItemDrop : MonoBehaviour, Hoverable
 {
     public ItemData m_itemData = new ItemData();
     public string GetHoverName() => m_itemData?.m_shared?.m_name ?? name;
-    public string GetHoverText() => GetHoverName();
 
-    [Serializable]
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
-        public int m_variant;
-        public Sprite GetIcon() => m_shared?.m_icons != null && m_variant < m_shared.m_icons.Length ? m_shared.m_icons[m_variant] : null;
+        public Sprite GetIcon() => m_shared?.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
 
-        [Serializable]
         public class SharedData
         {
             public string m_name = "";
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 50;
         }
     }
 }
 
-[Serializable]
 public class DropTable
 {
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
 
-    [Serializable]
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 }
 
@@ -64,29 +48,17 @@ public class Pickable : ZComponent, Hoverable
     public GameObject m_itemPrefab;
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
-    public int m_amount = 1;
     public bool GetPicked() => Data?.GetBool(ZDOVars.s_picked) ?? false;
-    // Picking stores the time (game ticks: 10^7 per game second) so the plant can respawn.
-    public void SetPicked(bool picked)
-    {
-        Data?.Set(ZDOVars.s_picked, picked);
-        if (picked) Data?.Set(ZDOVars.s_pickedTime, GameTicks);
-    }
+    // Picking stores the time (game ticks: 10^7 per game second) the plant would respawn from.
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || GetPicked()) return false;
-        SetPicked(true);
+        Data?.Set(ZDOVars.s_picked, true);
+        Data?.Set(ZDOVars.s_pickedTime, (long)(Time.time * 1e7));
         return true;
-    }
-    private static long GameTicks => (long)(Time.time * 1e7);
-    private void Update()
-    {
-        if (m_respawnTimeMinutes > 0f && GetPicked() &&
-            GameTicks - Data.GetLong(ZDOVars.s_pickedTime) >= (long)(m_respawnTimeMinutes * 60f * 1e7)) SetPicked(false);
     }
     public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName :
         m_itemPrefab != null && m_itemPrefab.GetComponent<ItemDrop>() != null ? m_itemPrefab.GetComponent<ItemDrop>().GetHoverName() : name;
-    public string GetHoverText() => GetHoverName();
 }
 
 public class Container : ZComponent, Hoverable
@@ -104,7 +76,6 @@ public class Container : ZComponent, Hoverable
         return true;
     }
     public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name;
 }
 
 // Rocks split into areas; each area has health kept in the ZDO.
@@ -126,7 +97,6 @@ public class MineRock : ZComponent, Hoverable
     public void Damage(int area, float damage) => RockAreas.Damage(Data, area, damage, m_health);
     private bool AllDestroyed() => RockAreas.AllDestroyed(Data, m_areaCount, m_health);
     public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name;
 }
 
 public class MineRock5 : ZComponent, Hoverable
@@ -138,13 +108,12 @@ public class MineRock5 : ZComponent, Hoverable
     public void Damage(int area, float damage) => RockAreas.Damage(Data, area, damage, m_health);
     private bool AllDestroyed() => RockAreas.AllDestroyed(Data, m_areaCount, m_health);
     public string GetHoverName() => m_name;
-    public string GetHoverText() => m_name;
 }
 
-public class Destructible : MonoBehaviour { public float m_health = 10f; }
-public class TreeBase : MonoBehaviour { public float m_health = 100f; }
-public class TreeLog : MonoBehaviour { public float m_health = 60f; }
-public class DungeonGenerator : MonoBehaviour { public string m_themes = ""; }
+public class Destructible : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class DungeonGenerator : MonoBehaviour { }
 
 public class Piece : MonoBehaviour
 {
@@ -165,7 +134,7 @@ public class Teleport : MonoBehaviour
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_targetPoint == null || character == null) return false;
-        return character.TeleportTo(m_targetPoint.transform.position, m_targetPoint.transform.rotation, false);
+        return character.TeleportTo(m_targetPoint.transform.position);
     }
 }
 
@@ -174,7 +143,6 @@ public class TeleportWorld : ZComponent, Hoverable
     public string GetText() => Data?.GetString(ZDOVars.s_tag) ?? "";
     public void SetText(string text) => Data?.Set(ZDOVars.s_tag, text ?? "");
     public string GetHoverName() => "$piece_portal";
-    public string GetHoverText() => GetHoverName() + " \"" + GetText() + "\"";
 }
 
 // Mist volumes that block sight through them.

@@ -9,18 +9,15 @@ using UnityEngine.UI;
 public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon3, Player, Ping }
 
-    [Serializable]
     public struct SpriteData { public PinType m_name; public Sprite m_icon; }
 
     public class PinNameData
     {
-        public readonly PinData Pin;
         public TMP_Text PinNameText;
         public GameObject PinNameGameObject;
         public RectTransform PinNameRectTransform;
-        public PinNameData(PinData pin) { Pin = pin; }
     }
 
     public class PinData
@@ -31,14 +28,8 @@ public class Minimap : MonoBehaviour
         public Vector3 m_pos;
         public bool m_save;
         public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
         public bool m_checked;
-        public bool m_doubleSize;
-        public bool m_animate;
-        public float m_worldSize;
-        public bool m_shouldDelete;
         public RectTransform m_uiElement;
-        public GameObject m_checkedElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
     }
@@ -55,7 +46,7 @@ public class Minimap : MonoBehaviour
     public TMP_Text m_biomeNameSmall, m_biomeNameLarge;
     public List<SpriteData> m_icons = new List<SpriteData>();
     public float m_smallZoom = 0.01f, m_largeZoom = 0.1f, m_minZoom = 0.01f, m_maxZoom = 1f, m_showNamesZoom = 0.5f;
-    public float m_pinSizeSmall = 16f, m_pinSizeLarge = 32f, m_clickRadius = 16f, m_pingDuration = 8f;
+    public float m_pinSizeSmall = 16f, m_pinSizeLarge = 32f, m_clickRadius = 16f;
     public float LargeZoom => m_largeZoom;
     public float SmallZoom => m_smallZoom;
     private List<PinData> m_pins = new List<PinData>();
@@ -65,7 +56,6 @@ public class Minimap : MonoBehaviour
     private List<PinData> m_playerPins = new List<PinData>();
     private List<ZNet.PlayerInfo> m_tempPlayerInfo = new List<ZNet.PlayerInfo>();
     private PinData m_pingPin;
-    private float m_pingTime;
     private readonly Vector3[] m_corners = new Vector3[4];
 
     // Host-side view of every pin (the game keeps them private).
@@ -87,7 +77,7 @@ public class Minimap : MonoBehaviour
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
         var pin = new PinData { m_type = type, m_name = name ?? "", m_pos = pos, m_icon = GetSprite(type), m_save = save,
-            m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+            m_checked = isChecked, m_ownerID = ownerID };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;
@@ -108,7 +98,6 @@ public class Minimap : MonoBehaviour
         Vector3 position = player.transform.position;
         CenterMap(m_mode == MapMode.Large ? position + m_mapOffset : position);
         UpdatePlayerPins();
-        if (m_pingPin != null && Time.time - m_pingTime > m_pingDuration) { RemovePin(m_pingPin); m_pingPin = null; }
         if (m_largeMarker != null && m_mapImageLarge != null) m_largeMarker.anchoredPosition = WorldToMapLocal(position, m_mapImageLarge);
         if (m_mode == MapMode.Large && m_mapImageLarge != null &&
             RectTransformUtility.RectangleContainsScreenPoint(m_mapImageLarge.rectTransform, ZInput.pointerPosition, null))
@@ -190,7 +179,6 @@ public class Minimap : MonoBehaviour
             bool active = shown && local.x >= 0f && local.y >= 0f && local.x <= rect.width && local.y <= rect.height;
             pin.m_uiElement.anchoredPosition = local;
             if (pin.m_uiElement.gameObject.activeSelf != active) pin.m_uiElement.gameObject.SetActive(active);
-            if (pin.m_checkedElement != null && pin.m_checkedElement.activeSelf != pin.m_checked) pin.m_checkedElement.SetActive(pin.m_checked);
             var label = pin.m_NamePinData;
             if (label?.PinNameGameObject == null) continue;
             label.PinNameRectTransform.anchoredPosition = local;
@@ -200,16 +188,12 @@ public class Minimap : MonoBehaviour
 
     private void CreatePinMarker(PinData pin, RectTransform root, bool large)
     {
-        float size = (large ? m_pinSizeLarge : m_pinSizeSmall) * (pin.m_doubleSize ? 2f : 1f);
+        float size = large ? m_pinSizeLarge : m_pinSizeSmall;
         var rect = NewRect("pin", root, typeof(CanvasRenderer), typeof(Image));
         rect.sizeDelta = new Vector2(size, size);
         pin.m_uiElement = rect;
         pin.m_iconElement = rect.GetComponent<Image>();
         pin.m_iconElement.sprite = pin.m_icon;
-        var check = NewRect("Checked", rect, typeof(CanvasRenderer), typeof(Image));
-        check.anchorMin = Vector2.zero; check.anchorMax = Vector2.one; check.sizeDelta = Vector2.zero;
-        check.gameObject.SetActive(pin.m_checked);
-        pin.m_checkedElement = check.gameObject;
         if (!large || string.IsNullOrEmpty(pin.m_name)) return;
         var anchor = NewRect("PinName", m_pinNameRootLarge != null ? m_pinNameRootLarge : root);
         var textRect = NewRect("Name", anchor, typeof(CanvasRenderer), typeof(TextMeshProUGUI));
@@ -221,7 +205,7 @@ public class Minimap : MonoBehaviour
         text.text = Localization.instance.Localize(pin.m_name);
         text.fontSize = 16f;
         text.alignment = TextAlignmentOptions.Top;
-        pin.m_NamePinData = new PinNameData(pin) { PinNameGameObject = anchor.gameObject, PinNameRectTransform = anchor, PinNameText = text };
+        pin.m_NamePinData = new PinNameData { PinNameGameObject = anchor.gameObject, PinNameRectTransform = anchor, PinNameText = text };
     }
 
     // A UI object anchored at its parent's bottom-left corner (map-local coordinates).
@@ -239,7 +223,7 @@ public class Minimap : MonoBehaviour
     {
         if (pin.m_uiElement != null) Destroy(pin.m_uiElement.gameObject);
         if (pin.m_NamePinData?.PinNameGameObject != null) Destroy(pin.m_NamePinData.PinNameGameObject);
-        pin.m_uiElement = null; pin.m_iconElement = null; pin.m_checkedElement = null; pin.m_NamePinData = null;
+        pin.m_uiElement = null; pin.m_iconElement = null; pin.m_NamePinData = null;
     }
 
     // Saved pins only, as in the game; radius in world metres.
@@ -271,11 +255,10 @@ public class Minimap : MonoBehaviour
         if (pin != null) RemovePin(pin);
     }
 
-    // Middle click: a ping marker that disappears after m_pingDuration seconds.
+    // Middle click: a ping marker (one at a time).
     private void OnMapMiddleClick()
     {
         if (m_pingPin != null) RemovePin(m_pingPin);
         m_pingPin = AddPin(ScreenToWorldPoint(ZInput.pointerPosition), PinType.Ping, "", false, false);
-        m_pingTime = Time.time;
     }
 }

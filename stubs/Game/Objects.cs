@@ -5,41 +5,35 @@ using System.Linq;
 using UnityEngine;
 using SoftReferenceableAssets;
 
-public struct ZDOID : IEquatable<ZDOID>
+public struct ZDOID
 {
-    public static readonly ZDOID None = default;
     public long UserID { get; }
-    public uint ID { get; }
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
-    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
-    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
-    public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
+    private readonly uint m_id;
+    public ZDOID(long userID, uint id) { UserID = userID; m_id = id; }
+    public bool IsNone() => UserID == 0L && m_id == 0u;
+    public override bool Equals(object obj) => obj is ZDOID other && this == other;
+    public override int GetHashCode() => UserID.GetHashCode() ^ (int)m_id * 397;
+    public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.m_id == b.m_id;
+    public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
+    public override string ToString() => UserID + ":" + m_id;
 }
 
 // Networked object data: prefab hash, position and keyed values.
 public class ZDO
 {
     public ZDOID m_uid;
-    private int m_prefab;
+    private readonly int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     internal bool m_valid = true;
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
+    public ZDO(ZDOID id, Vector3 position, int prefab) { m_uid = id; m_position = position; m_prefab = prefab; }
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
@@ -50,7 +44,6 @@ public class ZDO
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
-    public override string ToString() => m_uid.ToString();
 }
 
 public static class ZDOVars
@@ -62,7 +55,6 @@ public static class ZDOVars
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
 }
 
 public class ZDOMan
@@ -76,8 +68,7 @@ public class ZDOMan
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO(new ZDOID(ZNet.GetUID(), m_nextUid++), position);
-        zdo.SetPrefab(prefabHash);
+        var zdo = new ZDO(new ZDOID(ZNet.GetUID(), m_nextUid++), position, prefabHash);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -88,7 +79,6 @@ public class ZDOMan
         zdo.m_valid = false;
         m_onZDODestroyed?.Invoke(zdo);
     }
-    public IEnumerable<ZDO> GetAll() => m_objectsByID.Values;
     public void Shutdown() { if (s_instance == this) s_instance = null; }
 }
 
@@ -96,10 +86,7 @@ public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
-    public bool IsOwner() => true;
     internal void SetZDO(ZDO zdo) => m_zdo = zdo;
-    public void ResetZDO() => m_zdo = null;
     // What the game's transform sync does: the ZDO follows the object.
     private void LateUpdate() { if (m_zdo != null) m_zdo.SetPosition(transform.position); }
 }
@@ -125,13 +112,12 @@ public class ZNetScene : MonoBehaviour
     public bool IsAreaReady(Vector3 point) => true;
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public IEnumerable<ZNetView> Instances => m_instances.Values;
-    public ZNetView FindInstance(ZDOID id) => m_instances.FirstOrDefault(p => p.Key.m_uid == id).Value;
     // Destroys a networked object and its ZDO (the game's ZNetScene.Destroy).
     public void Destroy(GameObject go)
     {
         var view = go.GetComponent<ZNetView>();
         var zdo = view != null ? view.GetZDO() : null;
-        if (zdo != null) { m_instances.Remove(zdo); view.ResetZDO(); ZDOMan.instance?.DestroyZDO(zdo); }
+        if (zdo != null) { m_instances.Remove(zdo); view.SetZDO(null); ZDOMan.instance?.DestroyZDO(zdo); }
         UnityEngine.Object.Destroy(go);
     }
 }
@@ -142,8 +128,7 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -155,33 +140,22 @@ public class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public ZoneLocation GetLocation(string name) => m_locations.FirstOrDefault(l => l.m_prefabName == name);
 
-    [Serializable]
     public class ZoneLocation
     {
         public bool m_enable = true;
         public string m_prefabName;
         public SoftReference<GameObject> m_prefab;
-        public int Hash => m_prefabName.GetStableHashCode();
     }
-}
-
-// The object a location proxy ZDO spawns its location instance under.
-public class LocationProxy : MonoBehaviour
-{
-    public GameObject m_instance;
 }
 
 public class Location : MonoBehaviour
 {
     public string m_discoverLabel = "";
     public float m_exteriorRadius = 20f;
-    public float m_interiorRadius = 20f;
-    public bool m_hasInterior;
-    public float GetMaxRadius() => m_hasInterior ? Mathf.Max(m_exteriorRadius, m_interiorRadius) : m_exteriorRadius;
+    public float GetMaxRadius() => m_exteriorRadius;
     // The placed location whose radius (XZ) holds the point; an interior point matches the location above which it lies.
     public static Location GetLocation(Vector3 point, bool checkDungeons = true)
     {
-        if (!checkDungeons && Character.InInterior(point)) return null;
         foreach (var location in Resources.FindObjectsOfTypeAll<Location>())
             if (location != null && location.gameObject.activeInHierarchy &&
                 Utils.DistanceXZ(point, location.transform.position) <= location.GetMaxRadius()) return location;
@@ -224,7 +198,7 @@ public class Utils
 
 public class Version
 {
-    public static string GetVersionString(bool includeMercurialHash = false) => "0.220.5" + (includeMercurialHash ? " (stand-in)" : "");
+    public static string GetVersionString(bool includeMercurialHash = false) => "0.220.5";
 }
 
 public class ZInput
@@ -244,19 +218,12 @@ namespace SoftReferenceableAssets
         public bool IsValid => m_handle != null && m_handle.asset != null;
         public bool IsLoaded => m_handle != null && m_handle.loads > 0;
         public T Asset => IsLoaded ? m_handle.asset : null;
-        public void LoadAsync() { if (m_handle == null) throw new InvalidOperationException("Invalid soft reference"); m_handle.loads++; }
-        public void Load() => LoadAsync();
-        public void Release() { if (m_handle != null && m_handle.loads > 0) m_handle.loads--; }
+        public void LoadAsync() => m_handle.loads++;
+        public void Release() { if (m_handle.loads > 0) m_handle.loads--; }
     }
 }
 
 namespace Splatform
 {
-    public struct PlatformUserID
-    {
-        public string m_userID;
-        public PlatformUserID(string userID) { m_userID = userID; }
-        public bool IsValid => !string.IsNullOrEmpty(m_userID);
-        public override string ToString() => m_userID ?? "";
-    }
+    public struct PlatformUserID { }
 }

@@ -15,16 +15,16 @@ using UnityEngine.UI;
 ///   TextInput, Hud (m_rootObject), MessageHud and Minimap (small map top right, large map full screen, pin roots,
 ///   player markers, biome labels with the "AveriaSerifLibre-Bold SDF" TMP font, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay canvas sized by
 ///   Screen.width/height (set them first); once per process also Console and an EventSystem. Registers the "Player"
-///   and "LocationProxy" prefabs. Localization.instance always exists (AddWord after SetLanguage, which reloads).</item>
-/// <item><c>Sprite Icon(string name, int size = 32)</c>: a plain sprite.</item>
+///   and "LocationProxy" prefabs. Localization.instance always exists (AddWord adds its words).</item>
+/// <item><c>Sprite Icon(string name)</c>: a plain 32 x 32 sprite.</item>
 /// <item><c>GameObject Prefab(string name, params Type[] components)</c>: an inactive template with a ZNetView and the
 ///   components, in ZNetScene.m_prefabs (and ObjectDB.m_items with an ItemDrop, Game.PortalPrefabHash with a
 ///   TeleportWorld). Set its components' fields (GetComponent&lt;T&gt;()) before spawning.</item>
-/// <item><c>GameObject Item(string name, string displayName, Sprite icon = null)</c>: an ItemDrop prefab (trophy, ore, produce).</item>
+/// <item><c>GameObject Item(string name, string displayName)</c>: an ItemDrop prefab (trophy, ore, produce) with its icon.</item>
 /// <item><c>GameObject Location(string name, float radius = 20, string enterText = null, string discoverLabel = "")</c>:
 ///   a location template in ZoneSystem.m_locations. With enterText it is a dungeon: child "Entrance" (Teleport with
 ///   m_enterText) at the radius' half leads to "Interior/Exit" (Teleport) 5000 m above, beside a DungeonGenerator.</item>
-/// <item><c>ZNetView Spawn(string prefab, Vector3 position)</c> (or a template GameObject): instantiates the template,
+/// <item><c>ZNetView Spawn(string prefab, Vector3 position)</c>: instantiates the template,
 ///   gives it a ZDO (ZDOID(ZNet.GetUID(), n), n counting from 1 per Create; prefab name hash) and registers it in
 ///   ZNetScene (private m_instances) and ZDOMan.</item>
 /// <item><c>ZNetView SpawnLocation(string location, Vector3 position)</c>: a "LocationProxy" object whose ZDO has
@@ -35,9 +35,9 @@ using UnityEngine.UI;
 /// <item><c>void Leave()</c>: leaves the world: every object made here is destroyed at the end of the frame, ZDOs
 ///   are dropped without destroy events, ZDOMan.instance is null at once (Console and EventSystem stay).</item>
 /// </list>
-/// Game actions the host can call on spawned objects: Pickable.Interact/SetPicked, MineRock5.Damage(area, damage),
-/// Container.Interact and InventoryGui.instance.Hide(), Teleport.Interact, TeleportWorld.SetText, Character.SetTamed/
-/// SetLevel/SetHealth, Minimap.instance.SetMapMode/AddPin/AllPins, Console.instance.TryRunCommand, ZInput.pointerPosition.
+/// Game actions the host can call on spawned objects: Pickable.Interact, MineRock5.Damage(area, damage),
+/// Container.Interact, Teleport.Interact, TeleportWorld.SetText, Character.SetTamed/SetLevel,
+/// Minimap.instance.SetMapMode/AddPin/AllPins, Console.instance.TryRunCommand, ZInput.pointerPosition.
 /// </summary>
 public static class World
 {
@@ -90,13 +90,13 @@ public static class World
         map.SetMapMode(Minimap.MapMode.Small);
 
         Prefab("Player", typeof(Player)).GetComponent<Player>().m_name = "Human";
-        Prefab("LocationProxy", typeof(LocationProxy));
+        Prefab("LocationProxy");
         return canvas;
     }
 
-    public static Sprite Icon(string name, int size = 32)
+    public static Sprite Icon(string name)
     {
-        var sprite = Sprite.Create(new Texture2D(size, size), new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f));
+        var sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         sprite.name = name;
         return sprite;
     }
@@ -113,12 +113,12 @@ public static class World
         return Track(go);
     }
 
-    public static GameObject Item(string name, string displayName, Sprite icon = null)
+    public static GameObject Item(string name, string displayName)
     {
         var go = Prefab(name, typeof(ItemDrop));
         var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_name = displayName;
-        shared.m_icons = new[] { icon != null ? icon : Icon(name) };
+        shared.m_icons = new[] { Icon(name) };
         return go;
     }
 
@@ -127,11 +127,10 @@ public static class World
         var go = Track(new GameObject(name));
         go.SetActive(false);
         var location = go.AddComponent<Location>();
-        location.m_exteriorRadius = location.m_interiorRadius = radius;
+        location.m_exteriorRadius = radius;
         location.m_discoverLabel = discoverLabel ?? "";
         if (enterText != null)
         {
-            location.m_hasInterior = true;
             var interior = Child("Interior", go.transform, new Vector3(0f, 5000f, 0f));
             interior.AddComponent<DungeonGenerator>();
             var exit = Child("Exit", interior.transform, Vector3.zero).AddComponent<Teleport>();
@@ -146,18 +145,11 @@ public static class World
 
     public static ZNetView Spawn(string prefab, Vector3 position)
     {
-        var template = ZNetScene.instance.GetPrefab(prefab);
-        if (template == null) throw new ArgumentException("Unknown prefab " + prefab);
-        return Spawn(template, position);
-    }
-
-    public static ZNetView Spawn(GameObject prefab, Vector3 position)
-    {
-        var go = Track(UnityEngine.Object.Instantiate(prefab));
+        var template = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("Unknown prefab " + prefab);
+        var go = Track(UnityEngine.Object.Instantiate(template));
         go.transform.position = position;
         var view = go.GetComponent<ZNetView>();
-        if (view == null) view = go.AddComponent<ZNetView>();
-        var zdo = ZDOMan.instance.CreateNewZDO(position, prefab.name.GetStableHashCode());
+        var zdo = ZDOMan.instance.CreateNewZDO(position, template.name.GetStableHashCode());
         view.SetZDO(zdo);
         ZNetScene.instance.AddInstance(zdo, view);
         go.SetActive(true);
@@ -175,7 +167,6 @@ public static class World
         reference.Release();
         instance.transform.localPosition = Vector3.zero;
         instance.SetActive(true);
-        view.GetComponent<LocationProxy>().m_instance = instance;
         return view;
     }
 
@@ -192,7 +183,7 @@ public static class World
     {
         var parts = (id ?? "").Split(':');
         if (parts.Length != 2 || !long.TryParse(parts[0], out long user) || !uint.TryParse(parts[1], out uint number) || ZNetScene.instance == null) return null;
-        return ZNetScene.instance.FindInstance(new ZDOID(user, number));
+        return ZNetScene.instance.Instances.FirstOrDefault(v => v.GetZDO().m_uid == new ZDOID(user, number));
     }
 
     public static void Remove(ZNetView view) => ZNetScene.instance.Destroy(view.gameObject);

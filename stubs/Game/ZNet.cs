@@ -1,6 +1,6 @@
 // Stand-in for the game's ZNet (its servers and platform sessions are not available here): peers over TCP on 127.0.0.1 only.
 // Host side: ZNet.Host(port) listens, ZNet.Join(port) connects (and adopts the host's world uid), ZNet.Disconnect() closes;
-// SetUID/SetWorldUID override the ids, PublicPosition says whether the local position is shared. Star topology: the host relays.
+// SetUID/SetWorldUID override the ids; every player's position is public. Star topology: the host relays.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ using UnityEngine;
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorDisconnected, ErrorConnectFailed }
+    public enum ConnectionStatus { None, Connected }
 
     public struct PlayerInfo
     {
@@ -23,11 +23,9 @@ public class ZNet : MonoBehaviour
     }
 
     public static ZNet instance;
-    public static bool PublicPosition = true;
 
     private static long s_uid = NewUID();
     private static long s_worldUID = 1;
-    private static volatile string s_localName = "";
     private static TcpListener s_listener;
     private static readonly List<ZNetPeer> s_peers = new List<ZNetPeer>();
     private static readonly Dictionary<long, PlayerInfo> s_players = new Dictionary<long, PlayerInfo>();
@@ -47,7 +45,6 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => s_worldUID;
     public static void SetWorldUID(long uid) => s_worldUID = uid;
     public static ConnectionStatus GetConnectionStatus() => instance != null ? ConnectionStatus.Connected : ConnectionStatus.None;
-    public bool IsServer() => s_listener != null || s_peers.Count == 0;
     public List<ZNetPeer> GetPeers() => s_peers;
 
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
@@ -66,16 +63,12 @@ public class ZNet : MonoBehaviour
         m_playerList.Clear();
         Player local = Player.m_localPlayer;
         if (local != null)
-            m_playerList.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = new ZDOID(s_uid, 1), m_publicPosition = PublicPosition, m_position = PublicPosition ? local.transform.position : Vector3.zero });
+            m_playerList.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = new ZDOID(s_uid, 1), m_publicPosition = true, m_position = local.transform.position });
         m_playerList.AddRange(s_players.Values);
         return m_playerList;
     }
 
-    public void GetOtherPublicPlayers(List<PlayerInfo> playerList)
-    {
-        foreach (PlayerInfo player in s_players.Values)
-            if (player.m_publicPosition && !player.m_characterID.IsNone()) playerList.Add(player);
-    }
+    public void GetOtherPublicPlayers(List<PlayerInfo> playerList) => playerList.AddRange(s_players.Values);
 
     private void Update()
     {
@@ -83,12 +76,11 @@ public class ZNet : MonoBehaviour
         Player local = Player.m_localPlayer;
         if (local != null)
         {
-            s_localName = local.GetPlayerName() ?? "";
             if (Time.unscaledTime < m_nextState) return;
             m_nextState = Time.unscaledTime + 0.25f;
-            Vector3 p = PublicPosition ? local.transform.position : Vector3.zero;
-            string state = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", PublicPosition ? 1 : 0, p.x, p.y, p.z);
-            Send(new NetFrame { Kind = 'S', Sender = s_uid, Method = s_localName, Payload = state });
+            Vector3 p = local.transform.position;
+            string state = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", p.x, p.y, p.z);
+            Send(new NetFrame { Kind = 'S', Sender = s_uid, Method = local.GetPlayerName(), Payload = state });
             m_announced = true;
         }
         else if (m_announced) { m_announced = false; Send(new NetFrame { Kind = 'L', Sender = s_uid }); }
@@ -106,12 +98,12 @@ public class ZNet : MonoBehaviour
         });
     }
 
-    // The joiner's hello is answered with the host's id, name and world uid; then the socket is read like any other.
+    // The joiner's hello is answered with the host's id and world uid; then the socket is read like any other.
     private static void Accept(LoopbackSocket socket) => Background(() =>
     {
         NetFrame hello = socket.Read();
         if (hello == null || hello.Kind != 'H') { socket.Close(); return; }
-        socket.Send(new NetFrame { Kind = 'H', Sender = s_uid, Method = s_localName, Payload = s_worldUID.ToString(CultureInfo.InvariantCulture) });
+        socket.Send(new NetFrame { Kind = 'H', Sender = s_uid, Payload = s_worldUID.ToString(CultureInfo.InvariantCulture) });
         s_inbox.Enqueue((socket, hello));
         ReadLoop(socket);
     });
@@ -122,13 +114,13 @@ public class ZNet : MonoBehaviour
         LoopbackSocket socket;
         try { var client = new TcpClient(); client.Connect(IPAddress.Loopback, port); socket = new LoopbackSocket(client); }
         catch (SocketException) { return false; }
-        socket.Send(new NetFrame { Kind = 'H', Sender = s_uid, Method = s_localName });
+        socket.Send(new NetFrame { Kind = 'H', Sender = s_uid });
         socket.ReceiveTimeout = 5000;
         NetFrame reply = socket.Read();
         if (reply == null || reply.Kind != 'H') { socket.Close(); return false; }
         socket.ReceiveTimeout = 0;
         s_worldUID = long.Parse(reply.Payload, CultureInfo.InvariantCulture);
-        s_peers.Add(new ZNetPeer(socket, reply.Sender, reply.Method));
+        s_peers.Add(new ZNetPeer(socket, reply.Sender));
         Background(() => ReadLoop(socket));
         return true;
     }
@@ -167,7 +159,7 @@ public class ZNet : MonoBehaviour
     private static void Route(LoopbackSocket from, NetFrame frame)
     {
         ZNetPeer source = s_peers.Find(p => p.m_socket == from);
-        if (frame.Kind == 'H') { if (source == null) s_peers.Add(new ZNetPeer(from, frame.Sender, frame.Method)); return; }
+        if (frame.Kind == 'H') { if (source == null) s_peers.Add(new ZNetPeer(from, frame.Sender)); return; }
         if (frame.Kind == 'X')
         {
             if (source == null) return;
@@ -185,7 +177,7 @@ public class ZNet : MonoBehaviour
         {
             string[] v = frame.Payload.Split(' ');
             float F(int i) => float.Parse(v[i], CultureInfo.InvariantCulture);
-            s_players[frame.Sender] = new PlayerInfo { m_name = frame.Method, m_characterID = new ZDOID(frame.Sender, 1), m_publicPosition = v[0] == "1", m_position = new Vector3(F(1), F(2), F(3)) };
+            s_players[frame.Sender] = new PlayerInfo { m_name = frame.Method, m_characterID = new ZDOID(frame.Sender, 1), m_publicPosition = true, m_position = new Vector3(F(0), F(1), F(2)) };
         }
         else if (frame.Kind == 'R' && ZRoutedRpc.instance != null)
         {

@@ -16,16 +16,15 @@ public interface ISocket
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName;
     public ISocket m_socket;
 
-    public ZNetPeer(ISocket socket, long uid, string playerName) { m_socket = socket; m_uid = uid; m_playerName = playerName; }
+    public ZNetPeer(ISocket socket, long uid) { m_socket = socket; m_uid = uid; }
 
     public bool IsReady() => m_uid != 0 && m_socket != null && m_socket.IsConnected();
 }
 
 // One message on the wire: int32 length, then kind, sender, target, method, payload (strings length-prefixed UTF-8).
-// Kinds: 'H' hello (method = player name, payload = world uid), 'S' player state, 'L' player left, 'R' routed RPC, 'X' closed (local only).
+// Kinds: 'H' hello (payload = the host's world uid), 'S' player state (method = name), 'L' player left, 'R' routed RPC, 'X' closed (local only).
 public sealed class NetFrame
 {
     public char Kind;
