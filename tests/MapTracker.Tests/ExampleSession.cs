@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The start program in a fresh folder: each line is a command as typed on its standard input.
@@ -37,6 +38,9 @@ public sealed class ExampleSession : IDisposable
         for (int i = 0; i < 200 && !done(); i++) Run("frames 5");
         return this;
     }
+
+    public static Minimap.PinData Pin(string name) => Minimap.instance.AllPins.FirstOrDefault(p => p.m_name == name);
+    public static bool Shown(Minimap.PinData pin) => pin?.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy;
 
     public string ConfigFile(string name) => Path.Combine(Folder, "BepInEx", "config", name);
 

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using MapTracker;
 using Xunit;
+using static ExampleSession;
 
 // The filter window driven from the start program as a player would: its type list, presets and discoveries.
 [Collection("host")]
@@ -11,8 +12,6 @@ public class FilterWindowTests
 {
     static string[] Labels(string ui) => Regex.Matches(ui, "Label \"([^\"]*)\"").Select(m => m.Groups[1].Value).ToArray();
     static bool Value(string section, string key) => Plugin.Instance.Config.TryGetEntry<bool>(section, key, out var e) && e.Value;
-    static Minimap.PinData Pin(string name) => Minimap.instance.AllPins.FirstOrDefault(p => p.m_name == name);
-    static bool Shown(Minimap.PinData pin) => pin?.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy;
 
     [Fact]
     public void WindowListsTypesAndChangesTheirSettings()

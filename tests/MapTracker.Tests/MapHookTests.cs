@@ -7,13 +7,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static ExampleSession;
 
 // The game hooks driven from the start program: the pin rebuild, the large map's clicks, a dungeon's door and a chest.
 [Collection("host")]
 public class MapHookTests
 {
-    static Minimap.PinData Pin(string name) => Minimap.instance.AllPins.FirstOrDefault(p => p.m_name == name);
-    static bool Shown(Minimap.PinData pin) => pin?.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy;
     static Transform Part(Minimap.PinData pin, string name) =>
         pin.m_uiElement.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.gameObject.name == name);
     static bool PartShown(Minimap.PinData pin, string name) => Part(pin, name)?.gameObject.activeInHierarchy == true;

@@ -9,13 +9,12 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static ExampleSession;
 
 // The start's jobs (issue 5), driven through the start program as a person would.
 [Collection("host")]
 public class StartJobsTests
 {
-    static Minimap.PinData Pin(string name) => Minimap.instance.AllPins.FirstOrDefault(p => p.m_name == name);
-    static bool Shown(Minimap.PinData pin) => pin?.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy;
     static string[] Names() => Minimap.instance.AllPins.Where(Shown).Select(p => p.m_name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
     static string[] Sorted(params string[] names) => names.OrderBy(n => n, StringComparer.Ordinal).ToArray();
     static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
