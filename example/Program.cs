@@ -18,7 +18,7 @@ static class Program
 {
     const string Help = "commands: frames N | move X Z | key|hold|release NAME | pointer X Y | scroll N | map small|large|none | console TEXT | " +
         "spawn PREFAB X Z | destroy ID | pick ID | config SECTION KEY VALUE | draw KEY [click LABEL | slide VALUE] | pins | ui [PATH] | " +
-        "press PATH | type PATH TEXT | host PORT | join PORT | quit   (quote words with spaces: \"Large map\")";
+        "press PATH | type PATH TEXT | language NAME | host PORT | join PORT | quit   (quote words with spaces: \"Large map\")";
     const long WorldUID = 20240611L, WorldCreator = 1L; // the world's objects were created by its server
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static GameObject manager, znet;
@@ -72,12 +72,15 @@ static class Program
 
     static void BuildWorld(string playerName, long playerID)
     {
-        var words = new Dictionary<string, string> {
-            ["enemy_greydwarf"] = "Greydwarf", ["enemy_deer"] = "Deer", ["enemy_wolf"] = "Wolf", ["item_trophy_greydwarf"] = "Greydwarf trophy",
-            ["item_trophy_deer"] = "Deer trophy", ["item_trophy_wolf"] = "Wolf trophy", ["item_raspberries"] = "Raspberries",
-            ["item_copperore"] = "Copper ore", ["item_coins"] = "Coins", ["piece_deposit_copper"] = "Copper deposit", ["piece_portal"] = "Portal",
-            ["piece_chest_treasure"] = "Treasure chest", ["location_forestcrypt"] = "Burial Chambers", ["location_charredfortress"] = "Charred Fortress", ["enemy_dvergr"] = "Dvergr" };
-        foreach (var w in words) Localization.instance.AddWord(w.Key, w.Value);
+        // The game's language file for the world's words: English and one other language.
+        var words = new[] {
+            ("enemy_greydwarf", "Greydwarf", "Graugnom"), ("enemy_deer", "Deer", "Hirsch"), ("enemy_wolf", "Wolf", "Wolf"),
+            ("item_trophy_greydwarf", "Greydwarf trophy", "Graugnom-Trophäe"), ("item_trophy_deer", "Deer trophy", "Hirschtrophäe"),
+            ("item_trophy_wolf", "Wolf trophy", "Wolfstrophäe"), ("item_raspberries", "Raspberries", "Himbeeren"), ("item_copperore", "Copper ore", "Kupfererz"),
+            ("item_coins", "Coins", "Münzen"), ("piece_deposit_copper", "Copper deposit", "Kupfervorkommen"), ("piece_portal", "Portal", "Portal"),
+            ("piece_chest_treasure", "Treasure chest", "Schatztruhe"), ("location_forestcrypt", "Burial Chambers", "Grabkammern"),
+            ("location_charredfortress", "Charred Fortress", "Verkohlte Festung"), ("enemy_dvergr", "Dvergr", "Dvergr") };
+        Localization.instance.SetLanguageFiles(new TextAsset("key,English,German\n" + string.Concat(words.Select(w => $"{w.Item1},{w.Item2},{w.Item3}\n"))));
         // Objects stored in the world carry the id of the server that created them, the same in every copy.
         ZNet.SetUID(WorldCreator);
         World.Create();
@@ -115,6 +118,9 @@ static class Program
         World.SpawnLocation("CharredFortress", new Vector3(-80f, 0f, 60f));
         World.Spawn("TreasureChest_charredfortress", new Vector3(-76f, 0f, 64f));
         World.Spawn("Dverger", new Vector3(-15f, 0f, -25f));
+        // A rock taller than the player ahead of the start, and a bank of mist to its left: both block sight.
+        World.Scenery("Rock", new Vector3(0f, 2f, 10f), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(3f, 4f, 1f);
+        World.Scenery("Mist", new Vector3(-12f, 1f, 12f), typeof(ParticleMist)).GetComponent<ParticleMist>().m_radius = 3f;
         ZNet.SetUID(playerID);
         var player = World.SpawnPlayer(playerName, playerID, Vector3.zero);
         var camera = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
@@ -162,7 +168,7 @@ static class Program
                 if (cmd == "key") Input.Tap(key); else Input.SetKey(key, cmd == "hold");
                 Frames(1); Out(cmd + " " + key); return true;
             case "pointer":
-                ZInput.pointerPosition = Input.mousePosition = new Vector3(F(t[1]), F(t[2]), 0f);
+                ZInput.pointerPosition = new Vector3(F(t[1]), F(t[2]), 0f);
                 Frames(1); Out("pointer at " + F(t[1]) + ", " + F(t[2])); return true;
             case "scroll": // N wheel notches, one a frame (positive zooms in)
                 for (int i = 0, n = int.Parse(t[1], Inv); i < Math.Abs(n); i++) { Input.mouseScrollDelta = new Vector2(0f, Math.Sign(n)); Frames(1); }
@@ -195,6 +201,13 @@ static class Program
                 Frames(1);
                 EventSystem.current.SetSelectedGameObject(null);
                 Frames(1); Out($"typed \"{field.text}\" into {t[1]}"); return true;
+            case "language": // as the game's settings menu selects its language
+                Localization.instance.SetLanguage(path);
+                Frames(1);
+                var hover = ZNetScene.instance.Instances.Select(v => v.GetComponent<Character>()).Where(c => c != null && !c.IsPlayer())
+                    .Select(c => Localization.instance.Localize(c.GetHoverName())).Distinct();
+                Out($"language {Localization.instance.GetSelectedLanguage()} (of {string.Join(", ", Localization.instance.GetLanguages())}); the game shows {string.Join(", ", hover)}");
+                return true;
             case "host": case "join": Network(cmd, t[1]); Frames(1); return true;
             case "quit": Quit(); return false;
             default: Out(Help); return true;

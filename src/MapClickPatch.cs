@@ -15,8 +15,13 @@ namespace MapTracker
         private static bool RightClick() => Click(KeyCode.Mouse1, false, true);
         /// <summary>Shares or selects what is under the pointer when a binding matches; otherwise the game acts.</summary>
         [HarmonyPatch("OnMapMiddleClick"), HarmonyPrefix]
-        private static bool MiddleClick() => Plugin.Instance?.Tracking is not Tracking tracking ||
-            !tracking.ShareNavigationMouse(KeyCode.Mouse2) && !tracking.NavigationMouse(KeyCode.Mouse2) || Click(KeyCode.Mouse2, false);
+        private static bool MiddleClick()
+        {
+            Tracking tracking = Plugin.Instance?.Tracking;
+            if (tracking == null) return true;
+            bool bound = tracking.ShareNavigationMouse(KeyCode.Mouse2) || tracking.NavigationMouse(KeyCode.Mouse2);
+            return !bound || Click(KeyCode.Mouse2, false);
+        }
 
         // A true result lets the click continue to the game's map.
         private static bool Click(KeyCode button, bool toggle, bool cancel = false)

@@ -33,7 +33,7 @@ namespace MapTracker
 
         private sealed class PresetItem { internal string Name; internal BuiltInFilterPreset? Kind; internal FilterPreset Saved; }
 
-        private const float RowHeight = 30f;
+        private const float RowHeight = 30f, TypeListHeight = 406f;
         private static readonly Color Background = new Color(0.1f, 0.09f, 0.08f, 0.94f), Bar = new Color(0.24f, 0.18f, 0.11f, 1f),
             Off = new Color(0.26f, 0.24f, 0.22f, 1f), On = new Color(0.3f, 0.55f, 0.28f, 1f), RowColor = new Color(1f, 1f, 1f, 0.04f),
             Marked = new Color(0.95f, 0.72f, 0.2f, 0.35f), FieldColor = new Color(0f, 0f, 0f, 0.55f), TextColor = new Color(1f, 0.93f, 0.8f),
@@ -108,7 +108,7 @@ namespace MapTracker
             int index = choices.FindIndex(c => c.Contains(key));
             // Scrolls the row near the top, never past the end of the list.
             if (index >= 0) rows.Content.anchoredPosition = new Vector2(0f,
-                Mathf.Max(0f, Mathf.Min(index * RowHeight - RowHeight * 2f, choices.Count * RowHeight - 406f)));
+                Mathf.Max(0f, Mathf.Min(index * RowHeight - RowHeight * 2f, choices.Count * RowHeight - TypeListHeight)));
         }
 
         internal void Tick()
@@ -163,7 +163,7 @@ namespace MapTracker
             view = View.Types; map = null;
         }
 
-        // ---- Building blocks -------------------------------------------------------------------
+        // Building blocks
 
         /// <summary>Rebuilds everything when the Minimap instance changes; false without one.</summary>
         private bool Attach()
@@ -295,6 +295,17 @@ namespace MapTracker
             return new Row { Go = back.gameObject, Back = back };
         }
 
+        /// <summary>A row with an icon at its left and its label beside it.</summary>
+        private Row IconRow(Transform parent, float w, float labelWidth)
+        {
+            var row = NewRow(parent, w, RowHeight);
+            var t = row.Go.transform;
+            row.Icon = Box("Icon", t, Color.white, 4, 3, 24, 24);
+            row.Icon.preserveAspect = true; row.Icon.raycastTarget = false;
+            row.Text = Label("Label", t, "", 34, 0, labelWidth, RowHeight);
+            return row;
+        }
+
         /// <summary>Reuses rows by index, names them through bind, and drops the rest.</summary>
         private static void Fill<T>(ListView list, IList<T> items, Action<Row, T> bind)
         {
@@ -323,7 +334,7 @@ namespace MapTracker
                 EventSystem.current.SetSelectedGameObject(null);
         }
 
-        // ---- Window and type list --------------------------------------------------------------
+        // Window and type list
 
         private void BuildWindow()
         {
@@ -357,7 +368,7 @@ namespace MapTracker
             minimapToggle = MakeButton("Minimap", b, 446, 37, 90, 24, () => ToggleMapCategory("Minimap: "));
             largeMapToggle = MakeButton("Large map", b, 542, 37, 100, 24, () => ToggleMapCategory("Large map: "));
             progress = Label("Progress", b, "", 190, 68, 550, 24, 15f);
-            rows = List("Rows", b, 190, 68, 550, 406, RowHeight, TypeRow);
+            rows = List("Rows", b, 190, 68, 550, TypeListHeight, RowHeight, TypeRow);
 
             presetsView = Make("Presets", root.transform);
             At(presetsView, 10, 76, 740, 474);
@@ -445,11 +456,8 @@ namespace MapTracker
 
         private Row TypeRow(Transform parent)
         {
-            var row = NewRow(parent, 550, RowHeight);
+            var row = IconRow(parent, 550, 286);
             var t = row.Go.transform;
-            row.Icon = Box("Icon", t, Color.white, 4, 3, 24, 24);
-            row.Icon.preserveAspect = true; row.Icon.raycastTarget = false;
-            row.Text = Label("Label", t, "", 34, 0, 286, RowHeight);
             row.A = MakeButton("Show", t, 324, 3, 70, 24, () =>
             {
                 var choice = (FilterChoice)row.Data;
@@ -496,7 +504,7 @@ namespace MapTracker
             if (notify) Paint(row.C, Notified(choice));
         }
 
-        // ---- Presets ---------------------------------------------------------------------------
+        // Presets
 
         private void RefreshPresets()
         {
@@ -598,7 +606,7 @@ namespace MapTracker
             window.Refresh();
         }
 
-        // ---- Discoveries -----------------------------------------------------------------------
+        // Discoveries
 
         private void BeginSearch()
         {
@@ -636,11 +644,8 @@ namespace MapTracker
 
         private Row DiscoveryRow(Transform parent)
         {
-            var row = NewRow(parent, 740, RowHeight);
+            var row = IconRow(parent, 740, 300);
             var t = row.Go.transform;
-            row.Icon = Box("Icon", t, Color.white, 4, 3, 24, 24);
-            row.Icon.preserveAspect = true; row.Icon.raycastTarget = false;
-            row.Text = Label("Label", t, "", 34, 0, 300, RowHeight);
             row.Info = Label("Distance", t, "", 338, 0, 100, RowHeight, 15f);
             row.A = MakeButton("Favourite", t, 442, 3, 90, 24, () => Act(row, record => { Host.Tracking.Discoveries.Favorite(record); BeginSearch(); }));
             row.B = MakeButton("Navigate", t, 536, 3, 90, 24, () => Act(row, record => { Host.Tracking.Discoveries.Select(record); PaintResults(); }));
@@ -654,7 +659,7 @@ namespace MapTracker
             if (row.Data is MarkerRecord record && Host.Tracking.Contains(record)) action(record);
         }
 
-        // ---- Preset sharing --------------------------------------------------------------------
+        // Preset sharing
 
         private void OpenShare(PresetItem item)
         {

@@ -46,6 +46,7 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
+        public TextAsset(string text) => this.text = text;
         public string text { get; }
     }
 
@@ -65,7 +66,6 @@ namespace UnityEngine.U2D
     // Nothing here packs sprites into an atlas, so an atlas holds none.
     public class SpriteAtlas : Object
     {
-        readonly List<Sprite> m_sprites = new List<Sprite>();
-        public Sprite GetSprite(string name) => m_sprites.FirstOrDefault(s => s && s.name == name);
+        public Sprite GetSprite(string name) => null;
     }
 }

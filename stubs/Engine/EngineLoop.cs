@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop, Time, Input, KeyCode, Screen and Debug (engine not available here).
 // Host API: EngineLoop.Frame() runs one frame of 1/30 s;
-// Input.SetKey(key, held) / Input.Tap(key) / Input.mousePosition / Input.mouseScrollDelta simulate the keyboard and mouse.
+// Input.SetKey(key, held) / Input.Tap(key) / Input.mouseScrollDelta simulate the keyboard and mouse.
 using System;
 using System.Collections.Generic;
 
@@ -55,7 +55,6 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_tap = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);

@@ -6,11 +6,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class GUILayoutOption
-    {
-        internal readonly string m_kind; internal readonly object m_value;
-        internal GUILayoutOption(string kind, object value) { m_kind = kind; m_value = value; }
-    }
+    // Nothing is laid out, so an option holds nothing.
+    public sealed class GUILayoutOption { }
 
     public static class GUILayout
     {
@@ -33,6 +30,6 @@ namespace UnityEngine
         }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
     }
 }

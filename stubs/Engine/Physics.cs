@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Collider, Renderer, Physics, LayerMask and GeometryUtility (engine not available here).
-// Colliders/renderers are unit axis-aligned boxes at their transform's position; only Unity's built-in layers 0-5 have names.
+// Colliders/renderers are axis-aligned boxes at their transform's position (unit boxes, a BoxCollider's of its size);
+// only Unity's built-in layers 0-5 have names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +15,13 @@ namespace UnityEngine
         internal override void OnEngineAttach() => s_all.Add(this);
         public bool enabled { get; } = true;
         public bool isTrigger { get; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.one);
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new Bounds(transform.position, size);
     }
 
     public class Renderer : Component

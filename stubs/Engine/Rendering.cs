@@ -83,9 +83,9 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
-        Color m_color = Color.white;
         public bool cull { get; }
-        public void SetColor(Color color) => m_color = color;
+        // Nothing is drawn, so the colour is not kept.
+        public void SetColor(Color color) { }
         // Product of the alphas of enabled CanvasGroups on this object and its parents.
         public float GetInheritedAlpha()
         {

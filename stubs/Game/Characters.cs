@@ -117,17 +117,8 @@ public class MonsterAI : BaseAI
     }
 }
 
-// Flees from the local player within view range.
-public class AnimalAI : BaseAI
-{
-    private void Update()
-    {
-        var self = Self; var player = Player.m_localPlayer;
-        if (self == null || player == null || self.IsDead() || self.IsTamed()) return;
-        if (Utils.DistanceXZ(transform.position, player.transform.position) < m_viewRange * 0.5f)
-            Step(transform.position - player.transform.position);
-    }
-}
+// An animal: the mod tells it from monsters by its AI; it stays where it is.
+public class AnimalAI : BaseAI { }
 
 public class CharacterDrop : MonoBehaviour
 {

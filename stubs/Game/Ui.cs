@@ -4,28 +4,66 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
 public class Localization
 {
     private static Localization m_instance;
-    // The language files (CSV: header "key,English,<other languages>", one row per key); none in the stand-in.
+    // The language files: CSV text assets, header "key,English,<other languages>", one row per key.
     private static LocalizationSettings m_localizationSettings = new LocalizationSettings();
-    private readonly string m_language = "English";
+    private string m_language = "English";
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private static readonly Regex s_token = new Regex(@"\$[^\s(){}\[\]+\-!?/\\&%,.:=<>""]+");
     public static Localization instance => m_instance ??= new Localization();
     public string GetSelectedLanguage() => m_language;
-    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
+    // Host side: the language files the game ships (they replace any given before); the selected language reloads.
+    public void SetLanguageFiles(params TextAsset[] files)
+    {
+        m_localizationSettings.Localizations = files.ToList();
+        SetLanguage(m_language);
+    }
+    // The languages named in the files' headers, after the key column.
+    public List<string> GetLanguages() => m_localizationSettings.Localizations
+        .SelectMany(file => new StringReader(file.text).ReadLine()?.Split(',').Skip(1) ?? Enumerable.Empty<string>())
+        .Select(name => name.Trim().Trim('"')).Distinct().ToList();
+    // As the settings menu: loads the words of the language from every file; a language no file holds loads English.
+    public void SetLanguage(string language)
+    {
+        m_language = GetLanguages().Contains(language) ? language : "English";
+        m_translations.Clear();
+        foreach (var file in m_localizationSettings.Localizations)
+        {
+            var reader = new StringReader(file.text);
+            var header = reader.ReadLine()?.Split(',').Select(name => name.Trim().Trim('"')).ToList();
+            int column = header?.IndexOf(m_language) ?? -1;
+            if (column < 1) continue;
+            // A word missing in the language keeps its English one.
+            foreach (var row in DoQuoteLineSplit(reader))
+                if (row.Count > 1 && row[0].Length > 0 && !row[0].StartsWith("//"))
+                    m_translations[row[0]] = row.Count > column && row[column].Length > 0 ? row[column] : row[1];
+        }
+    }
     // Replaces every $token; an unknown one becomes "[token]".
     public string Localize(string text) => string.IsNullOrEmpty(text) ? text :
         s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out var value) ? value : "[" + m.Value.Substring(1) + "]");
-    // Splits the rest of the reader into CSV rows (plain fields: the stand-in ships no language files).
+    // Splits the rest of the reader into CSV rows: a quoted field may hold commas, line breaks and "" for a quote.
     private List<List<string>> DoQuoteLineSplit(StringReader reader)
     {
         var rows = new List<List<string>>();
-        for (string line; (line = reader.ReadLine()) != null;) rows.Add(line.Split(',').ToList());
+        var row = new List<string>();
+        var field = new StringBuilder();
+        bool quoted = false;
+        for (int c; (c = reader.Read()) != -1;)
+        {
+            char ch = (char)c;
+            if (quoted) { if (ch != '"') field.Append(ch); else if (reader.Peek() == '"') field.Append((char)reader.Read()); else quoted = false; }
+            else if (ch == '"') quoted = true;
+            else if (ch == ',' || ch == '\n') { row.Add(field.ToString()); field.Clear(); if (ch == '\n') { rows.Add(row); row = new List<string>(); } }
+            else if (ch != '\r') field.Append(ch);
+        }
+        if (field.Length > 0 || row.Count > 0) { row.Add(field.ToString()); rows.Add(row); }
         return rows;
     }
     private class LocalizationSettings { public List<TextAsset> Localizations = new List<TextAsset>(); }

@@ -15,7 +15,7 @@ using UnityEngine.UI;
 ///   TextInput, Hud (m_rootObject), MessageHud and Minimap (small map top right, large map full screen, pin roots,
 ///   player markers, biome labels with the "AveriaSerifLibre-Bold SDF" TMP font, icon panel, an icon per PinType, mode Small) on a ScreenSpaceOverlay canvas sized by
 ///   Screen.width/height (set them first); once per process also Console and an EventSystem. Registers the "Player"
-///   and "LocationProxy" prefabs. Localization.instance always exists (AddWord adds its words).</item>
+///   and "LocationProxy" prefabs. Localization.instance always exists (SetLanguageFiles gives its words).</item>
 /// <item><c>Sprite Icon(string name)</c>: a plain 32 x 32 sprite.</item>
 /// <item><c>GameObject Prefab(string name, params Type[] components)</c>: an inactive template with a ZNetView and the
 ///   components, in ZNetScene.m_prefabs (and ObjectDB.m_items with an ItemDrop, Game.PortalPrefabHash with a
@@ -31,6 +31,8 @@ using UnityEngine.UI;
 ///   ZDOVars.s_location = the name's hash and whose child is the location instance (Location, its Teleports).</item>
 /// <item><c>Player SpawnPlayer(string name, long playerID, Vector3 position)</c>: spawns "Player" and makes it Player.m_localPlayer.</item>
 /// <item><c>ZNetView Find(string id)</c>: the loaded object whose ZDOID prints as id ("UserID:ID"), or null.</item>
+/// <item><c>GameObject Scenery(string name, Vector3 position, params Type[] components)</c>: a plain scene object
+///   without a ZDO (a BoxCollider rock, a ParticleMist volume).</item>
 /// <item><c>void Remove(ZNetView view)</c>: destroys the object and its ZDO; ZDOMan raises m_onZDODestroyed.</item>
 /// <item><c>void Leave()</c>: leaves the world: every object made here is destroyed at the end of the frame, ZDOs
 ///   are dropped without destroy events, ZDOMan.instance is null at once (Console and EventSystem stay).</item>
@@ -193,6 +195,14 @@ public static class World
         foreach (var go in s_objects) if (go != null) UnityEngine.Object.Destroy(go);
         s_objects.Clear();
         ZDOMan.instance?.Shutdown();
+    }
+
+    // A plain scene object (rock, mist) with the components; Leave destroys it.
+    public static GameObject Scenery(string name, Vector3 position, params Type[] components)
+    {
+        var go = Track(new GameObject(name, components));
+        go.transform.position = position;
+        return go;
     }
 
     private static GameObject Track(GameObject go) { s_objects.Add(go); return go; }

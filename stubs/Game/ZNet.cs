@@ -1,6 +1,6 @@
 // Stand-in for the game's ZNet (its servers and platform sessions are not available here): peers over TCP on 127.0.0.1 only.
 // Host side: ZNet.Host(port) listens, ZNet.Join(port) connects (and adopts the host's world uid), ZNet.Disconnect() closes;
-// SetUID/SetWorldUID override the ids; every player's position is public. Star topology: the host relays.
+// SetUID/SetWorldUID override the ids; every player's position is public. Two copies: the host and one joiner.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -142,20 +142,14 @@ public class ZNet : MonoBehaviour
         s_inbox.Enqueue((socket, new NetFrame { Kind = 'X' }));
     }
 
-    // Sends a frame of this process: a client sends everything to the host, the host to its matching peers.
+    // Sends a frame of this process to its matching peers.
     internal static void Send(NetFrame frame)
     {
-        if (s_listener == null) { foreach (ZNetPeer peer in s_peers) ((LoopbackSocket)peer.m_socket).Send(frame); }
-        else Forward(null, frame);
-    }
-
-    private static void Forward(LoopbackSocket from, NetFrame frame)
-    {
         foreach (ZNetPeer peer in s_peers)
-            if (peer.m_socket != from && (frame.Target == 0 || frame.Target == peer.m_uid)) ((LoopbackSocket)peer.m_socket).Send(frame);
+            if (frame.Target == 0 || frame.Target == peer.m_uid) ((LoopbackSocket)peer.m_socket).Send(frame);
     }
 
-    // Main thread: a received frame is relayed by the host when meant for others, and delivered when meant for this process.
+    // Main thread: a received frame is delivered when meant for this process.
     private static void Route(LoopbackSocket from, NetFrame frame)
     {
         ZNetPeer source = s_peers.Find(p => p.m_socket == from);
@@ -164,13 +158,10 @@ public class ZNet : MonoBehaviour
         {
             if (source == null) return;
             s_peers.Remove(source);
-            if (s_listener == null) { s_players.Clear(); return; }
             s_players.Remove(source.m_uid);
-            Forward(null, new NetFrame { Kind = 'L', Sender = source.m_uid });
             return;
         }
         if (source == null) return;
-        if (s_listener != null && frame.Target != s_uid) Forward(from, frame);
         if (frame.Target != 0 && frame.Target != s_uid) return;
         if (frame.Kind == 'L') s_players.Remove(frame.Sender);
         else if (frame.Kind == 'S')
