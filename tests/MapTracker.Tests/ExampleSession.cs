@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using MapTracker;
 using Xunit;
 
 // The start program in a fresh folder: each line is a command as typed on its standard input.
@@ -43,6 +45,10 @@ public sealed class ExampleSession : IDisposable
     public static bool Shown(Minimap.PinData pin) => pin?.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy;
 
     public string ConfigFile(string name) => Path.Combine(Folder, "BepInEx", "config", name);
+
+    /// <summary>Sets the catalog's Ready, which only its scan sets: the small world's scan may end within the start's frames once the process is warm.</summary>
+    public static void SetCatalogReady(bool ready) =>
+        typeof(Catalog).GetProperty(nameof(Catalog.Ready), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin.Instance.Catalog, ready);
 
     public void Dispose()
     {

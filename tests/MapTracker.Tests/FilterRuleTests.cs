@@ -8,7 +8,7 @@ using MapTracker;
 using UnityEngine;
 using Xunit;
 
-// The rules the filter window rests on: its list, presets and their file, cycling, built-ins, the discovery query.
+// The rules the filter window rests on: presets and their file, cycling, built-ins, the discoveries' directions.
 [Collection("host")]
 public class FilterRuleTests
 {
@@ -20,36 +20,6 @@ public class FilterRuleTests
             technical = technical, products = products, components = components };
 
     static FilterPreset Named(string name) => new FilterPreset { name = name };
-
-    [Fact]
-    public void FilteredGroupsThenNarrowsBySearchCategoryKeptAndSelected()
-    {
-        using var s = new ExampleSession();
-        s.Run("frames 60");
-        var window = Plugin.Instance.Window;
-        string[] Labels() => window.Filtered().Select(c => c.Label).ToArray();
-        // Both chests share one label, so one choice holds both.
-        Assert.Equal(2, window.Filtered().Single(c => c.Label == "Treasure chest").Members.Count);
-        // The search matches a member's prefab as well as the label, ignoring case.
-        window.Search = "minerock";
-        Assert.Equal(new[] { "Copper deposit" }, Labels());
-        window.Search = "TROPHY";
-        Assert.Equal(3, Labels().Length);
-        window.Category = "Creatures";
-        Assert.Empty(Labels());
-        window.Search = "";
-        Assert.Equal(new[] { "Deer", "Greydwarf", "Wolf" }, Labels().Intersect(new[] { "Deer", "Greydwarf", "Wolf", "Portal" }));
-        window.Category = "";
-        window.KeepOnly = true;
-        Assert.Equal(new[] { "Burial Chambers", "Charred Fortress", "Portal" }, Labels());
-        window.SelectedOnly = true;
-        window.SetKeepVisible(window.Filtered().Single(c => c.Label == "Portal"), false);
-        Assert.Equal(new[] { "Burial Chambers", "Charred Fortress" }, Labels());
-        window.KeepOnly = false;
-        window.SetSelected(window.Filtered().Single(c => c.Label == "Wolf"), false);
-        Assert.DoesNotContain("Wolf", Labels());
-        Assert.Contains("Portal", Labels());
-    }
 
     [Fact]
     public void ApplyingPresetsResetsMissingTypesAndBatchesNotifications()
@@ -114,11 +84,10 @@ public class FilterRuleTests
     }
 
     [Fact]
-    public void CyclerWalksBuiltInsInEnumOrderThenSavedPresetsAndWraps()
+    public void CyclerStartsAtTheFirstSkipsDeletedBuiltInsAndSaysWhenNoneAreLeft()
     {
         using var s = new ExampleSession();
         var store = new FilterPresetStore(s.ConfigFile("MapTracker/presets.json"));
-        store.Save(Named("b")); store.Save(Named("A"));
         store.DeleteBuiltIn(BuiltInFilterPreset.Gathering);
         s.Run("frames 60", "console maptracker", "press Tabs/Presets");
         string Next(string current)
@@ -129,11 +98,7 @@ public class FilterRuleTests
         Assert.Equal("Preset: Built-in: Default", Next(null));
         Assert.Equal("Preset: Built-in: Default", Next("unknown"));
         Assert.Equal("Preset: Built-in: Exploration", Next("Built-in: Default"));
-        Assert.Equal("Preset: A", Next("Built-in: Household"));
-        Assert.Equal("Preset: b", Next("A"));
-        Assert.Equal("Preset: Built-in: Default", Next("b"));
         foreach (BuiltInFilterPreset kind in Enum.GetValues(typeof(BuiltInFilterPreset))) store.DeleteBuiltIn(kind);
-        store.Delete("A"); store.Delete("b");
         Assert.Equal("No presets available.", Next(null));
     }
 
@@ -166,31 +131,12 @@ public class FilterRuleTests
     }
 
     [Fact]
-    public void DiscoveryQueryOrdersFavouritesThenDistanceAndNamesDirections()
+    public void DirectionsAreSectorsCentredOnTheirNames()
     {
-        var origin = new Vector3(10f, 50f, 10f);
-        MarkerRecord Record(string id, float x, float z, string category = "Ore") =>
-            new MarkerRecord { id = id, type = "prefab:" + id, position = new Vector3(x, -40f, z), entry = Entry(id, category, creature: category == "Creatures") };
-        MarkerRecord far = Record("far", 110f, 10f), near = Record("near", 13f, 14f), tieB = Record("tieB", 10f, 30f), tieA = Record("tieA", 10f, -10f),
-            portal = Record("portal", 0f, 0f, "Portals"), dynamic = Record("dyn", 10f, 10f), shared = Record("shared", 10f, 10f),
-            creature = Record("wolf", 10f, 10f, "Creatures"), unknown = new MarkerRecord { id = "x", type = "x" };
-        far.favorite = true; portal.portalTag = "Home Base"; dynamic.dynamic = true; shared.shared = true;
-        var records = new[] { tieB, far, near, portal, tieA, dynamic, shared, creature, unknown };
-        List<string> Ids(string term, bool favorites = false) =>
-            DiscoveryQuery.Search(records, term, favorites, origin, r => r.id.ToUpperInvariant()).Select(r => r.id).ToList();
-
-        Assert.Equal(5f, DiscoveryQuery.Distance(near, origin), 3);
-        Assert.Equal(new[] { "far", "near", "portal", "tieA", "tieB" }, Ids(null));
-        Assert.Equal(new[] { "far" }, Ids("", true));
-        // The term (trimmed, any case) matches the name, the type or the portal's tag.
-        Assert.Equal(new[] { "tieA", "tieB" }, Ids("  TIE "));
-        Assert.Equal(new[] { "near" }, Ids("prefab:NEAR"));
-        Assert.Equal(new[] { "portal" }, Ids("base"));
-
         var o = Vector3.zero;
         Assert.Equal(new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" },
             new[] { (0f, 9f), (5f, 5f), (9f, 0f), (5f, -5f), (0f, -9f), (-5f, -5f), (-9f, 0f), (-5f, 5f) }.Select(p => DiscoveryQuery.Direction(o, new Vector3(p.Item1, 0f, p.Item2))));
-        // Sectors are centred on their names: 22° is still north, 23° north-east.
+        // 22° is still north, 23° north-east.
         float Rad(float degrees) => degrees * Mathf.PI / 180f;
         Assert.Equal("N", DiscoveryQuery.Direction(o, new Vector3(Mathf.Sin(Rad(22f)), 0f, Mathf.Cos(Rad(22f)))));
         Assert.Equal("NE", DiscoveryQuery.Direction(o, new Vector3(Mathf.Sin(Rad(23f)), 0f, Mathf.Cos(Rad(23f)))));

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using MapTracker;
 using Xunit;
@@ -17,16 +16,16 @@ public class FilterWindowTests
     public void WindowListsTypesAndChangesTheirSettings()
     {
         using var s = new ExampleSession();
-        // The small world's scan may end within the start's frames once the process is warm: it is put back to collecting.
-        var ready = typeof(Catalog).GetProperty(nameof(Catalog.Ready), BindingFlags.Instance | BindingFlags.NonPublic);
-        ready.SetValue(Plugin.Instance.Catalog, false);
+        SetCatalogReady(false); // put back to collecting
         Assert.Contains("Load a world and wait for the catalog first.", s.Run("console maptracker"));
         Assert.False(Plugin.Instance.Window.Open);
-        ready.SetValue(Plugin.Instance.Catalog, true);
+        SetCatalogReady(true);
         s.Run("frames 60", "console maptracker");
         Assert.True(Plugin.Instance.Window.Open);
         Assert.Contains("Copper deposit", Labels(s.Run("ui \"Body/Rows/Content\"")));
         Assert.Equal(new[] { "Raspberries (bush)", "Raspberries (dropped)" }, Labels(s.Run("type Body/Search RASP", "ui \"Body/Rows/Content\"")));
+        // The search matches a member's prefab as well as the label.
+        Assert.Equal(new[] { "Copper deposit" }, Labels(s.Run("type Body/Search minerock", "ui \"Body/Rows/Content\"")));
         s.Run("type Body/Search \"\"");
         Assert.Equal(new[] { "Copper deposit" }, Labels(s.Run("press Categories/Content/Ore", "ui \"Body/Rows/Content\"")));
         // The Ore switch of the minimap hides the deposit there only.
@@ -73,6 +72,7 @@ public class FilterWindowTests
         s.Run($"pointer {at.x:0} {at.y:0}", "hold LeftControl", "key Mouse0", "release LeftControl");
         Assert.True(Plugin.Instance.Window.Open);
         Assert.Equal(("Portals", "prefab:portal_wood"), (Plugin.Instance.Window.Category, Plugin.Instance.Window.FocusedKey));
+        Assert.Contains("Portals [button #4C8C47]", s.Run("ui \"Categories/Content/Portals\""));
         Assert.Equal(new[] { "Portal" }, Labels(s.Run("ui \"Body/Rows/Content\"")));
     }
 

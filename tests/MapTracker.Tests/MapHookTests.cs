@@ -142,18 +142,6 @@ public class MapHookTests
     }
 
     [Fact]
-    public void PerMapAndPerCategorySwitchesHidePins()
-    {
-        using var s = Settled(new ExampleSession());
-        s.Run("config \"Map categories\" \"Large map: Portals\" false", "map large", "frames 2");
-        Assert.True(!Shown(Pin("Portal: Home")) && Shown(Pin("Burial Chambers")));
-        s.Run("map small");
-        Assert.True(Shown(Pin("Portal: Home")));
-        s.Run("config Minimap Minimap false");
-        Assert.True(!Shown(Pin("Portal: Home")) && !Shown(Pin("Burial Chambers")) && Shown(Pin("Camp")));
-    }
-
-    [Fact]
     public void ClickingADungeonTogglesItsCompletion()
     {
         using var s = Settled(new ExampleSession());
@@ -167,17 +155,6 @@ public class MapHookTests
         Assert.False(Pin("Burial Chambers").m_checked || Record("location:Crypt2").completed);
         Assert.Equal(Color.white, Pin("Burial Chambers").m_iconElement.color);
         Assert.False(Saved(s, "location:Crypt2", "completed", false));
-    }
-
-    [Fact]
-    public void CtrlClickOpensTheWindowOnTheMarkersType()
-    {
-        using var s = Settled(new ExampleSession());
-        s.Run("map large", "frames 2");
-        s.Run(Point(Pin("Portal: Home")), "hold LeftControl", "key Mouse0", "release LeftControl");
-        Assert.True(Plugin.Instance.Window.Open);
-        Assert.Contains("Portals [button #4C8C47]", s.Run("ui \"Categories/Content/Portals\""));
-        Assert.Contains("Label \"Portal\"", s.Run("ui \"Body/Rows/Content\""));
     }
 
     [Fact]

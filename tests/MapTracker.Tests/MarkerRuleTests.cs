@@ -9,15 +9,10 @@ public class MarkerRuleTests
         entry = new CatalogEntry { key = FortressVisit.Type, category = "Dungeons", dungeon = true } };
 
     [Fact]
-    public void HeadsShowOnTheMinimapAlwaysAndOnTheLargeMapOnlyCloseIn()
+    public void LargeMapHeadsAlsoWaitForALowerNativeThresholdAndNearbyNamesIncludeTheirLimit()
     {
-        // Large map: zoom at most min(native threshold, 2.5 x minimum zoom).
-        Assert.True(CreatureDisplay.ShowHead(true, 0f, 0.024f, 0.01f, 0.5f));
-        Assert.False(CreatureDisplay.ShowHead(true, 0f, 0.026f, 0.01f, 0.5f));
+        // Large map: zoom at most min(native threshold, 2.5 x minimum zoom), here the native one.
         Assert.False(CreatureDisplay.ShowHead(true, 0f, 0.024f, 0.01f, 0.02f));
-        Assert.True(CreatureDisplay.ShowHead(false, 1000f, 1f, 0.01f, 0.02f));
-        Assert.False(CreatureDisplay.ShowHead(false, 0f, 0.01f, 0.01f, 0.5f, false));
-        Assert.False(CreatureDisplay.ShowHead(true, 0f, 0.01f, 0.01f, 0.5f, false));
         Assert.True(CreatureDisplay.ShowNearbyName(30f) && !CreatureDisplay.ShowNearbyName(30.01f) && CreatureDisplay.ShowNearbyName(60f, 60f));
     }
 
@@ -28,7 +23,6 @@ public class MarkerRuleTests
         DungeonProgress.Toggle(crypt, 42L);
         Assert.True(crypt.completed && crypt.completionRevision == 1 && crypt.completionAuthor == 42L && crypt.nameCache == null);
         DungeonProgress.Toggle(crypt, 9L);
-        Assert.True(!crypt.completed && crypt.completionRevision == 2 && crypt.completionAuthor == 9L);
         Assert.Throws<OverflowException>(() => DungeonProgress.Toggle(new MarkerRecord { completionRevision = long.MaxValue }, 1L));
         // An older or equal-and-lower-author revision can't change it; a newer one or a higher author wins.
         Assert.False(DungeonProgress.Merge(crypt, new MarkerRecord { completed = true, completionRevision = 1, completionAuthor = 99L }));

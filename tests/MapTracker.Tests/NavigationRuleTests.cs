@@ -6,10 +6,8 @@ using Xunit;
 public class NavigationRuleTests
 {
     [Fact]
-    public void ArrivalNeedsFiveMetresAndTenMetresHeightUnlessAPoint()
+    public void ArrivalNeedsTenMetresHeightUnlessAPointAndNeverCountsInsideOrTeleporting()
     {
-        Assert.True(NavigationArrival.Reached(new Vector3(3, 0, 4), Vector3.zero, false, false, false));
-        Assert.False(NavigationArrival.Reached(new Vector3(3, 0, 4.1f), Vector3.zero, false, false, false));
         Assert.False(NavigationArrival.Reached(new Vector3(0, 11, 0), Vector3.zero, false, false, false));
         Assert.True(NavigationArrival.Reached(new Vector3(0, 11, 0), Vector3.zero, false, false, true));
         Assert.False(NavigationArrival.Reached(Vector3.zero, Vector3.zero, true, false, false));

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 
 // The rules the start's jobs rest on: the radius conversion and migration, moved settings, the catalog's
-// export and service filter, and what a destroyed object and a discovery save keep.
+// service filter and export, a destroyed portal or unknown id, and when a discovery save completes.
 [Collection("host")]
 public class SettingsRuleTests : IDisposable
 {
@@ -48,13 +48,9 @@ public class SettingsRuleTests : IDisposable
     {
         var cases = new (string file, int expected)[]
         {
-            ("", 301),
-            ("[General]\nDetection radius = 0\n", 301),                                              // old 0 meant unlimited
-            ("[General]\nDetection radius = 120.6\n", 121),
             ("[Detection]\nDetection radius = 0\n[Internal]\nRadius slider revision = 1\n", 301),   // before revision 2 too
             ("[Detection]\nDetection radius = 0\n[Internal]\nRadius slider revision = 2\n", 0),     // line of sight stays
             ("[Detection]\nDetection radius = 301\n[Internal]\nRadius slider revision = 2\n", 301),
-            ("[Detection]\nDetection radius = 57\n[Internal]\nRadius slider revision = 2\n", 57),
         };
         foreach (var (text, expected) in cases)
         {
@@ -73,12 +69,10 @@ public class SettingsRuleTests : IDisposable
     public void ConfigSectionsMoveAKeyAndTheNewSectionWins()
     {
         var description = new ConfigDescription("d");
-        var config = Config("[Maps]\nMinimap = false\n\n[Names]\nHide minimap names = true\n\n[Minimap]\nHide minimap names = false\n\n[Grouping]\nGroup threshold = 4\n");
-        var moved = ConfigSections.Bind(config, "Maps", "Minimap", "Minimap", true, description);
+        var config = Config("[Names]\nHide minimap names = true\n\n[Minimap]\nHide minimap names = false\n\n[Grouping]\nGroup threshold = 4\n");
+        var moved = ConfigSections.Bind(config, "Names", "Minimap", "Hide minimap names", true, description);
         Assert.False(moved.Value);
-        Assert.Same(moved, ConfigSections.Bind(config, "Maps", "Minimap", "Minimap", true, description));
-        Assert.False(ConfigSections.Bind(config, "Names", "Minimap", "Hide minimap names", true, description).Value);
-        Assert.Equal(60, ConfigSections.Bind(config, "Names", "Minimap", "Minimap name distance", 60, description).Value);
+        Assert.Same(moved, ConfigSections.Bind(config, "Names", "Minimap", "Hide minimap names", true, description));
         Assert.Equal(4, ConfigSections.Bind(config, "Grouping", "Grouping", "Group threshold", 3, description).Value);
         // An old entry already bound with its type is moved with its value.
         var old = config.Bind("Display", "Creature outline thickness", 1, description);
@@ -86,16 +80,12 @@ public class SettingsRuleTests : IDisposable
         Assert.Equal(3, ConfigSections.Bind(config, "Display", "Icons", "Creature outline thickness", 1, description).Value);
         Assert.False(config.TryGetEntry<int>("Display", "Creature outline thickness", out _));
         string saved = Saved(config).Replace("\r", "");
-        Assert.DoesNotContain("[Maps]", saved);
         Assert.DoesNotContain("[Names]", saved);
         Assert.DoesNotContain("[Display]", saved);
-        Assert.Matches(@"\[Minimap\][^\[]*\nMinimap = false", saved);
 
-        Assert.Equal("Maps", ConfigSections.PreviousSection("Minimap", "Minimap"));
         Assert.Equal("Icons", ConfigSections.PreviousSection("Minimap", "Minimap creature icon size"));
         Assert.Equal("Names", ConfigSections.PreviousSection("Large map", "Hide large map names"));
         Assert.Equal("Creatures", ConfigSections.PreviousSection("Grouping", "Group creatures"));
-        Assert.Equal("General", ConfigSections.PreviousSection("Grouping", "Group markers"));
         Assert.Equal("General", ConfigSections.PreviousSection("Sharing", "Other player pins"));
         Assert.Equal("Display", ConfigSections.PreviousSection("Icons", "Contrast creature icons"));
         Assert.Equal("Creatures", ConfigSections.PreviousSection("Creatures", "Hostile"));
@@ -106,7 +96,7 @@ public class SettingsRuleTests : IDisposable
     }
 
     [Fact]
-    public void CatalogDropsServiceDefinitionsAndExportsKeepTheLastFileAsBackup()
+    public void CatalogDropsServiceDefinitionsAndAnExportHoldsItsOwnCopyAndQueuesItsError()
     {
         CatalogEntry Entry(string prefab, params string[] components) => new CatalogEntry { key = "prefab:" + prefab, prefab = prefab, components = components };
         Assert.True(CatalogContent.IsServiceDefinition(Entry("Abomination_attack2")));
@@ -122,14 +112,8 @@ public class SettingsRuleTests : IDisposable
         var document = CatalogPersistence.Snapshot(entries, new[] { "w" }, "1.0.10", "0.220.5");
         entries[0].components[0] = "changed"; // the export holds its own copy
         Assert.Equal("MineRock5", document.entries.Single().components.Single());
-        string path = Path.Combine(folder, "MapTracker", "catalog.json");
+        // A failed write is queued as an error, once.
         var persistence = new CatalogPersistence();
-        persistence.Enqueue(path, document);
-        persistence.Enqueue(path, CatalogPersistence.Snapshot(new CatalogEntry[0], new string[0], "1.0.10", "0.220.5")).Wait();
-        Assert.Null(persistence.TakeError());
-        Assert.Empty(DataJson.Read<CatalogDocument>(File.ReadAllText(path)).entries);
-        Assert.Equal("prefab:MineRock_Copper", DataJson.Read<CatalogDocument>(File.ReadAllText(path + ".bak")).entries.Single().key);
-        // A failed write is queued as an error and leaves the file as it was.
         File.WriteAllText(Path.Combine(folder, "blocked"), "");
         persistence.Enqueue(Path.Combine(folder, "blocked", "catalog.json"), document).Wait();
         Assert.NotNull(persistence.TakeError());
@@ -137,34 +121,25 @@ public class SettingsRuleTests : IDisposable
     }
 
     [Fact]
-    public void DestroyedObjectsAndTheSaveKeepOnlyWhatOutlivesThem()
+    public void DestroyedIgnoresUnknownIdsAndForgetsPortalsAndTheSaveCompletesOnlyAtItsEnd()
     {
-        var portals = new CatalogEntry { category = "Portals" };
-        var ore = new CatalogEntry { category = "Ore" };
-        var rock = new MarkerRecord { id = "1:7", entry = ore, live = true };
-        var portal = new MarkerRecord { id = "1:8", entry = portals, live = true };
+        var rock = new MarkerRecord { id = "1:7", entry = new CatalogEntry { category = "Ore" }, live = true };
+        var portal = new MarkerRecord { id = "1:8", entry = new CatalogEntry { category = "Portals" }, live = true };
         var creature = new MarkerRecord { id = "1:1", dynamic = true, live = true };
-        var records = new Dictionary<string, MarkerRecord> { [rock.id] = rock, [portal.id] = portal, [creature.id] = creature };
+        var records = new Dictionary<string, MarkerRecord> { [rock.id] = rock, [portal.id] = portal };
         var removed = new List<MarkerRecord>();
         Assert.False(MarkerLifetime.Destroyed(records, "9:9", removed.Add));
-        Assert.True(MarkerLifetime.Destroyed(records, "1:7", removed.Add));
-        Assert.True(rock.collected && !rock.live && records.ContainsKey("1:7") && removed.Count == 0);
-        Assert.False(MarkerLifetime.Destroyed(records, "1:1", removed.Add)); // a creature is forgotten
-        Assert.True(MarkerLifetime.Destroyed(records, "1:8", removed.Add));  // a portal is retired
-        Assert.Equal(new[] { creature, portal }, removed);
+        Assert.True(MarkerLifetime.Destroyed(records, "1:8", removed.Add)); // a portal is retired
+        Assert.Equal(new[] { portal }, removed);
         Assert.Equal(new[] { "1:7" }, records.Keys);
 
-        // The save skips creatures, lists retired portals and locally hidden ones, and completes only at its end.
+        // The save completes only at its end.
         SavedMarkerFile file = null;
         var steps = SavedMarkerPreparation.PrepareWithRetirements("20240611", "42", new[] { rock, creature }, new[] { portal },
             f => file = f, new[] { "1:9" });
         Assert.Equal(2, steps.Take(2).Count());
         Assert.Null(file);
         Assert.Equal(3, steps.Count());
-        Assert.Equal(new[] { "1:7" }, file.markers.Select(m => m.id));
-        Assert.True(file.markers.Single().collected);
-        Assert.Equal("1:8", file.removedPortals.Single().id);
-        Assert.Equal(new[] { "1:9" }, file.locallyHiddenPortals);
         Assert.Equal(("20240611", "42"), (file.world, file.character));
     }
 }

@@ -20,11 +20,8 @@ public class SharingTests
     const string Discoveries = "config Sharing \"Share discoveries\" true", Creatures = "config Sharing \"Share creature positions\" true";
 
     [Fact]
-    public void PeersAnnounceOnlyOnceBothShare()
+    public void PeersAnnounceOnlyOnceBothShare() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         var log = new List<(long Sender, string Method)>();
         foreach (string kind in new[] { "Hello", "Ack", "Data", "Processed" })
             ZRoutedRpc.instance.Register<string>("MapTracker.Discoveries." + kind + ".v3", (sender, _) => log.Add((sender, kind)));
@@ -39,15 +36,13 @@ public class SharingTests
         s.Run(Discoveries);
         var traffic = Listen();
         Assert.True(Exchange(s, c, () => traffic.Any(m => m.Sender == c.Id && m.Method.Contains(".Ack."))));
-    }
+    });
 
     [Fact]
     public void SharedDiscoveriesMergeInOrderAndSurviveRestart()
     {
-        int port = Port();
-        string folder;
-        using (var s = new ExampleSession(null, "host", port.ToString()))
-        using (var c = new JoinedCopy(port))
+        string folder = null;
+        TwoPlayers(false, (s, c) =>
         {
             folder = s.Folder;
             s.Run(Discoveries);
@@ -63,7 +58,7 @@ public class SharingTests
             string first = traffic.First(m => m.Sender == c.Id && m.Method.Contains(".Data.")).Value;
             var kinds = DataJson.Read<SharingPacket>(first).markers.Select(m => m.type.StartsWith("location:") || m.type == "prefab:portal_wood").ToList();
             Assert.True(kinds[0] && kinds.IndexOf(false) > 0 && kinds.LastIndexOf(true) < kinds.IndexOf(false), first);
-        }
+        });
         using var again = new ExampleSession(folder);
         bool Restored() => Minimap.instance.AllPins.Any(p => p.m_name == "Burial Chambers" && p.m_pos.x == 320f);
         for (int i = 0; i < 100 && !Restored(); i++) again.Run("frames 10");
@@ -72,15 +67,8 @@ public class SharingTests
     }
 
     [Fact]
-    public void CompletionAndVisitReachTheOtherPlayer()
+    public void CompletionAndVisitReachTheOtherPlayer() => TwoPlayers(true, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
-        s.Run(Discoveries);
-        var traffic = Listen();
-        c.Run(Discoveries);
-        Assert.True(Exchange(s, c, () => traffic.Any(m => m.Method.Contains(".Data."))));
         // The joiner clicks the dungeon on its large map, then opens the charred fortress chest.
         var at = Regex.Match(c.Run("map large", "pins"), @"""Burial Chambers"".*ui@\((\d+),(\d+)\)");
         c.Run($"pointer {at.Groups[1]} {at.Groups[2]}", "key Mouse0", "map small", "pick 1:13");
@@ -88,14 +76,11 @@ public class SharingTests
         Assert.True(Exchange(s, c, () => crypt.completed && fortress.visited));
         Assert.Equal(c.Id, crypt.completionAuthor);
         Assert.Contains(Minimap.instance.AllPins, p => p.m_name == "Burial Chambers" && p.m_checked);
-    }
+    });
 
     [Fact]
-    public void SharedCreaturesShowTheirRelationUntilUpdatesStop()
+    public void SharedCreaturesShowTheirRelationUntilUpdatesStop() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         s.Run(Creatures, "config Creatures Animals true", "move 280 280");
         c.Run("spawn Greydwarf 305 310", "spawn Deer 295 305", "config Creatures Animals true", "move 300 290", Creatures);
         Assert.True(Exchange(s, c, () => Shared(c.Id).Count() == 2 && Tint("Deer") != null));
@@ -105,18 +90,11 @@ public class SharingTests
         s.Run("frames 1000");
         Assert.Empty(Shared(c.Id));
         Assert.Null(Tint("Greydwarf"));
-    }
+    });
 
     [Fact]
-    public void SharedDestinationReachesBothAndRightClickCancelsIt()
+    public void SharedDestinationReachesBothAndRightClickCancelsIt() => TwoPlayers(true, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
-        s.Run(Discoveries);
-        var traffic = Listen();
-        c.Run(Discoveries);
-        Assert.True(Exchange(s, c, () => traffic.Any(m => m.Method.Contains(".Ack.") || m.Method.Contains(".Data."))));
         s.Run("map large", "pointer 1100 700", "hold LeftAlt", "key Mouse2", "release LeftAlt");
         Assert.Contains(Minimap.instance.AllPins, p => p.m_iconElement?.color == TargetHighlight.Shared);
         const string hud = "ui IngameGui/hudroot/MapTrackerNavigationHud";
@@ -126,14 +104,11 @@ public class SharingTests
         Assert.DoesNotContain("(off)", seen.Split('\n').First(l => l.Contains("MapTrackerNavigationHud", StringComparison.Ordinal) && !l.StartsWith(">")));
         s.Run("map large", "pointer 1100 700", "key Mouse1");
         Assert.DoesNotContain(Minimap.instance.AllPins, p => p.m_iconElement?.color == TargetHighlight.Shared);
-    }
+    });
 
     [Fact]
-    public void NavigationFollowsTheOtherPlayer()
+    public void NavigationFollowsTheOtherPlayer() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         c.Run("move 30 30");
         Minimap.PinData Other() => Minimap.instance.AllPins.FirstOrDefault(p => p.m_type == Minimap.PinType.Player && p.m_name == c.Name);
         Assert.True(Exchange(s, c, () => Other()?.m_pos.x > 29f));
@@ -144,14 +119,11 @@ public class SharingTests
         Assert.Contains(c.Name + "\\n42 m", s.Run(hud));
         c.Run("move 60 -40");
         Assert.True(Exchange(s, c, () => s.Run(hud).Contains(c.Name + "\\n72 m")));
-    }
+    });
 
     [Fact]
-    public void AcceptedPresetIsAddedUnderAUniqueNameWithoutApplying()
+    public void AcceptedPresetIsAddedUnderAUniqueNameWithoutApplying() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         Open(c);
         c.Run(SavePreset.Append("press \"MapTracker Filters/Title/Close\"").ToArray());
         Open(s);
@@ -167,14 +139,11 @@ public class SharingTests
         Assert.Contains("\"Ore run (2)\"", presets);
         // Not applied: the joiner's own selection is untouched, though the preset clears every type.
         Assert.Contains("prefab:MineRock_Copper = true", File.ReadAllText(Path.Combine(c.Folder, "BepInEx", "config", "Belbevel.MapTracker.cfg")));
-    }
+    });
 
     [Fact]
-    public void DeclineAndEscapeRefuseAndTellTheSender()
+    public void DeclineAndEscapeRefuseAndTellTheSender() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         Open(s);
         s.Run(SavePreset);
         foreach (string answer in new[] { "press \"MapTracker Preset Offer/Dialog/Decline\"", "key Escape" })
@@ -186,14 +155,11 @@ public class SharingTests
             Assert.Contains("MapTracker Preset Offer (off)", c.Run("ui \"MapTracker Preset Offer\""));
             c.Run("frames 950"); // a player may offer again after 30 s
         }
-    }
+    });
 
     [Fact]
-    public void BlockedPlayerIsNotAcceptingAndGetsNoPrompt()
+    public void BlockedPlayerIsNotAcceptingAndGetsNoPrompt() => TwoPlayers(false, (s, c) =>
     {
-        int port = Port();
-        using var s = new ExampleSession(null, "host", port.ToString());
-        using var c = new JoinedCopy(port);
         c.Run("config Sharing \"Block incoming preset offers\" true");
         Open(s);
         s.Run(SavePreset);
@@ -203,6 +169,23 @@ public class SharingTests
         Assert.False(Plugin.Instance.PresetSharing.Send(c.Id, new FilterPreset { name = "Ore run", types = new Dictionary<string, FilterPresetType>() }));
         Exchange(s, c, () => false, 4);
         Assert.Contains("no UI object", c.Run("ui \"MapTracker Preset Offer\""));
+    });
+
+    // This process hosts on a free port and a second copy of the start program joins it; with shareDiscoveries both share
+    // discoveries and the joiner's first ones reach the host before play.
+    static void TwoPlayers(bool shareDiscoveries, Action<ExampleSession, JoinedCopy> play)
+    {
+        int port = Port();
+        using var s = new ExampleSession(null, "host", port.ToString());
+        using var c = new JoinedCopy(port);
+        if (shareDiscoveries)
+        {
+            s.Run(Discoveries);
+            var traffic = Listen();
+            c.Run(Discoveries);
+            Assert.True(Exchange(s, c, () => traffic.Any(m => m.Method.Contains(".Data."))));
+        }
+        play(s, c);
     }
 
     static readonly string[] SavePreset = { "press \"MapTracker Filters/Tabs/Presets\"", "press \"MapTracker Filters/Presets/Save current\"",

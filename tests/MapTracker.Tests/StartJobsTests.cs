@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using MapTracker;
@@ -65,14 +64,12 @@ public class StartJobsTests
     public void CatalogIsBuiltOnceAndExportedAutomaticallyAndFromItsButton()
     {
         using var s = new ExampleSession();
-        // The small world's scan may end within the start's frames in a warm process: it is put back to collecting.
-        var ready = typeof(Catalog).GetProperty(nameof(Catalog.Ready), BindingFlags.Instance | BindingFlags.NonPublic);
         bool wasReady = Plugin.Instance.Catalog.Ready;
-        ready.SetValue(Plugin.Instance.Catalog, false);
+        SetCatalogReady(false); // put back to collecting
         Assert.Contains("Catalog is still being collected; export deferred until complete.", s.Run("draw \"Export catalog\" click \"Export catalog\""));
         Assert.Contains("Load a world and wait for the catalog first.", s.Run("console maptracker"));
         Assert.False(Plugin.Instance.Window.Open);
-        ready.SetValue(Plugin.Instance.Catalog, wasReady);
+        SetCatalogReady(wasReady);
 
         string file = s.ConfigFile("MapTracker/catalog.json");
         s.Run("frames 60");
@@ -83,8 +80,10 @@ public class StartJobsTests
         Assert.Contains("prefab:portal_wood", keys);
         s.Run("frames 90");
         Assert.False(File.Exists(file + ".bak")); // one scan, one export
+        string first = File.ReadAllText(file);
         s.Run("draw \"Export catalog\" click \"Export catalog\"", "frames 5");
         Assert.True(Written(file + ".bak"));
+        Assert.Equal(first, File.ReadAllText(file + ".bak")); // the last file is kept as the backup
 
         // The console command and the Open filters button open the window once it is ready.
         s.Run("console maptracker");
@@ -203,6 +202,11 @@ public class StartJobsTests
         s.Run("config General Enabled true", "frames 1", "config \"Map categories\" \"Minimap: Portals\" false");
         Assert.Equal(7, Minimap.instance.AllPins.Count);
         Assert.False(Shown(Pin("Portal: Home")));
+        // Each map has its own category switch.
+        s.Run("map large");
+        Assert.True(Shown(Pin("Portal: Home")));
+        s.Run("config \"Map categories\" \"Large map: Portals\" false");
+        Assert.True(!Shown(Pin("Portal: Home")) && Shown(Pin("Burial Chambers")));
     }
 
     [Fact]
