@@ -54,10 +54,34 @@ public class StartJobsTests
         Assert.Contains("drawn Detection radius: 20 m; value 20", s.Run("draw \"Detection radius\" slide 20", "frames 20"));
         Assert.DoesNotContain("Copper deposit", Names()); // 36 m away
         Assert.Contains("drawn Detection radius: Line of sight; value 0", s.Run("draw \"Detection radius\" slide 0"));
-        Assert.True(Plugin.Instance.SightDetection);
+        // In view but behind the rock ahead and behind the mist to its left, until the player walks to a clear view.
+        bool At(float x, float z) => Minimap.instance.AllPins.Any(p => p.m_pos == new Vector3(x, 0f, z) && Shown(p));
+        s.Run("spawn MineRock_Copper 0 14", "spawn MineRock_Copper -16 16", "frames 30");
+        Assert.False(At(0f, 14f) || At(-16f, 16f));
+        s.Run("move 8 0"); s.Until(() => At(0f, 14f));
+        Assert.True(At(0f, 14f) && !At(-16f, 16f));
+        s.Run("move -16 8"); s.Until(() => At(-16f, 16f));
+        Assert.True(At(-16f, 16f));
         s.Run("draw \"Detection radius\" slide 301", "frames 20");
         Assert.Contains("Copper deposit", Names());
         Assert.Contains("Detection radius = 301", File.ReadAllText(s.ConfigFile("Belbevel.MapTracker.cfg")));
+    }
+
+    [Fact]
+    public void NamesStayEnglishInAnotherGameLanguage()
+    {
+        using var s = new ExampleSession();
+        s.Until(() => Pin("Copper deposit") != null && Pin("Burial Chambers") != null && Pin("Charred Fortress") != null).Run("config Notifications \"New dungeons\" true");
+        Assert.Contains("language German (of English, German); the game shows Graugnom, Hirsch, Wolf, Dvergr", s.Run("language German"));
+        Assert.Contains("Greydwarf", Names());
+        Assert.Contains("Copper deposit", Names());
+        s.Run("spawn Crypt2 100 100", "frames 20");
+        Assert.Contains("Title \"Discovered\"\n    Name \"Burial Chambers\"", s.Run("ui hudroot").Replace("\r", ""));
+        Assert.Contains("Label \"Copper deposit\"", s.Run("console maptracker", "ui Rows"));
+        // A language no file holds loads English, as does choosing it.
+        Assert.Contains("language English (of English, German); the game shows Greydwarf, Deer", s.Run("language Klingon"));
+        s.Run("language German");
+        Assert.Contains("the game shows Greydwarf", s.Run("language English"));
     }
 
     [Fact]
