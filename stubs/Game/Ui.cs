@@ -26,8 +26,8 @@ public class Localization
     }
     // The languages named in the files' headers, after the key column.
     public List<string> GetLanguages() => m_localizationSettings.Localizations
-        .SelectMany(file => new StringReader(file.text).ReadLine()?.Split(',').Skip(1) ?? Enumerable.Empty<string>())
-        .Select(name => name.Trim().Trim('"')).Distinct().ToList();
+        .SelectMany(file => Header(new StringReader(file.text).ReadLine()).Skip(1)).Distinct().ToList();
+    private static List<string> Header(string line) => (line ?? "").Split(',').Select(name => name.Trim().Trim('"')).ToList();
     // As the settings menu: loads the words of the language from every file; a language no file holds loads English.
     public void SetLanguage(string language)
     {
@@ -36,8 +36,7 @@ public class Localization
         foreach (var file in m_localizationSettings.Localizations)
         {
             var reader = new StringReader(file.text);
-            var header = reader.ReadLine()?.Split(',').Select(name => name.Trim().Trim('"')).ToList();
-            int column = header?.IndexOf(m_language) ?? -1;
+            int column = Header(reader.ReadLine()).IndexOf(m_language);
             if (column < 1) continue;
             // A word missing in the language keeps its English one.
             foreach (var row in DoQuoteLineSplit(reader))
