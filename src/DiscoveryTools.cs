@@ -302,9 +302,10 @@ namespace MapTracker
                     if (sharedObject != searched) { sharedObject = searched; tracking.SettingsChanged(); }
                     if (sharedObject != null)
                     {
-                        // The shared target follows its object's position and entry.
+                        // The shared target follows its object's position, and its entry unless a
+                        // saved catalog definition takes precedence, as at selection.
                         sharedTarget.position = sharedObject.position;
-                        sharedTarget.entry = sharedObject.entry;
+                        sharedTarget.entry = host.Catalog.GetSavedDefinition(sharedObjectType) ?? sharedObject.entry;
                     }
                 }
             }

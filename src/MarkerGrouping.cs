@@ -113,9 +113,9 @@ namespace MapTracker
             // Names are deduplicated and capped at 12. The ellipsis follows the member count, so
             // 15 same-named members show one name and "…".
             tooltip.transform.SetAsLastSibling(); var names = members.Select(name).Distinct().Take(12).ToList(); var text = Plugin.Text("Объектов: ", "Objects: ") + members.Count + "\n" + string.Join("\n", names.ToArray()) + (members.Count > 12 ? "\n…" : ""); if (tooltipText.text != text) tooltipText.text = text;
-            // Each name line and the count line take 24 units, plus 36 for padding: three names
-            // give 24*4+36 = 132.
-            var rect = (RectTransform)tooltip.transform; float height = 24 * (names.Count + 1) + 36; rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(.5f, .5f);
+            // Each name line, the count line and the ellipsis line take 24 units, plus 36 for
+            // padding: three names give 24*4+36 = 132.
+            var rect = (RectTransform)tooltip.transform; float height = 24 * (names.Count + 1 + (members.Count > 12 ? 1 : 0)) + 36; rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(.5f, .5f);
             var parent = owner as RectTransform; var parentCanvas = owner.GetComponentInParent<Canvas>()?.rootCanvas; var parentCamera = parentCanvas != null && parentCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? parentCanvas.worldCamera : null;
             Vector2 local; if (parent == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screen, parentCamera, out local)) { tooltip.SetActive(false); return; }
             // Any change in zoom, map rect, name sizes, or member ids, positions or names alters

@@ -15,7 +15,7 @@ namespace MapTracker
 
         internal void Apply(GameObject target, bool visible)
         {
-            // Switching targets disposes the old one first, which deactivates that name object and
+            // Switching targets disposes the old one first, which restores that name object and
             // removes its CanvasGroup.
             if (root != target)
             {
@@ -26,15 +26,14 @@ namespace MapTracker
                 if (root != null) { mask = root.AddComponent<CanvasGroup>(); mask.interactable = false; mask.blocksRaycasts = false; }
             }
             if (mask != null && mask.alpha != (visible ? 1 : 0)) mask.alpha = visible ? 1 : 0;
-            // Only showing reactivates the object, undoing a deactivation from Dispose or
-            // elsewhere.
+            // Only showing reactivates the object, undoing a deactivation from elsewhere.
             if (root != null && visible && !root.activeSelf) root.SetActive(true);
         }
 
         public void Dispose()
         {
-            // After Dispose the name object stays inactive, not visible.
-            if (root != null) root.SetActive(false);
+            // After Dispose the name object is active and fully visible again.
+            if (root != null) root.SetActive(true);
             if (mask != null) { mask.alpha = 1f; UnityEngine.Object.Destroy(mask); }
             root = null; mask = null;
         }

@@ -216,6 +216,8 @@ namespace MapTracker
                 existing.nameCache = null;
                 if (incoming.entry != null)
                     existing.entry = incoming.entry;
+                // Position and entry may have changed; Add re-keys the record only if its cells differ.
+                index?.Add(existing);
             }
             if (existing.entry?.dungeon == true || incoming.entry?.dungeon == true)
                 DungeonProgress.Merge(existing, incoming);

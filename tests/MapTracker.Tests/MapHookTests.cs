@@ -116,6 +116,10 @@ public class MapHookTests
         Assert.True(LabelShown(Pin("Portal: Home")));
         s.Run("scroll -7");
         Assert.False(LabelShown(Pin("Portal: Home")));
+        // A name helper handed another name object gives the first one back shown.
+        var name = new GameObject("PinName"); var helper = new NativeNameVisibility();
+        helper.Apply(name, false); helper.Apply(new GameObject("PinName"), false);
+        Assert.True(name.activeSelf && name.GetComponent<CanvasGroup>().alpha == 1f);
     }
 
     [Fact]
