@@ -191,13 +191,13 @@ namespace MapTracker
             {
                 // Keep this computer's existing anchor when another screen has
                 // not finished loading the same dungeon yet. Otherwise adopt it.
-                bool imperfectApproach = existing.dungeonOrigin.HasValue &&
+                bool keepAnchor = existing.dungeonOrigin.HasValue &&
                     !incoming.dungeonOrigin.HasValue &&
                     ((existing.dungeonAliases != null &&
                         existing.dungeonAliases.Contains(incoming.id)) ||
                     (DungeonDiscoveries.Close(incoming.position, existing.dungeonOrigin.Value) &&
                         !DungeonDiscoveries.Close(existing.position, existing.dungeonOrigin.Value)));
-                if (!imperfectApproach)
+                if (!keepAnchor)
                     existing.position = incoming.position;
                 if (incoming.dungeonOrigin.HasValue)
                     existing.dungeonOrigin = incoming.dungeonOrigin;
@@ -285,9 +285,9 @@ namespace MapTracker
             // duplicates are merged into it.
             foreach (byte step in FrameWork.StableSort(ordered, count, PreparationEntry.Compare))
                 yield return step;
-            for (int start = 0; start < count; start++)
+            for (int i = 0; i < count; i++)
             {
-                MarkerRecord record = ordered[start].Record;
+                MarkerRecord record = ordered[i].Record;
                 if (MarkerLifetime.Current(records, record))
                 {
                     // Portals are indexed but never deduplicated by proximity.
@@ -548,7 +548,7 @@ namespace MapTracker
         {
             if (string.IsNullOrEmpty(type)) return null;
             Cell center = Key(type, position);
-            MarkerRecord seenFallback = null;
+            MarkerRecord sharedFallback = null;
             for (int dx = -1; dx <= 1; dx++)
                 for (int dy = -1; dy <= 1; dy++)
                     for (int dz = -1; dz <= 1; dz++)
@@ -562,10 +562,10 @@ namespace MapTracker
                             // Local records return at once; otherwise the first shared match is
                             // kept as fallback.
                             if (!candidate.shared) return candidate;
-                            seenFallback = seenFallback ?? candidate;
+                            sharedFallback = sharedFallback ?? candidate;
                         }
                     }
-            return seenFallback;
+            return sharedFallback;
         }
 
 
@@ -574,13 +574,13 @@ namespace MapTracker
         {
             // Without an origin this is the plain proximity lookup.
             if (!origin.HasValue) return Find(type, position);
-            MarkerRecord seenFallback = null;
+            MarkerRecord sharedFallback = null;
             foreach (MarkerRecord candidate in Candidates(type, position, origin))
             {
                 if (!candidate.shared) return candidate;
-                seenFallback = seenFallback ?? candidate;
+                sharedFallback = sharedFallback ?? candidate;
             }
-            return seenFallback;
+            return sharedFallback;
         }
 
         internal IEnumerable<MarkerRecord> Candidates(string type, Vector3 position, Vector3? origin)
