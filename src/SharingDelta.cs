@@ -29,7 +29,7 @@ namespace MapTracker
         /// <summary>
         /// Starts at -1 so the first Select always sees a changed count and clears the idle state.
         /// </summary>
-        private int emptyCount = -1;
+        private int lastRecordCount = -1;
         /// <summary>
         /// Optional hooks: Current drops urgent entries that no longer apply, Retained decides
         /// whether Commit keeps a snapshot, and Prepare runs on a record before it is compared.
@@ -81,9 +81,9 @@ namespace MapTracker
         {
             // A changed record count means markers were added or removed, so the empty-scan tally
             // restarts and the idle wait ends.
-            if (records.Count != emptyCount)
+            if (records.Count != lastRecordCount)
             {
-                emptyCount = records.Count;
+                lastRecordCount = records.Count;
                 emptyExamined = 0;
                 idleUntil = 0f;
             }
@@ -182,7 +182,7 @@ namespace MapTracker
             urgent.Clear();
             cursor = 0;
             emptyExamined = 0;
-            emptyCount = -1;
+            lastRecordCount = -1;
             idleUntil = 0f;
         }
 
