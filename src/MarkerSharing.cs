@@ -276,17 +276,17 @@ namespace MapTracker
         {
             foreach (SharingPeer peer in peers.Values) peer.Static.Forget(id);
         }
-        internal void SendNavigationTarget(Vector3 position, string name, string @type = null, string objectId = null)
+        internal void SendNavigationTarget(Vector3 position, string name, string type = null, string objectId = null)
         {
             float now = Time.realtimeSinceStartup;
             NavigationShare share = new NavigationShare { world = world,
-                name = NavigationShare.Caption(name), position = position, type = @type, objectId = objectId };
+                name = NavigationShare.Caption(name), position = position, type = type, objectId = objectId };
             if (rpc == null || now < nextTargetSend
                 || !NavigationShare.Allowed(share, world, host.Enabled.Value, host.ShareMarkers.Value)) return;
             foreach (SharingPeer peer in peers.Values)
                 if (now - peer.Seen <= 90f && peer.AcceptsTargets) peer.Target = share;
             // The target is also applied locally.
-            host.Tracking.Discoveries.SelectSharedTarget(Minimap.instance, position, share.name, @type, objectId);
+            host.Tracking.Discoveries.SelectSharedTarget(Minimap.instance, position, share.name, type, objectId);
             nextTargetSend = now + .5f;
         }
         private void ReceiveData(long sender, string json)
