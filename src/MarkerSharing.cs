@@ -178,9 +178,9 @@ namespace MapTracker
                 string json = DataJson.WriteNetwork(packet);
                 // Drop markers from the end until the JSON fits in 4096 bytes, always keeping at
                 // least one. If a single marker is still too large, no sequence number is used.
-                while (System.Text.Encoding.UTF8.GetByteCount(json) > 4096 && packet.markers?.Count > 1)
+                while (System.Text.Encoding.UTF8.GetByteCount(json) > SharingBudget.PacketBytes && packet.markers?.Count > 1)
                 { packet.markers.RemoveAt(packet.markers.Count - 1); json = DataJson.WriteNetwork(packet); }
-                if (System.Text.Encoding.UTF8.GetByteCount(json) <= 4096)
+                if (System.Text.Encoding.UTF8.GetByteCount(json) <= SharingBudget.PacketBytes)
                 {
                     // The packet becomes pending even if this Send is refused, and the pending
                     // branch above retries it.
@@ -198,13 +198,13 @@ namespace MapTracker
         private static bool Congested()
         {
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
-                if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= 4096) return true;
+                if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= SharingBudget.SocketQueueBytes) return true;
             return false;
         }
         private bool Send(long destination, string method, string json, float now, SharingPeer peer)
         {
             // Allow 128 bytes of overhead per message. A 3000-byte JSON reserves 3128.
-            int bytes = System.Text.Encoding.UTF8.GetByteCount(json) + 128;
+            int bytes = System.Text.Encoding.UTF8.GetByteCount(json) + SharingBudget.EnvelopeBytes;
             // Reserve before sending so several calls in one frame cannot
             // oversubscribe the directed channel.
             if (!budget.Allows(bytes, now) || (peer != null && !peer.Budget.Allows(bytes, now))) return false;
@@ -340,8 +340,8 @@ namespace MapTracker
                         if (packet.markers == null || packet.markers.Count > 8
                             || (packet.kind != "discoveries" && packet.kind != "creatures")) return;
                         // The creature lease must be between 30 and 180 seconds.
-                        if (packet.kind == "creatures" && (packet.creatureLeaseSeconds < 30
-                            || packet.creatureLeaseSeconds > 180)) return;
+                        if (packet.kind == "creatures" && (packet.creatureLeaseSeconds < CreatureSharingLease.Minimum
+                            || packet.creatureLeaseSeconds > CreatureSharingLease.Maximum)) return;
                         if (packet.kind == "discoveries" && host.ShareMarkers.Value)
                             host.Tracking.ReceiveDiscoveries(item.Peer, packet.markers);
                         else if (packet.kind == "creatures" && host.ShareCreatures.Value)

@@ -17,9 +17,9 @@ namespace MapTracker
         /// </summary>
         internal bool Enqueue(long peer, string json)
         {
-            if (string.IsNullOrEmpty(json) || json.Length > 4096 || queuedPeers.Contains(peer)) return false;
+            if (string.IsNullOrEmpty(json) || json.Length > SharingBudget.PacketBytes || queuedPeers.Contains(peer)) return false;
             int size = Encoding.UTF8.GetByteCount(json);
-            if (size > 4096 || bytes + size > 65536 || messages.Count >= 32) return false;
+            if (size > SharingBudget.PacketBytes || bytes + size > 65536 || messages.Count >= 32) return false;
             messages.Enqueue(new Item { Peer = peer, Json = json, Bytes = size });
             queuedPeers.Add(peer);
             bytes += size;
