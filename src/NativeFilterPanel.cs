@@ -27,7 +27,7 @@ namespace MapTracker
 
         private sealed class ListView
         {
-            internal RectTransform Content; internal float Width, Height;
+            internal RectTransform Content; internal float Width, RowHeight;
             internal Func<Transform, Row> Create; internal readonly List<Row> Rows = new List<Row>();
         }
 
@@ -286,7 +286,7 @@ namespace MapTracker
             var scroll = image.gameObject.AddComponent<ScrollRect>();
             var content = At(Make("Content", image.transform), 0, 0, w, 0);
             scroll.content = content; scroll.horizontal = false; scroll.vertical = true; scroll.scrollSensitivity = 30f;
-            return new ListView { Content = content, Width = w, Height = rowHeight, Create = create };
+            return new ListView { Content = content, Width = w, RowHeight = rowHeight, Create = create };
         }
 
         private static Row NewRow(Transform parent, float w, float h)
@@ -312,11 +312,11 @@ namespace MapTracker
             for (int i = 0; i < items.Count; i++)
             {
                 if (i == list.Rows.Count) list.Rows.Add(list.Create(list.Content));
-                At(list.Rows[i].Go, 0, i * list.Height, list.Width, list.Height);
+                At(list.Rows[i].Go, 0, i * list.RowHeight, list.Width, list.RowHeight);
                 bind(list.Rows[i], items[i]);
             }
             while (list.Rows.Count > items.Count) Drop(list.Rows, list.Rows.Count - 1);
-            list.Content.sizeDelta = new Vector2(list.Width, items.Count * list.Height);
+            list.Content.sizeDelta = new Vector2(list.Width, items.Count * list.RowHeight);
         }
 
         private static void Drop(List<Row> rows, int index)
