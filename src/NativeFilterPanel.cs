@@ -65,7 +65,7 @@ namespace MapTracker
         private string shareError, lastNotice;
         private PresetTransfer.Incoming promptOffer;
         private Row hovered;
-        private float nextRecipients, noticeUntil;
+        private float nextRecipientCheck, noticeUntil;
 
         internal NativeFilterPanel(FilterWindow owner) { window = owner; }
 
@@ -418,9 +418,9 @@ namespace MapTracker
                 row.Data = group; row.Go.name = row.Text.text = FilterWindow.GroupName(group);
                 Paint(row.A, group == window.Category);
             });
-            bool category = window.Category != "";
-            mapCategories.gameObject.SetActive(category); minimapToggle.gameObject.SetActive(category); largeMapToggle.gameObject.SetActive(category);
-            if (category)
+            bool oneCategory = window.Category != "";
+            mapCategories.gameObject.SetActive(oneCategory); minimapToggle.gameObject.SetActive(oneCategory); largeMapToggle.gameObject.SetActive(oneCategory);
+            if (oneCategory)
             {
                 mapCategories.text = FilterWindow.GroupName(window.Category) + " shown on:";
                 Paint(minimapToggle, Host.MapCategories.Visible(window.Category, false));
@@ -673,7 +673,7 @@ namespace MapTracker
             shareRoot.transform.SetAsLastSibling();
             // Opening the list checks compatibility again.
             Host.PresetSharing.CheckRecipients(true);
-            nextRecipients = 0f;
+            nextRecipientCheck = 0f;
         }
 
         private void CloseShare()
@@ -751,7 +751,7 @@ namespace MapTracker
             var recipient = (PresetSharing.Recipient)row.Data;
             try { shareError = Host.PresetSharing.Send(recipient.Id, sharedPreset) ? null : "This player can't receive presets now."; }
             catch (Exception e) { shareError = e.Message; Host.Report("Preset sharing failed", e); }
-            nextRecipients = 0f;
+            nextRecipientCheck = 0f;
         }
 
         private void BuildPrompt()
@@ -799,9 +799,9 @@ namespace MapTracker
 
             if (Shown(shareRoot))
             {
-                if (now >= nextRecipients)
+                if (now >= nextRecipientCheck)
                 {
-                    nextRecipients = now + 0.5f;
+                    nextRecipientCheck = now + 0.5f;
                     Host.PresetSharing.CheckRecipients();
                     var list = Host.PresetSharing.Recipients();
                     bool busy = transfer.Busy;
