@@ -49,10 +49,10 @@ internal sealed class MapFilterButton
         rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
 
         var image = root.GetComponent<Image>();
-        var nativePin = nativePanel != null ? nativePanel.GetComponent<Image>() : null;
+        var panelImage = nativePanel != null ? nativePanel.GetComponent<Image>() : null;
         // Fallback: take the first Image in the panel at least as large as the owner, skipping the
         // owner's own subtree and the boss icon's subtree.
-        if (nativePin == null && nativePanel != null)
+        if (panelImage == null && nativePanel != null)
         {
             foreach (var candidate in nativePanel.GetComponentsInChildren<Image>(true))
             {
@@ -63,16 +63,16 @@ internal sealed class MapFilterButton
                 if (bounds.width >= owner.rectTransform.rect.width &&
                     bounds.height >= owner.rectTransform.rect.height)
                 {
-                    nativePin = candidate;
+                    panelImage = candidate;
                     break;
                 }
             }
         }
-        image.sprite = nativePin != null ? nativePin.sprite : null;
-        image.type = nativePin != null ? nativePin.type : Image.Type.Simple;
-        image.material = nativePin != null ? nativePin.material : null;
+        image.sprite = panelImage != null ? panelImage.sprite : null;
+        image.type = panelImage != null ? panelImage.type : Image.Type.Simple;
+        image.material = panelImage != null ? panelImage.material : null;
         // Without a native image, a dark translucent fill is used.
-        image.color = nativePin != null ? nativePin.color : new Color(0.15f, 0.15f, 0.15f, 0.85f);
+        image.color = panelImage != null ? panelImage.color : new Color(0.15f, 0.15f, 0.15f, 0.85f);
         image.raycastTarget = true;
 
         var button = root.GetComponent<Button>();
@@ -148,8 +148,8 @@ internal sealed class MapFilterButton
                 height = Mathf.Clamp(panelBounds.height * 0.5f, skullBounds.height, skullBounds.height * 1.6f);
             top = Mathf.Max(top, panelBounds.yMax);
         }
-        var skull = map.m_selectedIconBoss?.transform.parent as RectTransform;
-        if (skull != null) top = Mathf.Max(top, InParent(skull, rect.parent).yMax);
+        var bossIcon = map.m_selectedIconBoss?.transform.parent as RectTransform;
+        if (bossIcon != null) top = Mathf.Max(top, InParent(bossIcon, rect.parent).yMax);
         // The button sits 8 units above the highest top edge found.
         var desired = new Vector2(centerX, top + height * 0.5f + 8f);
         if (map.m_mapImageLarge != null)
