@@ -446,22 +446,22 @@ namespace MapTracker
             }
         }
 
-        void Shape(UnityEngine.UI.VertexHelper mesh, UnityEngine.Color shade, params float[] p)
+        void Shape(UnityEngine.UI.VertexHelper mesh, UnityEngine.Color fill, params float[] p)
         {
             int first = mesh.currentVertCount;
             for (int i = 0; i < p.Length; i += 2)
-                mesh.AddVert(center + new Vector2(p[i], p[i + 1]) * scale, shade, Vector4.zero);
+                mesh.AddVert(center + new Vector2(p[i], p[i + 1]) * scale, fill, Vector4.zero);
             // Triangulates as a fan from the first vertex, so n points give n-2 triangles. The
             // outline must be visible from its first point to fill correctly.
             for (int i = 1; i < p.Length / 2 - 1; i++) mesh.AddTriangle(first, first + i, first + i + 1);
         }
 
-        void Bar(UnityEngine.UI.VertexHelper mesh, UnityEngine.Color shade, float x1, float y1, float x2, float y2, float width)
+        void Bar(UnityEngine.UI.VertexHelper mesh, UnityEngine.Color fill, float x1, float y1, float x2, float y2, float width)
         {
             var a = new Vector2(x1, y1); var b = new Vector2(x2, y2);
             // Half-width perpendicular offset. For a=(0,0), b=(1,0) and width .2, n=(0,.1).
             var n = new Vector2(-(b - a).y, (b - a).x).normalized * width * .5f;
-            Shape(mesh, shade, (a + n).x, (a + n).y, (b + n).x, (b + n).y, (b - n).x, (b - n).y, (a - n).x, (a - n).y);
+            Shape(mesh, fill, (a + n).x, (a + n).y, (b + n).x, (b + n).y, (b - n).x, (b - n).y, (a - n).x, (a - n).y);
         }
     }
 }
