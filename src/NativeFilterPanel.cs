@@ -27,7 +27,7 @@ namespace MapTracker
 
         private sealed class ListView
         {
-            internal RectTransform Content; internal float Width, Height;
+            internal RectTransform Content; internal float Width, RowHeight;
             internal Func<Transform, Row> Create; internal readonly List<Row> Rows = new List<Row>();
         }
 
@@ -65,7 +65,7 @@ namespace MapTracker
         private string shareError, lastNotice;
         private PresetTransfer.Incoming promptOffer;
         private Row hovered;
-        private float nextRecipients, noticeUntil;
+        private float nextRecipientCheck, noticeUntil;
 
         internal NativeFilterPanel(FilterWindow owner) { window = owner; }
 
@@ -286,7 +286,7 @@ namespace MapTracker
             var scroll = image.gameObject.AddComponent<ScrollRect>();
             var content = At(Make("Content", image.transform), 0, 0, w, 0);
             scroll.content = content; scroll.horizontal = false; scroll.vertical = true; scroll.scrollSensitivity = 30f;
-            return new ListView { Content = content, Width = w, Height = rowHeight, Create = create };
+            return new ListView { Content = content, Width = w, RowHeight = rowHeight, Create = create };
         }
 
         private static Row NewRow(Transform parent, float w, float h)
@@ -312,11 +312,11 @@ namespace MapTracker
             for (int i = 0; i < items.Count; i++)
             {
                 if (i == list.Rows.Count) list.Rows.Add(list.Create(list.Content));
-                At(list.Rows[i].Go, 0, i * list.Height, list.Width, list.Height);
+                At(list.Rows[i].Go, 0, i * list.RowHeight, list.Width, list.RowHeight);
                 bind(list.Rows[i], items[i]);
             }
             while (list.Rows.Count > items.Count) Drop(list.Rows, list.Rows.Count - 1);
-            list.Content.sizeDelta = new Vector2(list.Width, items.Count * list.Height);
+            list.Content.sizeDelta = new Vector2(list.Width, items.Count * list.RowHeight);
         }
 
         private static void Drop(List<Row> rows, int index)
@@ -418,9 +418,9 @@ namespace MapTracker
                 row.Data = group; row.Go.name = row.Text.text = FilterWindow.GroupName(group);
                 Paint(row.A, group == window.Category);
             });
-            bool category = window.Category != "";
-            mapCategories.gameObject.SetActive(category); minimapToggle.gameObject.SetActive(category); largeMapToggle.gameObject.SetActive(category);
-            if (category)
+            bool oneCategory = window.Category != "";
+            mapCategories.gameObject.SetActive(oneCategory); minimapToggle.gameObject.SetActive(oneCategory); largeMapToggle.gameObject.SetActive(oneCategory);
+            if (oneCategory)
             {
                 mapCategories.text = FilterWindow.GroupName(window.Category) + " shown on:";
                 Paint(minimapToggle, Host.MapCategories.Visible(window.Category, false));
@@ -673,7 +673,7 @@ namespace MapTracker
             shareRoot.transform.SetAsLastSibling();
             // Opening the list checks compatibility again.
             Host.PresetSharing.CheckRecipients(true);
-            nextRecipients = 0f;
+            nextRecipientCheck = 0f;
         }
 
         private void CloseShare()
@@ -751,7 +751,7 @@ namespace MapTracker
             var recipient = (PresetSharing.Recipient)row.Data;
             try { shareError = Host.PresetSharing.Send(recipient.Id, sharedPreset) ? null : "This player can't receive presets now."; }
             catch (Exception e) { shareError = e.Message; Host.Report("Preset sharing failed", e); }
-            nextRecipients = 0f;
+            nextRecipientCheck = 0f;
         }
 
         private void BuildPrompt()
@@ -799,9 +799,9 @@ namespace MapTracker
 
             if (Shown(shareRoot))
             {
-                if (now >= nextRecipients)
+                if (now >= nextRecipientCheck)
                 {
-                    nextRecipients = now + 0.5f;
+                    nextRecipientCheck = now + 0.5f;
                     Host.PresetSharing.CheckRecipients();
                     var list = Host.PresetSharing.Recipients();
                     bool busy = transfer.Busy;
