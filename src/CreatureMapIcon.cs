@@ -54,8 +54,7 @@ internal sealed class CreatureMapIcon {
 		contour.enabled = contrast;
 		contour.Thickness = thickness;
 		head.sprite = sprite;
-		float value = size;
-		head.rectTransform.sizeDelta = new Vector2(value, value);
+		head.rectTransform.sizeDelta = new Vector2(size, size);
 	}
 
 	private static Image CreateImage(string name, RectTransform parent) {
