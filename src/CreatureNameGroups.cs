@@ -192,9 +192,9 @@ internal sealed class CreatureNearbyName : IDisposable {
 		}
 		Canvas canvas = root.GetComponentInParent<Canvas>()?.rootCanvas;
 		Camera camera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-		bool style = NameTextStyle.Apply(text, fontSize, true);
+		bool styleChanged = NameTextStyle.Apply(text, fontSize, true);
 		// A true result from NameTextStyle.Apply also forces a re-layout.
-		bool dirty = previousName != name || previousFontSize != fontSize || style;
+		bool dirty = previousName != name || previousFontSize != fontSize || styleChanged;
 		if (dirty) {
 			previousName = name;
 			previousFontSize = fontSize;

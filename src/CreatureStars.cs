@@ -45,8 +45,8 @@ internal sealed class CreatureStars {
 		previousSize = size;
 		root.gameObject.SetActive(true);
 		// Each star is half the marker's diameter, at least 4 units.
-		float star = Mathf.Max(4f, size * 0.5f);
-		root.sizeDelta = new Vector2(star * stars, star);
+		float starSize = Mathf.Max(4f, size * 0.5f);
+		root.sizeDelta = new Vector2(starSize * stars, starSize);
 		row.Count = stars;
 		row.SetVerticesDirty();
 	}

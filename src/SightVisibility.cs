@@ -114,8 +114,8 @@ namespace MapTracker
             // Do not accept a partial hit list at capacity: remaining colliders
             // behind these unordered results may contain an opaque blocker.
             if (count == hits.Length) return false;
-            float ownership = float.MaxValue;
-            float opaque = float.MaxValue;
+            float nearestTarget = float.MaxValue;
+            float nearestBlocker = float.MaxValue;
             for (int index = 0; index < count; index++)
             {
                 Transform transform = hits[index].collider.transform;
@@ -123,11 +123,11 @@ namespace MapTracker
                 // more than 0.02 behind the nearest other blocker.
                 if (transform.IsChildOf(playerRoot)) continue;
                 if (transform.IsChildOf(objectRoot))
-                    ownership = Mathf.Min(ownership, hits[index].distance);
+                    nearestTarget = Mathf.Min(nearestTarget, hits[index].distance);
                 else
-                    opaque = Mathf.Min(opaque, hits[index].distance);
+                    nearestBlocker = Mathf.Min(nearestBlocker, hits[index].distance);
             }
-            return opaque == float.MaxValue || ownership <= opaque + 0.02f;
+            return nearestBlocker == float.MaxValue || nearestTarget <= nearestBlocker + 0.02f;
         }
     }
 }
