@@ -13,18 +13,18 @@ internal sealed class MapCategoryVisibility
 
     internal void Register(string category)
     {
-        var descriptions = new[]
+        var mapNames = new[]
         {
             "Minimap",
             "Large map"
         };
-        for (var d = 0; d < descriptions.Length; d++)
+        for (var i = 0; i < mapNames.Length; i++)
         {
-            var key = descriptions[d] + ": " + category;
+            var key = mapNames[i] + ": " + category;
             // Registering a category twice is a no-op, so each key is bound only once.
             if (!entries.ContainsKey(key))
                 entries.Add(key, config.Bind("Map categories", key, true,
-                    new ConfigDescription("Show this category on the " + descriptions[d].ToLowerInvariant() +
+                    new ConfigDescription("Show this category on the " + mapNames[i].ToLowerInvariant() +
                         ". Discovery and saved locations are unaffected.", null,
                         new ConfigurationManagerAttributes { Browsable = false })));
         }
