@@ -226,11 +226,11 @@ namespace MapTracker
             // On the large map the caption sits near the bottom-left of the map root; on the
             // minimap it sits just below the viewport's bottom-right corner.
             float requestedLift = shared && paired ? 50f : 0f;
-            var minimapViewport = (large ? map.m_largeRoot.transform : map.m_smallRoot.transform) as RectTransform;
+            var viewport = (large ? map.m_largeRoot.transform : map.m_smallRoot.transform) as RectTransform;
             if (large) text.rectTransform.anchoredPosition = new Vector2(
                 parent.rect.xMin + 24f + (NavigationTargetIcon.HasIcon(target) ? 36 : 0), parent.rect.yMin + 70f + requestedLift) - parent.rect.center;
-            else if (minimapViewport != null) text.rectTransform.position = minimapViewport.TransformPoint(
-                new Vector3(minimapViewport.rect.xMax, minimapViewport.rect.yMin - 6f - requestedLift, 0f));
+            else if (viewport != null) text.rectTransform.position = viewport.TransformPoint(
+                new Vector3(viewport.rect.xMax, viewport.rect.yMin - 6f - requestedLift, 0f));
 
             // The caption text is rebuilt at most every 0.2 seconds.
             if (Time.realtimeSinceStartup < nextUpdate) return;
