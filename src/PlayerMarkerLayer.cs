@@ -58,16 +58,16 @@ namespace MapTracker
                 if (canvas == null || marker == null) return;
                 // The search starts from the parent, so the marker's own canvas is not found as
                 // the parent.
-                Canvas parent = marker.parent == null ? null : marker.parent.GetComponentInParent<Canvas>()?.rootCanvas;
-                if (raised && parent != null)
+                Canvas rootCanvas = marker.parent == null ? null : marker.parent.GetComponentInParent<Canvas>()?.rootCanvas;
+                if (raised && rootCanvas != null)
                 {
                     if (!canvas.overrideSorting) canvas.overrideSorting = true;
                     // One order above the root canvas, on its sorting layer. A root order of 5
                     // gives 6.
-                    if (canvas.sortingOrder != parent.sortingOrder + 1)
-                        canvas.sortingOrder = parent.sortingOrder + 1;
-                    if (canvas.sortingLayerID != parent.sortingLayerID)
-                        canvas.sortingLayerID = parent.sortingLayerID;
+                    if (canvas.sortingOrder != rootCanvas.sortingOrder + 1)
+                        canvas.sortingOrder = rootCanvas.sortingOrder + 1;
+                    if (canvas.sortingLayerID != rootCanvas.sortingLayerID)
+                        canvas.sortingLayerID = rootCanvas.sortingLayerID;
                 }
                 else Restore();
             }
