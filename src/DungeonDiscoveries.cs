@@ -259,8 +259,8 @@ namespace MapTracker
                 };
                 yield return 0;
             }
-            foreach (var quantum in FrameWork.StableSort(entrances, entrances.Length, ComparePreparation))
-                yield return quantum;
+            foreach (var step in FrameWork.StableSort(entrances, entrances.Length, ComparePreparation))
+                yield return step;
             var retained = new List<MarkerRecord>();
             foreach (var prepared in entrances)
             {
