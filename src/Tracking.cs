@@ -24,18 +24,18 @@ internal sealed class Tracking : IDisposable
     private const BindingFlags GameMembers = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     private static readonly FieldInfo Instances = typeof(ZNetScene).GetField("m_instances",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
 
     private static readonly FieldInfo NativePins = typeof(Minimap).GetField("m_pins",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
     private static readonly FieldInfo PinUpdateRequired = typeof(Minimap).GetField("m_pinUpdateRequired",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
 
     // Native status methods avoid reading private Valheim drop fields through reflection.
     private static readonly MethodInfo RockEmpty = typeof(MineRock).GetMethod("AllDestroyed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+        GameMembers, null, Type.EmptyTypes, null);
     private static readonly MethodInfo Rock5Empty = typeof(MineRock5).GetMethod("AllDestroyed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+        GameMembers, null, Type.EmptyTypes, null);
     /// <summary>
     /// Records are keyed by ZDO id text in "sector:uniqueId" form.
     /// </summary>
@@ -703,7 +703,7 @@ internal sealed class Tracking : IDisposable
         // require an origin, an origin no more than 100 from the position, ids and types of at
         // most 256 characters, finite positions with |x| and |z| up to 20000 and |y| up to 3000,
         // and a revision in [0, long.MaxValue).
-        if (record.dungeonAliases != null && (record.dungeonAliases.Length > 8 ||
+        if (record.dungeonAliases != null && (record.dungeonAliases.Length > DungeonDiscoveries.MaxAliases ||
             !record.dungeonOrigin.HasValue || record.dungeonAliases.Any(id => string.IsNullOrEmpty(id) || id.Length > 64))) return false;
         if (record.dungeonOrigin.HasValue && (!PlayerNavigation.Finite(record.dungeonOrigin.Value) ||
             Vector3.Distance(record.dungeonOrigin.Value, record.position) > 100f)) return false;
@@ -1324,7 +1324,7 @@ internal sealed class Tracking : IDisposable
         if (!host.Enabled.Value || !Ready || chest == null) return;
         ZDO chestZdo = chest.GetComponent<ZNetView>()?.GetZDO();
         // Only the charred fortress chest counts, and only while its in-use value is 1.
-        if (chestZdo == null || chestZdo.GetPrefab() != "TreasureChest_charredfortress".GetStableHashCode() ||
+        if (chestZdo == null || chestZdo.GetPrefab() != FortressVisit.Chest.GetStableHashCode() ||
             chestZdo.GetInt(ZDOVars.s_inUse, 0) != 1) return;
         Location location = Location.GetLocation(chest.transform.position, true);
         ZNetView proxy = location != null ? location.GetComponentInParent<ZNetView>() : null;
@@ -1332,12 +1332,12 @@ internal sealed class Tracking : IDisposable
         if (proxyZdo == null || proxyZdo.GetPrefab() != "LocationProxy".GetStableHashCode() ||
             proxyZdo.GetInt(ZDOVars.s_location, 0) != "CharredFortress".GetStableHashCode()) return;
         string id = proxyZdo.m_uid.ToString();
-        if (!records.TryGetValue(id, out MarkerRecord record) || record.type != "location:CharredFortress")
+        if (!records.TryGetValue(id, out MarkerRecord record) || record.type != FortressVisit.Type)
         {
             // Observing with confirmation bypasses the distance and sight checks so a fortress not
             // yet scanned can still be recorded.
             Observe(proxyZdo, proxy, true);
-            if (!records.TryGetValue(id, out record) || record.type != "location:CharredFortress") return;
+            if (!records.TryGetValue(id, out record) || record.type != FortressVisit.Type) return;
         }
         // Nothing is saved or refreshed when the visit mark reports no change.
         if (!FortressVisit.Mark(record, true)) return;
