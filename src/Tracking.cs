@@ -327,7 +327,7 @@ internal sealed class Tracking : IDisposable
         // with at most ten map refreshes per second.
         bool movingPin = false;
         foreach (MarkerRecord record in dynamicRecords)
-            if (record.@dynamic && record.pin != null && record.character != null)
+            if (record.dynamic && record.pin != null && record.character != null)
             {
                 Vector3 current = record.character.transform.position;
                 record.position = current;
@@ -919,7 +919,7 @@ internal sealed class Tracking : IDisposable
                 if (showHead) diameter = inflated ? host.LargeMapCreatureIconSize.Value :
                     host.MinimapCreatureIconSize.Value;
                 SetPinSize(pin.m_uiElement, diameter);
-                if (pin.m_iconElement != null) ((Behaviour)pin.m_iconElement).enabled = !showHead;
+                if (pin.m_iconElement != null) pin.m_iconElement.enabled = !showHead;
                 record.creatureIcon ??= new CreatureMapIcon();
                 record.creatureIcon.Update(pin.m_uiElement, creatureSprite, diameter, showHead,
                     host.ContrastCreatureIcons.Value, host.CreatureOutlineThickness.Value);
@@ -1090,7 +1090,7 @@ internal sealed class Tracking : IDisposable
             mapCanvas.worldCamera : null;
         // Box 0 is the player's own area, so names are offset by one in the selection result.
         nearbyNameBoxes.Add(MarkerPresentation.PlayerArea(map, false, cam, mapCanvas != null ? mapCanvas.scaleFactor : 1f));
-        LabelBox areaBox = MarkerPresentation.MapArea(((Graphic)map.m_mapImageSmall).rectTransform, cam);
+        LabelBox areaBox = MarkerPresentation.MapArea(map.m_mapImageSmall.rectTransform, cam);
         int inside = 0;
         for (int i = 0; i < nearbyNames.Count; i++)
         {
