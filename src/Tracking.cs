@@ -446,7 +446,7 @@ internal sealed class Tracking : IDisposable
         // Local observation takes over a shared record. With sight detection on, only a confirmed
         // sight line does so.
         if (record.shared && (!host.SightDetection || confirmedSightLine)) { record.shared = false; record.sourcePeer = 0L; if (!isSharedObject) dirty = true; }
-        TeleportWorld world = view.GetComponent<TeleportWorld>(); if (world != null) { string text = world.GetText(); if (record.portalTag != text) { record.portalTag = text; dirty = changed = true; } }
+        TeleportWorld teleportWorld = view.GetComponent<TeleportWorld>(); if (teleportWorld != null) { string text = teleportWorld.GetText(); if (record.portalTag != text) { record.portalTag = text; dirty = changed = true; } }
         if (record.position != pinPosition) { record.position = pinPosition; changed = true; if (!isSharedObject) dirty = true; }
         if (isLocation && entry.dungeon)
         {
@@ -746,7 +746,7 @@ internal sealed class Tracking : IDisposable
             int recordsBefore = records.Count;
             // These values are captured before ReceiveTracked, which can update the existing
             // record in place, so the change test below compares old against new.
-            bool newlyShared = existing == null; string portal = existing?.portalTag;
+            bool newlyShared = existing == null; string wasPortalTag = existing?.portalTag;
             bool wasCollected = existing?.collected ?? false; long wasPicked = existing?.pickedTime ?? 0L;
             bool wasCompleted = existing?.completed ?? false, wasVisited = existing?.visited ?? false;
             long wasRevision = existing?.completionRevision ?? 0L, wasAuthor = existing?.completionAuthor ?? 0L;
@@ -759,7 +759,7 @@ internal sealed class Tracking : IDisposable
                 Time.realtimeSinceStartup, candidateIndex, ForgetRecord, dungeonMatch);
             bool changed = newlyShared || records.Count != recordsBefore ||
                 wasOrigin != tracked.dungeonOrigin || !SharingDelta.SameAliases(wasAliases, tracked.dungeonAliases) ||
-                wasPosition != tracked.position || tracked.portalTag != portal ||
+                wasPosition != tracked.position || tracked.portalTag != wasPortalTag ||
                 tracked.collected != wasCollected || tracked.pickedTime != wasPicked ||
                 tracked.completed != wasCompleted || tracked.visited != wasVisited ||
                 tracked.completionRevision != wasRevision || tracked.completionAuthor != wasAuthor;
@@ -874,7 +874,7 @@ internal sealed class Tracking : IDisposable
         if (map == null || map != Minimap.instance) { ApplySharedPinVisibility(Minimap.instance); return; }
         // Native map callbacks rebuild pins from placement rules. Reapply those rules
         // immediately before any custom size or tint so filtered pins cannot flash visible.
-        bool large = map.m_mode == Minimap.MapMode.Large ? host.LargeMap.Value : host.SmallMap.Value;
+        bool modeEnabled = map.m_mode == Minimap.MapMode.Large ? host.LargeMap.Value : host.SmallMap.Value;
         RectTransform mapRect = map.m_mode == Minimap.MapMode.Large ? map.m_mapImageLarge.rectTransform : map.m_mapImageSmall.rectTransform;
         var mapCanvas = mapRect.GetComponentInParent<Canvas>()?.rootCanvas;
         Camera mapCamera = mapCanvas != null && mapCanvas.renderMode != RenderMode.ScreenSpaceOverlay ?
@@ -883,7 +883,7 @@ internal sealed class Tracking : IDisposable
         {
             Minimap.PinData pin = record.pin;
             if (pin?.m_uiElement == null) continue;
-            bool onMap = large && host.Enabled.Value && mapRect.gameObject.activeInHierarchy &&
+            bool onMap = modeEnabled && host.Enabled.Value && mapRect.gameObject.activeInHierarchy &&
                 (Discoveries.IsNavigationTarget(record) ||
                  host.MapCategories.Visible(record.entry.category, map.m_mode == Minimap.MapMode.Large)) &&
                 MarkerPresentation.OnMap(mapRect, mapCamera, pin.m_uiElement);
@@ -903,20 +903,20 @@ internal sealed class Tracking : IDisposable
                     record.favorite || Discoveries.IsTarget(record) ? new Color(1f, 0.8f, 0.25f) : Color.white;
             if (record.entry.creature)
             {
-                bool inflated = map.m_mode == Minimap.MapMode.Large;
-                float zoom = inflated ? map.LargeZoom : map.SmallZoom, base_ = inflated ? 0.1f : 0.01f;
+                bool largeMap = map.m_mode == Minimap.MapMode.Large;
+                float zoom = largeMap ? map.LargeZoom : map.SmallZoom, baseZoom = largeMap ? 0.1f : 0.01f;
                 // Size grows as zoom shrinks. On the large map zoom 0.1 gives 7 and zoom 0.025
                 // gives 14, clamped to 12. On the minimap zoom 0.01 gives 10 and 0.0025 gives 20,
                 // clamped to 16. The Max guard avoids division by zero.
-                float diameter = inflated ? Mathf.Clamp(7f * Mathf.Sqrt(base_ / Mathf.Max(zoom, 0.0001f)), 3f, 12f)
-                    : Mathf.Clamp(10f * Mathf.Sqrt(base_ / Mathf.Max(zoom, 0.0001f)), 6f, 16f);
+                float diameter = largeMap ? Mathf.Clamp(7f * Mathf.Sqrt(baseZoom / Mathf.Max(zoom, 0.0001f)), 3f, 12f)
+                    : Mathf.Clamp(10f * Mathf.Sqrt(baseZoom / Mathf.Max(zoom, 0.0001f)), 6f, 16f);
                 Sprite creatureSprite = record.entry.Icon;
-                bool showHead = creatureSprite != null && CreatureDisplay.ShowHead(inflated,
+                bool showHead = creatureSprite != null && CreatureDisplay.ShowHead(largeMap,
                     Player.m_localPlayer != null ? Utils.DistanceXZ(record.position, Player.m_localPlayer.transform.position) : float.MaxValue,
                     zoom, map.m_minZoom, map.m_showNamesZoom,
-                    inflated ? host.CreatureIcons.Value : host.MinimapCreatureIcons.Value);
+                    largeMap ? host.CreatureIcons.Value : host.MinimapCreatureIcons.Value);
                 // Head icons use the configured size instead of the zoom-based dot.
-                if (showHead) diameter = inflated ? host.LargeMapCreatureIconSize.Value :
+                if (showHead) diameter = largeMap ? host.LargeMapCreatureIconSize.Value :
                     host.MinimapCreatureIconSize.Value;
                 SetPinSize(pin.m_uiElement, diameter);
                 if (pin.m_iconElement != null) pin.m_iconElement.enabled = !showHead;
@@ -1165,13 +1165,13 @@ internal sealed class Tracking : IDisposable
     internal void HandleNavigationKey()
     {
         if (!NavigationAvailable()) return;
-        KeyCode shared = host.ShareNavigationKey.Value.MainKey;
+        KeyCode shareKey = host.ShareNavigationKey.Value.MainKey;
         // Sharing takes precedence, so one key press never both shares and selects.
-        bool shareRequested = UnhookedNavigationKey(shared) && UnityEngine.Input.GetKeyDown(shared) &&
-            ShareNavigationMouse(shared);
-        KeyCode configured = host.SelectNavigationKey.Value.MainKey;
-        bool selectRequested = !shareRequested && UnhookedNavigationKey(configured) &&
-            UnityEngine.Input.GetKeyDown(configured) && NavigationMouse(configured);
+        bool shareRequested = UnhookedNavigationKey(shareKey) && UnityEngine.Input.GetKeyDown(shareKey) &&
+            ShareNavigationMouse(shareKey);
+        KeyCode selectKey = host.SelectNavigationKey.Value.MainKey;
+        bool selectRequested = !shareRequested && UnhookedNavigationKey(selectKey) &&
+            UnityEngine.Input.GetKeyDown(selectKey) && NavigationMouse(selectKey);
         if (!shareRequested && !selectRequested) return;
         var mapCanvas = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas;
         Camera cam = mapCanvas != null && mapCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? mapCanvas.worldCamera : null;
@@ -1194,7 +1194,7 @@ internal sealed class Tracking : IDisposable
         if (host.Window.ContainsMapButtonPointer()) return false;
         MarkerRecord selected = null; float bestDistance = float.MaxValue;
         // Hit radii are scaled by the canvas scale factor.
-        float inverseZoom = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas.scaleFactor ?? 1f;
+        float canvasScale = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas.scaleFactor ?? 1f;
         // Consider every pin and select the nearest circle; foreground draw order must not steal clicks.
         foreach (MarkerRecord record in pinnedRecords)
         {
@@ -1202,14 +1202,14 @@ internal sealed class Tracking : IDisposable
             float distance = Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, record.pin.m_uiElement.position), pointer);
             // Creature pins hit within at least 18 pixels or half their scaled width; other pins
             // within 18.
-            float radius = record.entry.creature ? Mathf.Max(18f, record.pin.m_uiElement.rect.width * 0.5f * inverseZoom) : 18f;
+            float radius = record.entry.creature ? Mathf.Max(18f, record.pin.m_uiElement.rect.width * 0.5f * canvasScale) : 18f;
             if (distance <= radius && distance < bestDistance) { bestDistance = distance; selected = record; }
         }
         bool sharedTargetHit = Discoveries.IsWaypointTarget && Discoveries.WaypointUI != null &&
-            Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, Discoveries.WaypointUI.position), pointer) <= 18f * inverseZoom;
+            Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, Discoveries.WaypointUI.position), pointer) <= 18f * canvasScale;
         // The shared waypoint is handled before markers and always consumes the click.
         if (!sharedTargetHit && Discoveries.SharedWaypointUI != null && Vector2.Distance(
-            RectTransformUtility.WorldToScreenPoint(null, Discoveries.SharedWaypointUI.position), pointer) <= 18f * inverseZoom)
+            RectTransformUtility.WorldToScreenPoint(null, Discoveries.SharedWaypointUI.position), pointer) <= 18f * canvasScale)
         {
             if (clearSelected && NavigationAvailable()) { Discoveries.ClearSharedTarget(); return false; }
             if (navigation && toggle) Discoveries.SelectPosition(map, Discoveries.SharedTarget.position,
