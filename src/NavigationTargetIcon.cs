@@ -60,10 +60,10 @@ namespace MapTracker
             Vector2 extent = new Vector2(size, size);
             if (root.sizeDelta != extent) root.sizeDelta = extent;
 
-            bool archetype = DungeonIcon.HasSymbol(target.entry);
-            image.enabled = !archetype;
-            dungeon.gameObject.SetActive(archetype);
-            if (archetype)
+            bool dungeonSymbol = DungeonIcon.HasSymbol(target.entry);
+            image.enabled = !dungeonSymbol;
+            dungeon.gameObject.SetActive(dungeonSymbol);
+            if (dungeonSymbol)
             {
                 int kind = DungeonIcon.Kind(target.entry.prefab);
                 // dungeonKind starts at -1, so the first symbol is always written. After that,
