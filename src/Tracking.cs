@@ -24,18 +24,18 @@ internal sealed class Tracking : IDisposable
     private const BindingFlags GameMembers = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     private static readonly FieldInfo Instances = typeof(ZNetScene).GetField("m_instances",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
 
     private static readonly FieldInfo NativePins = typeof(Minimap).GetField("m_pins",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
     private static readonly FieldInfo PinUpdateRequired = typeof(Minimap).GetField("m_pinUpdateRequired",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        GameMembers);
 
     // Native status methods avoid reading private Valheim drop fields through reflection.
     private static readonly MethodInfo RockEmpty = typeof(MineRock).GetMethod("AllDestroyed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+        GameMembers, null, Type.EmptyTypes, null);
     private static readonly MethodInfo Rock5Empty = typeof(MineRock5).GetMethod("AllDestroyed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+        GameMembers, null, Type.EmptyTypes, null);
     /// <summary>
     /// Records are keyed by ZDO id text in "sector:uniqueId" form.
     /// </summary>
@@ -327,7 +327,7 @@ internal sealed class Tracking : IDisposable
         // with at most ten map refreshes per second.
         bool movingPin = false;
         foreach (MarkerRecord record in dynamicRecords)
-            if (record.@dynamic && record.pin != null && record.character != null)
+            if (record.dynamic && record.pin != null && record.character != null)
             {
                 Vector3 current = record.character.transform.position;
                 record.position = current;
@@ -446,7 +446,7 @@ internal sealed class Tracking : IDisposable
         // Local observation takes over a shared record. With sight detection on, only a confirmed
         // sight line does so.
         if (record.shared && (!host.SightDetection || confirmedSightLine)) { record.shared = false; record.sourcePeer = 0L; if (!isSharedObject) dirty = true; }
-        TeleportWorld world = view.GetComponent<TeleportWorld>(); if (world != null) { string text = world.GetText(); if (record.portalTag != text) { record.portalTag = text; dirty = changed = true; } }
+        TeleportWorld teleportWorld = view.GetComponent<TeleportWorld>(); if (teleportWorld != null) { string text = teleportWorld.GetText(); if (record.portalTag != text) { record.portalTag = text; dirty = changed = true; } }
         if (record.position != pinPosition) { record.position = pinPosition; changed = true; if (!isSharedObject) dirty = true; }
         if (isLocation && entry.dungeon)
         {
@@ -703,7 +703,7 @@ internal sealed class Tracking : IDisposable
         // require an origin, an origin no more than 100 from the position, ids and types of at
         // most 256 characters, finite positions with |x| and |z| up to 20000 and |y| up to 3000,
         // and a revision in [0, long.MaxValue).
-        if (record.dungeonAliases != null && (record.dungeonAliases.Length > 8 ||
+        if (record.dungeonAliases != null && (record.dungeonAliases.Length > DungeonDiscoveries.MaxAliases ||
             !record.dungeonOrigin.HasValue || record.dungeonAliases.Any(id => string.IsNullOrEmpty(id) || id.Length > 64))) return false;
         if (record.dungeonOrigin.HasValue && (!PlayerNavigation.Finite(record.dungeonOrigin.Value) ||
             Vector3.Distance(record.dungeonOrigin.Value, record.position) > 100f)) return false;
@@ -746,7 +746,7 @@ internal sealed class Tracking : IDisposable
             int recordsBefore = records.Count;
             // These values are captured before ReceiveTracked, which can update the existing
             // record in place, so the change test below compares old against new.
-            bool newlyShared = existing == null; string portal = existing?.portalTag;
+            bool newlyShared = existing == null; string wasPortalTag = existing?.portalTag;
             bool wasCollected = existing?.collected ?? false; long wasPicked = existing?.pickedTime ?? 0L;
             bool wasCompleted = existing?.completed ?? false, wasVisited = existing?.visited ?? false;
             long wasRevision = existing?.completionRevision ?? 0L, wasAuthor = existing?.completionAuthor ?? 0L;
@@ -759,7 +759,7 @@ internal sealed class Tracking : IDisposable
                 Time.realtimeSinceStartup, candidateIndex, ForgetRecord, dungeonMatch);
             bool changed = newlyShared || records.Count != recordsBefore ||
                 wasOrigin != tracked.dungeonOrigin || !SharingDelta.SameAliases(wasAliases, tracked.dungeonAliases) ||
-                wasPosition != tracked.position || tracked.portalTag != portal ||
+                wasPosition != tracked.position || tracked.portalTag != wasPortalTag ||
                 tracked.collected != wasCollected || tracked.pickedTime != wasPicked ||
                 tracked.completed != wasCompleted || tracked.visited != wasVisited ||
                 tracked.completionRevision != wasRevision || tracked.completionAuthor != wasAuthor;
@@ -874,7 +874,7 @@ internal sealed class Tracking : IDisposable
         if (map == null || map != Minimap.instance) { ApplySharedPinVisibility(Minimap.instance); return; }
         // Native map callbacks rebuild pins from placement rules. Reapply those rules
         // immediately before any custom size or tint so filtered pins cannot flash visible.
-        bool large = map.m_mode == Minimap.MapMode.Large ? host.LargeMap.Value : host.SmallMap.Value;
+        bool modeEnabled = map.m_mode == Minimap.MapMode.Large ? host.LargeMap.Value : host.SmallMap.Value;
         RectTransform mapRect = map.m_mode == Minimap.MapMode.Large ? map.m_mapImageLarge.rectTransform : map.m_mapImageSmall.rectTransform;
         var mapCanvas = mapRect.GetComponentInParent<Canvas>()?.rootCanvas;
         Camera mapCamera = mapCanvas != null && mapCanvas.renderMode != RenderMode.ScreenSpaceOverlay ?
@@ -883,7 +883,7 @@ internal sealed class Tracking : IDisposable
         {
             Minimap.PinData pin = record.pin;
             if (pin?.m_uiElement == null) continue;
-            bool onMap = large && host.Enabled.Value && mapRect.gameObject.activeInHierarchy &&
+            bool onMap = modeEnabled && host.Enabled.Value && mapRect.gameObject.activeInHierarchy &&
                 (Discoveries.IsNavigationTarget(record) ||
                  host.MapCategories.Visible(record.entry.category, map.m_mode == Minimap.MapMode.Large)) &&
                 MarkerPresentation.OnMap(mapRect, mapCamera, pin.m_uiElement);
@@ -903,23 +903,23 @@ internal sealed class Tracking : IDisposable
                     record.favorite || Discoveries.IsTarget(record) ? new Color(1f, 0.8f, 0.25f) : Color.white;
             if (record.entry.creature)
             {
-                bool inflated = map.m_mode == Minimap.MapMode.Large;
-                float zoom = inflated ? map.LargeZoom : map.SmallZoom, base_ = inflated ? 0.1f : 0.01f;
+                bool largeMap = map.m_mode == Minimap.MapMode.Large;
+                float zoom = largeMap ? map.LargeZoom : map.SmallZoom, baseZoom = largeMap ? 0.1f : 0.01f;
                 // Size grows as zoom shrinks. On the large map zoom 0.1 gives 7 and zoom 0.025
                 // gives 14, clamped to 12. On the minimap zoom 0.01 gives 10 and 0.0025 gives 20,
                 // clamped to 16. The Max guard avoids division by zero.
-                float diameter = inflated ? Mathf.Clamp(7f * Mathf.Sqrt(base_ / Mathf.Max(zoom, 0.0001f)), 3f, 12f)
-                    : Mathf.Clamp(10f * Mathf.Sqrt(base_ / Mathf.Max(zoom, 0.0001f)), 6f, 16f);
+                float diameter = largeMap ? Mathf.Clamp(7f * Mathf.Sqrt(baseZoom / Mathf.Max(zoom, 0.0001f)), 3f, 12f)
+                    : Mathf.Clamp(10f * Mathf.Sqrt(baseZoom / Mathf.Max(zoom, 0.0001f)), 6f, 16f);
                 Sprite creatureSprite = record.entry.Icon;
-                bool showHead = creatureSprite != null && CreatureDisplay.ShowHead(inflated,
+                bool showHead = creatureSprite != null && CreatureDisplay.ShowHead(largeMap,
                     Player.m_localPlayer != null ? Utils.DistanceXZ(record.position, Player.m_localPlayer.transform.position) : float.MaxValue,
                     zoom, map.m_minZoom, map.m_showNamesZoom,
-                    inflated ? host.CreatureIcons.Value : host.MinimapCreatureIcons.Value);
+                    largeMap ? host.CreatureIcons.Value : host.MinimapCreatureIcons.Value);
                 // Head icons use the configured size instead of the zoom-based dot.
-                if (showHead) diameter = inflated ? host.LargeMapCreatureIconSize.Value :
+                if (showHead) diameter = largeMap ? host.LargeMapCreatureIconSize.Value :
                     host.MinimapCreatureIconSize.Value;
                 SetPinSize(pin.m_uiElement, diameter);
-                if (pin.m_iconElement != null) ((Behaviour)pin.m_iconElement).enabled = !showHead;
+                if (pin.m_iconElement != null) pin.m_iconElement.enabled = !showHead;
                 record.creatureIcon ??= new CreatureMapIcon();
                 record.creatureIcon.Update(pin.m_uiElement, creatureSprite, diameter, showHead,
                     host.ContrastCreatureIcons.Value, host.CreatureOutlineThickness.Value);
@@ -1090,7 +1090,7 @@ internal sealed class Tracking : IDisposable
             mapCanvas.worldCamera : null;
         // Box 0 is the player's own area, so names are offset by one in the selection result.
         nearbyNameBoxes.Add(MarkerPresentation.PlayerArea(map, false, cam, mapCanvas != null ? mapCanvas.scaleFactor : 1f));
-        LabelBox areaBox = MarkerPresentation.MapArea(((Graphic)map.m_mapImageSmall).rectTransform, cam);
+        LabelBox areaBox = MarkerPresentation.MapArea(map.m_mapImageSmall.rectTransform, cam);
         int inside = 0;
         for (int i = 0; i < nearbyNames.Count; i++)
         {
@@ -1165,13 +1165,13 @@ internal sealed class Tracking : IDisposable
     internal void HandleNavigationKey()
     {
         if (!NavigationAvailable()) return;
-        KeyCode shared = host.ShareNavigationKey.Value.MainKey;
+        KeyCode shareKey = host.ShareNavigationKey.Value.MainKey;
         // Sharing takes precedence, so one key press never both shares and selects.
-        bool shareRequested = UnhookedNavigationKey(shared) && UnityEngine.Input.GetKeyDown(shared) &&
-            ShareNavigationMouse(shared);
-        KeyCode configured = host.SelectNavigationKey.Value.MainKey;
-        bool selectRequested = !shareRequested && UnhookedNavigationKey(configured) &&
-            UnityEngine.Input.GetKeyDown(configured) && NavigationMouse(configured);
+        bool shareRequested = UnhookedNavigationKey(shareKey) && UnityEngine.Input.GetKeyDown(shareKey) &&
+            ShareNavigationMouse(shareKey);
+        KeyCode selectKey = host.SelectNavigationKey.Value.MainKey;
+        bool selectRequested = !shareRequested && UnhookedNavigationKey(selectKey) &&
+            UnityEngine.Input.GetKeyDown(selectKey) && NavigationMouse(selectKey);
         if (!shareRequested && !selectRequested) return;
         var mapCanvas = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas;
         Camera cam = mapCanvas != null && mapCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? mapCanvas.worldCamera : null;
@@ -1194,7 +1194,7 @@ internal sealed class Tracking : IDisposable
         if (host.Window.ContainsMapButtonPointer()) return false;
         MarkerRecord selected = null; float bestDistance = float.MaxValue;
         // Hit radii are scaled by the canvas scale factor.
-        float inverseZoom = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas.scaleFactor ?? 1f;
+        float canvasScale = map.m_largeRoot.GetComponentInParent<Canvas>()?.rootCanvas.scaleFactor ?? 1f;
         // Consider every pin and select the nearest circle; foreground draw order must not steal clicks.
         foreach (MarkerRecord record in pinnedRecords)
         {
@@ -1202,14 +1202,14 @@ internal sealed class Tracking : IDisposable
             float distance = Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, record.pin.m_uiElement.position), pointer);
             // Creature pins hit within at least 18 pixels or half their scaled width; other pins
             // within 18.
-            float radius = record.entry.creature ? Mathf.Max(18f, record.pin.m_uiElement.rect.width * 0.5f * inverseZoom) : 18f;
+            float radius = record.entry.creature ? Mathf.Max(18f, record.pin.m_uiElement.rect.width * 0.5f * canvasScale) : 18f;
             if (distance <= radius && distance < bestDistance) { bestDistance = distance; selected = record; }
         }
         bool sharedTargetHit = Discoveries.IsWaypointTarget && Discoveries.WaypointUI != null &&
-            Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, Discoveries.WaypointUI.position), pointer) <= 18f * inverseZoom;
+            Vector2.Distance(RectTransformUtility.WorldToScreenPoint(null, Discoveries.WaypointUI.position), pointer) <= 18f * canvasScale;
         // The shared waypoint is handled before markers and always consumes the click.
         if (!sharedTargetHit && Discoveries.SharedWaypointUI != null && Vector2.Distance(
-            RectTransformUtility.WorldToScreenPoint(null, Discoveries.SharedWaypointUI.position), pointer) <= 18f * inverseZoom)
+            RectTransformUtility.WorldToScreenPoint(null, Discoveries.SharedWaypointUI.position), pointer) <= 18f * canvasScale)
         {
             if (clearSelected && NavigationAvailable()) { Discoveries.ClearSharedTarget(); return false; }
             if (navigation && toggle) Discoveries.SelectPosition(map, Discoveries.SharedTarget.position,
@@ -1324,7 +1324,7 @@ internal sealed class Tracking : IDisposable
         if (!host.Enabled.Value || !Ready || chest == null) return;
         ZDO chestZdo = chest.GetComponent<ZNetView>()?.GetZDO();
         // Only the charred fortress chest counts, and only while its in-use value is 1.
-        if (chestZdo == null || chestZdo.GetPrefab() != "TreasureChest_charredfortress".GetStableHashCode() ||
+        if (chestZdo == null || chestZdo.GetPrefab() != FortressVisit.Chest.GetStableHashCode() ||
             chestZdo.GetInt(ZDOVars.s_inUse, 0) != 1) return;
         Location location = Location.GetLocation(chest.transform.position, true);
         ZNetView proxy = location != null ? location.GetComponentInParent<ZNetView>() : null;
@@ -1332,12 +1332,12 @@ internal sealed class Tracking : IDisposable
         if (proxyZdo == null || proxyZdo.GetPrefab() != "LocationProxy".GetStableHashCode() ||
             proxyZdo.GetInt(ZDOVars.s_location, 0) != "CharredFortress".GetStableHashCode()) return;
         string id = proxyZdo.m_uid.ToString();
-        if (!records.TryGetValue(id, out MarkerRecord record) || record.type != "location:CharredFortress")
+        if (!records.TryGetValue(id, out MarkerRecord record) || record.type != FortressVisit.Type)
         {
             // Observing with confirmation bypasses the distance and sight checks so a fortress not
             // yet scanned can still be recorded.
             Observe(proxyZdo, proxy, true);
-            if (!records.TryGetValue(id, out record) || record.type != "location:CharredFortress") return;
+            if (!records.TryGetValue(id, out record) || record.type != FortressVisit.Type) return;
         }
         // Nothing is saved or refreshed when the visit mark reports no change.
         if (!FortressVisit.Mark(record, true)) return;
