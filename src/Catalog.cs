@@ -467,7 +467,7 @@ internal sealed class Catalog
             var technical = ignoredTechnical.ToArray();
             var destination = ExportPath;
             pendingExports.Enqueue(CatalogPersistence.Prepare(entries.Concat(technical), warnings,
-                "1.0.10",
+                Plugin.Version,
                 global::Version.GetVersionString(false), snapshot => persistence.Enqueue(destination, snapshot)).GetEnumerator());
         }
         catch (Exception ex) { host.Report("Catalog export failed", ex); }
