@@ -301,8 +301,8 @@ namespace MapTracker
       }
       // 128 bytes are added for overhead. A total above 4096 is dropped rather than retried: 3990
       // bytes of JSON gives 4118 and is dropped.
-      int bytes = Encoding.UTF8.GetByteCount(waitingJson) + 128;
-      if (bytes > 4096) { waiting = null; waitingJson = null; return; }
+      int bytes = Encoding.UTF8.GetByteCount(waitingJson) + SharingBudget.EnvelopeBytes;
+      if (bytes > SharingBudget.PacketBytes) { waiting = null; waitingJson = null; return; }
       // Without budget the message stays waiting and is retried on a later tick.
       if (!budget.Allows(bytes, now)) return;
       rpc.InvokeRoutedRPC(waiting.Peer, Method, waitingJson);
@@ -318,7 +318,7 @@ namespace MapTracker
     private static bool Congested()
     {
       foreach (var peer in ZNet.instance.GetPeers())
-        if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= 4096) return true;
+        if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= SharingBudget.SocketQueueBytes) return true;
       return false;
     }
 
