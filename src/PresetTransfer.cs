@@ -85,7 +85,7 @@ internal sealed class PresetTransfer
             {
                 world = World, kind = "offer", id = Guid.NewGuid().ToString("N"),
                 name = preset.name.Trim(), bytes = bytes.Length,
-                parts = (bytes.Length + 1499) / 1500, hash = PresetCodec.Digest(bytes)
+                parts = (bytes.Length + PresetCodec.Chunk - 1) / PresetCodec.Chunk, hash = PresetCodec.Digest(bytes)
             }
         };
         // Parts is the byte count divided by 1500, rounded up. Example: 3001 bytes gives 3 parts.
@@ -130,8 +130,8 @@ internal sealed class PresetTransfer
         {
             // Only one incoming offer is held. Size must be 1..65536 bytes, parts must match the
             // sender's formula, and the hash must be 64 hex digits.
-            if (blocked || Pending != null || !PresetCodec.ValidName(message.name) || message.bytes <= 0 || message.bytes > 65536
-                || message.parts != (message.bytes + 1499) / 1500 || message.hash == null || message.hash.Length != 64
+            if (blocked || Pending != null || !PresetCodec.ValidName(message.name) || message.bytes <= 0 || message.bytes > PresetCodec.MaxPacked
+                || message.parts != (message.bytes + PresetCodec.Chunk - 1) / PresetCodec.Chunk || message.hash == null || message.hash.Length != 64
                 || message.hash.Any(c => !Uri.IsHexDigit(c))) return;
             // Each peer may offer once per 30 seconds. The table holds at most 64 peers, and new
             // peers are ignored while it is full. Tick prunes entries older than 120 seconds.
@@ -165,14 +165,14 @@ internal sealed class PresetTransfer
                 var chunk = Convert.FromBase64String(message.data);
                 // Every part is 1500 bytes except the last, which holds the remainder. Example:
                 // 3001 bytes makes part 2 exactly 1 byte.
-                int expected = Math.Min(1500, Pending.Offer.bytes - message.part * 1500);
+                int expected = Math.Min(PresetCodec.Chunk, Pending.Offer.bytes - message.part * PresetCodec.Chunk);
                 if (chunk.Length != expected) return;
                 Pending.Chunks[message.part] = chunk; Pending.Count++;
                 IncomingProgress.Bytes += chunk.Length;
                 if (Pending.Count != Pending.Chunks.Length) return;
                 var bytes = new byte[Pending.Offer.bytes];
                 for (int i = 0; i < Pending.Chunks.Length; i++)
-                    Array.Copy(Pending.Chunks[i], 0, bytes, i * 1500, Pending.Chunks[i].Length);
+                    Array.Copy(Pending.Chunks[i], 0, bytes, i * PresetCodec.Chunk, Pending.Chunks[i].Length);
                 // Hex case may differ from the sender's, so the comparison ignores case.
                 if (!string.Equals(PresetCodec.Digest(bytes), Pending.Offer.hash, StringComparison.OrdinalIgnoreCase))
                     throw new System.IO.InvalidDataException("Preset checksum mismatch.");
@@ -242,7 +242,7 @@ internal sealed class PresetTransfer
             item.Message.id != outgoing.Offer.id || item.Message.part < 0 || item.Message.part >= outgoing.Sent.Length ||
             outgoing.Sent[item.Message.part]) return;
         outgoing.Sent[item.Message.part] = true;
-        OutgoingProgress.Bytes += Math.Min(1500, outgoing.Bytes.Length - item.Message.part * 1500);
+        OutgoingProgress.Bytes += Math.Min(PresetCodec.Chunk, outgoing.Bytes.Length - item.Message.part * PresetCodec.Chunk);
         // All bytes are out; the transfer ends on the receiver's saved or failed reply, or on
         // timeout.
         if (OutgoingProgress.Bytes == OutgoingProgress.Total) OutgoingProgress.Phase = "Waiting for save confirmation";
@@ -266,11 +266,11 @@ internal sealed class PresetTransfer
             return new Delivery { Peer = outgoing.Peer, Message = outgoing.Offer };
         }
         if (!outgoing.Accepted || outgoing.Next >= outgoing.Offer.parts) return null;
-        int part = outgoing.Next++, size = Math.Min(1500, outgoing.Bytes.Length - part * 1500);
+        int part = outgoing.Next++, size = Math.Min(PresetCodec.Chunk, outgoing.Bytes.Length - part * PresetCodec.Chunk);
         return new Delivery { Peer = outgoing.Peer, Message = new PresetMessage
         {
             world = World, id = outgoing.Offer.id, kind = "chunk", part = part,
-            data = Convert.ToBase64String(outgoing.Bytes, part * 1500, size)
+            data = Convert.ToBase64String(outgoing.Bytes, part * PresetCodec.Chunk, size)
         } };
     }
 }
