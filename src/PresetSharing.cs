@@ -243,8 +243,8 @@ namespace MapTracker
 
     public void Tick()
     {
-      bool canWorld = host.Enabled.Value && Player.m_localPlayer != null && ZNet.instance != null && ZRoutedRpc.instance != null;
-      if (!canWorld)
+      bool active = host.Enabled.Value && Player.m_localPlayer != null && ZNet.instance != null && ZRoutedRpc.instance != null;
+      if (!active)
       {
         if (transfer != null) Reset();
         return;
@@ -258,9 +258,9 @@ namespace MapTracker
         if (!ReferenceEquals(rpc, ZRoutedRpc.instance)) { rpc = ZRoutedRpc.instance; rpc.Register<string>(Method, Receive); }
         transfer = new PresetTransfer(world, preset =>
         {
-          string message = store.Import(preset);
+          string name = store.Import(preset);
           host.Window.Refresh();
-          return message;
+          return name;
         });
       }
       float now = UnityEngine.Time.realtimeSinceStartup;
@@ -348,10 +348,10 @@ namespace MapTracker
       // The character count is a cheap first check. UTF-8 can still exceed 4096 bytes, which the
       // next check catches.
       if (string.IsNullOrEmpty(json) || json.Length > 4096 || messages.Count >= 64) return false;
-      int packedBytes = Encoding.UTF8.GetByteCount(json);
-      if (packedBytes > 4096 || bytes + packedBytes > 131072) return false;
-      messages.Enqueue(new Item { Peer = peer, Json = json, Bytes = packedBytes });
-      bytes += packedBytes;
+      int size = Encoding.UTF8.GetByteCount(json);
+      if (size > 4096 || bytes + size > 131072) return false;
+      messages.Enqueue(new Item { Peer = peer, Json = json, Bytes = size });
+      bytes += size;
       return true;
     }
 
