@@ -15,11 +15,11 @@ internal static class FilterPresets {
     internal static void Apply(Plugin host, FilterPreset preset) {
         // Saving on every setting change is switched off while many values change. It is restored
         // even if applying throws, and the file is then saved once.
-        bool defer = host.Config.SaveOnConfigSet; host.Config.SaveOnConfigSet = false;
+        bool saveOnSet = host.Config.SaveOnConfigSet; host.Config.SaveOnConfigSet = false;
         try {
             ApplyTypes(host.Catalog.Entries, preset, (entries, value) => host.Tracking.Discoveries.SetNotify(entries, value));
         }
-        finally { host.Config.SaveOnConfigSet = defer; }
+        finally { host.Config.SaveOnConfigSet = saveOnSet; }
         // Skipped when applying throws.
         host.Config.Save(); host.Tracking.RequestPinRefresh();
     }
