@@ -243,8 +243,8 @@ namespace MapTracker
 
     public void Tick()
     {
-      bool canWorld = host.Enabled.Value && Player.m_localPlayer != null && ZNet.instance != null && ZRoutedRpc.instance != null;
-      if (!canWorld)
+      bool active = host.Enabled.Value && Player.m_localPlayer != null && ZNet.instance != null && ZRoutedRpc.instance != null;
+      if (!active)
       {
         if (transfer != null) Reset();
         return;
@@ -258,9 +258,9 @@ namespace MapTracker
         if (!ReferenceEquals(rpc, ZRoutedRpc.instance)) { rpc = ZRoutedRpc.instance; rpc.Register<string>(Method, Receive); }
         transfer = new PresetTransfer(world, preset =>
         {
-          string message = store.Import(preset);
+          string name = store.Import(preset);
           host.Window.Refresh();
-          return message;
+          return name;
         });
       }
       float now = UnityEngine.Time.realtimeSinceStartup;
@@ -301,8 +301,8 @@ namespace MapTracker
       }
       // 128 bytes are added for overhead. A total above 4096 is dropped rather than retried: 3990
       // bytes of JSON gives 4118 and is dropped.
-      int bytes = Encoding.UTF8.GetByteCount(waitingJson) + 128;
-      if (bytes > 4096) { waiting = null; waitingJson = null; return; }
+      int bytes = Encoding.UTF8.GetByteCount(waitingJson) + SharingBudget.EnvelopeBytes;
+      if (bytes > SharingBudget.PacketBytes) { waiting = null; waitingJson = null; return; }
       // Without budget the message stays waiting and is retried on a later tick.
       if (!budget.Allows(bytes, now)) return;
       rpc.InvokeRoutedRPC(waiting.Peer, Method, waitingJson);
@@ -318,7 +318,7 @@ namespace MapTracker
     private static bool Congested()
     {
       foreach (var peer in ZNet.instance.GetPeers())
-        if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= 4096) return true;
+        if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetSendQueueSize() >= SharingBudget.SocketQueueBytes) return true;
       return false;
     }
 
@@ -348,10 +348,10 @@ namespace MapTracker
       // The character count is a cheap first check. UTF-8 can still exceed 4096 bytes, which the
       // next check catches.
       if (string.IsNullOrEmpty(json) || json.Length > 4096 || messages.Count >= 64) return false;
-      int packedBytes = Encoding.UTF8.GetByteCount(json);
-      if (packedBytes > 4096 || bytes + packedBytes > 131072) return false;
-      messages.Enqueue(new Item { Peer = peer, Json = json, Bytes = packedBytes });
-      bytes += packedBytes;
+      int size = Encoding.UTF8.GetByteCount(json);
+      if (size > 4096 || bytes + size > 131072) return false;
+      messages.Enqueue(new Item { Peer = peer, Json = json, Bytes = size });
+      bytes += size;
       return true;
     }
 
