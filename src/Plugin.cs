@@ -223,10 +223,10 @@ namespace MapTracker
             // 301 means the client maximum. Only whole meters in between reach the setting. The
             // value is written back only when the rounded slider differs, so a redraw with no
             // movement leaves the entry untouched.
-            var slider = Mathf.RoundToInt(GUILayout.HorizontalSlider(setting.Value, 0f, 301f));
+            var slider = Mathf.RoundToInt(GUILayout.HorizontalSlider(setting.Value, RadiusSetting.LineOfSight, RadiusSetting.Unlimited));
             if (setting.Value != slider) setting.Value = slider;
-            string text = slider == 301 ? Text("∞ — максимум клиента", "∞ — client maximum")
-                : slider == 0 ? Text("В поле зрения", "Line of sight") : slider + Text(" м", " m");
+            string text = slider == RadiusSetting.Unlimited ? Text("∞ — максимум клиента", "∞ — client maximum")
+                : slider == RadiusSetting.LineOfSight ? Text("В поле зрения", "Line of sight") : slider + Text(" м", " m");
             GUILayout.Label(text, GUILayout.Width(180));
             GUILayout.EndHorizontal();
         }
