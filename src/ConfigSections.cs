@@ -28,9 +28,9 @@ namespace MapTracker
             {
                 // Binding as string reads the stored text without type conversion. It is removed
                 // so the typed bind below can take the key.
-                var marker=config.Bind<string>(section,key,"");
-                string migratedValue=marker.Value;
-                config.Remove(marker.Definition);
+                var stored=config.Bind<string>(section,key,"");
+                string migratedValue=stored.Value;
+                config.Remove(stored.Definition);
                 var entry=config.Bind(section,key,defaultValue,description);
                 if(!string.IsNullOrEmpty(migratedValue))entry.SetSerializedValue(migratedValue);
                 else if(copySourceIfMissing)entry.SetSerializedValue(source.GetSerializedValue());
@@ -55,9 +55,9 @@ namespace MapTracker
                 ConfigEntry<T> oldTyped;
                 // Reuses an old entry already bound with type T; otherwise reads the old raw text.
                 ConfigEntryBase old=config.TryGetEntry(oldDefinition,out oldTyped)?(ConfigEntryBase)oldTyped:config.Bind<string>(oldSection,key,"");
-                var marker=config.Bind<string>(section,key,"");
-                string serialized=string.IsNullOrEmpty(marker.Value)?old.GetSerializedValue():marker.Value;
-                config.Remove(old.Definition); config.Remove(marker.Definition);
+                var stored=config.Bind<string>(section,key,"");
+                string serialized=string.IsNullOrEmpty(stored.Value)?old.GetSerializedValue():stored.Value;
+                config.Remove(old.Definition); config.Remove(stored.Definition);
                 var entry=config.Bind(section,key,defaultValue,description);
                 if(!string.IsNullOrEmpty(serialized))entry.SetSerializedValue(serialized);
                 return entry;
