@@ -77,18 +77,18 @@ namespace MapTracker
             // Cell size is the largest padded icon, never below 1. For example, half sizes up to
             // 10 with gap 2 give 22. A group's diameter stays within twice this, so any group the
             // point can join has its first point within two cells.
-            float requested=1f;
+            float cellSize=1f;
             foreach(ClusterPoint point in points)
-                requested=Math.Max(requested, 2f*Math.Max(point.HalfWidth, point.HalfHeight)+gap);
+                cellSize=Math.Max(cellSize, 2f*Math.Max(point.HalfWidth, point.HalfHeight)+gap);
             int count=points.Count;
             var cells = new Dictionary<Cell, List<FootprintGroup>>();
             var groups = new List<FootprintGroup>();
             var candidates = new HashSet<FootprintGroup>();
             var nearby = new List<FootprintGroup>();
-            for(int point=0;point<count;point++)
+            for(int pointIndex=0;pointIndex<count;pointIndex++)
             {
-                ClusterPoint source=points[point];
-                int cx=(int)Math.Floor(source.X/requested), cy=(int)Math.Floor(source.Y/requested);
+                ClusterPoint source=points[pointIndex];
+                int cx=(int)Math.Floor(source.X/cellSize), cy=(int)Math.Floor(source.Y/cellSize);
                 candidates.Clear(); nearby.Clear();
                 for(int dx=-2;dx<=2;dx++)
                 for(int dy=-2;dy<=2;dy++)
@@ -114,7 +114,7 @@ namespace MapTracker
                     bucket.Add(target);
                 }
                 else target=nearby[0];
-                target.Add(source,point);
+                target.Add(source,pointIndex);
                 // Other touching groups fold into the first only when the combined bounds fit. The
                 // rest stay separate even though they touch this point.
                 for(int index=1;index<nearby.Count;index++)
