@@ -91,11 +91,11 @@ internal static class LabelLayout {
                 // Up to 12 rings, each one box size plus gap further out. If no shift reaches zero
                 // overlap, the least overlapping one wins, with earlier ones kept on ties.
                 for(int ring=1;bestOverlap>0 && ring<=12;ring++){
-                    float step=(original.Width+gap)*ring,vertical=(original.Height+gap)*ring;
+                    float horizontal=(original.Width+gap)*ring,vertical=(original.Height+gap)*ring;
                     for(int shift=0;shift<8;shift++){
                         // Order per ring is +Y, -Y, +X, -X, then the four diagonals. With width 40
                         // and gap 4, ring 2 shifts 88 horizontally.
-                        float dx=shift==2||shift==4||shift==6?step:shift>=2?-step:0;
+                        float dx=shift==2||shift==4||shift==6?horizontal:shift>=2?-horizontal:0;
                         float dy=shift==0||shift==4||shift==5?vertical:shift==2||shift==3?0:-vertical;
                         var moved=new LabelBox(original.X+dx,original.Y+dy,original.Width,original.Height);
                         float overlap=index.Overlap(moved);
