@@ -30,7 +30,7 @@ internal static class GroupTooltipLayout {
             occupiedBottom = Math.Max(occupiedBottom, member.Y + member.Height);
         }
         float panelX = occupiedLeft-gap-width, panelY = Clamp(clickedY-height*.5f, area.Y, area.Y+area.Height-height);
-        LabelBox placed=new(panelX,panelY,width,height); if(LabelLayout.Inside(placed,area)&&Free(placed,members,gap)){result=placed;return true;}
+        LabelBox first=new(panelX,panelY,width,height); if(LabelLayout.Inside(first,area)&&Free(first,members,gap)){result=first;return true;}
         panelX = Clamp(panelX,area.X,area.X+area.Width-width);
         foreach (float panelYCandidate in new[]{occupiedBottom+gap,occupiedTop-gap-height}) {
             var nearby=new LabelBox(panelX,panelYCandidate,width,height); if(LabelLayout.Inside(nearby,area)&&Free(nearby,members,gap)){result=nearby;return true;}
@@ -43,7 +43,7 @@ internal static class GroupTooltipLayout {
             if(!Free(candidate,members,gap)) continue;
             // Distance is measured from the first position, even when that position lay outside
             // the area.
-            float dx=candidate.X-placed.X,dy=candidate.Y-placed.Y,score=dx*dx+dy*dy;
+            float dx=candidate.X-first.X,dy=candidate.Y-first.Y,score=dx*dx+dy*dy;
             if(score<best){result=candidate;best=score;}
         }
         return best!=float.MaxValue;
