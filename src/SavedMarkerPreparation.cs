@@ -119,7 +119,7 @@ internal sealed class SavedMarkerSnapshot
     {
         var cached = r.savedSnapshot;
         if (cached != null && cached.Matches(r)) return cached;
-        var result = r.savedSnapshot = new SavedMarkerSnapshot
+        return r.savedSnapshot = new SavedMarkerSnapshot
         {
             id = r.id, type = r.type, position = r.position, collected = r.collected, visited = r.visited,
             completed = r.completed, completionRevision = r.completionRevision, completionAuthor = r.completionAuthor,
@@ -128,7 +128,6 @@ internal sealed class SavedMarkerSnapshot
             creatureRelation = r.creatureRelation, dungeonOrigin = r.dungeonOrigin,
             dungeonAliases = r.dungeonAliases == null ? null : (string[])r.dungeonAliases.Clone()
         };
-        return result;
     }
 
     private bool Matches(MarkerRecord r) =>
