@@ -185,7 +185,7 @@ internal static class SavedMarkerPreparation
         foreach (var record in snapshot)
         {
             // Dynamic records are skipped but still take one step.
-            if (!record.@dynamic)
+            if (!record.dynamic)
             {
                 if (block == null || count == block.Length)
                 {
