@@ -54,7 +54,7 @@ namespace MapTracker
                 var oldDefinition=new ConfigDefinition(oldSection,key);
                 ConfigEntry<T> oldTyped;
                 // Reuses an old entry already bound with type T; otherwise reads the old raw text.
-                ConfigEntryBase old=config.TryGetEntry(oldDefinition,out oldTyped)?(ConfigEntryBase)oldTyped:config.Bind<string>(oldSection,key,"");
+                ConfigEntryBase old=config.TryGetEntry(oldDefinition,out oldTyped)?oldTyped:config.Bind<string>(oldSection,key,"");
                 var stored=config.Bind<string>(section,key,"");
                 string serialized=string.IsNullOrEmpty(stored.Value)?old.GetSerializedValue():stored.Value;
                 config.Remove(old.Definition); config.Remove(stored.Definition);
